@@ -1,6 +1,6 @@
-using emsChartsWindows.Common.Logger;
-using emsChartsWindows.Database;
-using emsChartsWindows.Framework.Data.Sqlite;
+using evteZaWindows.Common.Logger;
+using evteZaWindows.Database;
+using evteZaWindows.Framework.Data.Sqlite;
 using log4net;
 using Microsoft.Win32;
 using System;
@@ -54,7 +54,7 @@ namespace EMSServiceInstallation
         ArrayList ArrySignalRMessURLPortNumber;
         int intSignalRMsgURL = 0;
 
-        private static readonly ILog _installLogger = emsChartsWindows.Common.Logger.LogManager.GetLogger(LogType.InstallationLog);
+        private static readonly ILog _installLogger = evteZaWindows.Common.Logger.LogManager.GetLogger(LogType.InstallationLog);
         readonly IConnectionManager ConnectionManager;
         private static readonly Regex naturalPattern = new Regex("[^0-9A-Za-z]");
 

@@ -8,7 +8,7 @@ using EMSWindowsCommon.Log4Net;
 
 using EMSWindowsPropertyLayer;
 
-using emsChartsWindows.Framework.Data.Sqlite;
+using evteZaWindows.Framework.Data.Sqlite;
 
 namespace EMSWindowsDataAccess
 {

@@ -7,7 +7,7 @@ using EMSWindowsCommon.Log4Net;
 
 using meldaRel;
 
-using emsChartsWindows.Framework.Data.Sqlite;
+using evteZaWindows.Framework.Data.Sqlite;
 
 namespace EMSWindowsDataAccess
 {

@@ -2,7 +2,7 @@ using EMSWindowsCommon;
 using EMSWindowsCommon.Log4Net;
 using EMSWindowsPropertyLayer;
 using meldaRel;
-using emsChartsWindows.Framework.Data.Sqlite;
+using evteZaWindows.Framework.Data.Sqlite;
 using MDTComm;
 using Newtonsoft.Json;
 using System;
