@@ -165,8 +165,6 @@ namespace EMSServiceInstallation
                 System.Windows.Forms.DialogResult result = fbd.ShowDialog();
                 if (result == System.Windows.Forms.DialogResult.OK)
                 {
-                    // The trailing '\' matters, because the service name is appended directly to
-                    // this path later.
                     txtServiceInstallerpath.Text = fbd.SelectedPath + "\\";
                     ClearErrorMsg();
                 }
@@ -250,12 +248,11 @@ namespace EMSServiceInstallation
             #endregion
 
             // The target path is built the same way as in CopyInstallerSoftware: installer folder,
-            // then service name, then the installer file name. The folder path ends in '\' when it
-            // was chosen with Browse.
+            // then service name, then the installer file name.
             bcLoad.RunWorkerAsync(new Dictionary<string, string>
             {
                 { "ServiceID", txtServiceName.Text },
-                { "_serviceInstallerpath", txtServiceInstallerpath.Text + txtServiceName.Text + PATHSLASH + WindowsServiceInstallerName }
+                { "_serviceInstallerpath", Path.Combine(txtServiceInstallerpath.Text, txtServiceName.Text) + PATHSLASH + WindowsServiceInstallerName }
             });
         }
 
@@ -282,8 +279,7 @@ namespace EMSServiceInstallation
                     if (applicationKey != null && string.Equals(Convert.ToString(applicationKey.GetValue(DISPLAYNAME)), SERVICENAME, StringComparison.CurrentCultureIgnoreCase))
                     {
                         //locate installation path in windows installer registry
-                        keyPath = keyPath.Replace("Products", "Components");
-                        installPath = Convert.ToString(currentKey.OpenSubKey(keyPath, false).OpenSubKey(productCode).GetValue(productCode));
+                        installPath = Convert.ToString(applicationKey.GetValue("InstallLocation"));
                     }
                 }
 
@@ -336,7 +332,7 @@ namespace EMSServiceInstallation
                 #endregion
 
                 #region Installation Service Installer process on given location -1
-                string _serviceInstallerpath = txtServiceInstallerpath.Text + txtServiceName.Text;
+                string _serviceInstallerpath = Path.Combine(txtServiceInstallerpath.Text, txtServiceName.Text);
 
                 _installLogger.Info("CopyInstallerSoftware : read service installer path successfully");
 
@@ -572,7 +568,7 @@ namespace EMSServiceInstallation
                     // The service config is written first, then the application's config, then the
                     // port list. RemoveDatafromTextBox must come after all three because they read
                     // the text boxes it clears.
-                    UpdateConfigurationDetails(txtServiceInstallerpath.Text + txtServiceName.Text);
+                    UpdateConfigurationDetails(Path.Combine(txtServiceInstallerpath.Text, txtServiceName.Text));
                     UpdateConfig_MobileApplication();
 
                     // update latest port no range
@@ -1070,7 +1066,7 @@ namespace EMSServiceInstallation
 
             // This records the folder that Back and Cancel delete. It must be set before the user
             // can leave this page.
-            strServiceInstallerFolderPath = txtServiceInstallerpath.Text + txtServiceName.Text;
+            strServiceInstallerFolderPath = Path.Combine(txtServiceInstallerpath.Text, txtServiceName.Text);
             btnServiceInstaller.Visibility = Visibility.Visible;
         }
 
