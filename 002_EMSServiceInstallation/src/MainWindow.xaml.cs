@@ -247,6 +247,9 @@ namespace EMSServiceInstallation
             ClearErrorMsg();
             #endregion
 
+            // The service's config is written before InstallUtil starts the service, which reads it once.
+            UpdateConfigurationDetails(Path.Combine(txtServiceInstallerpath.Text, txtServiceName.Text));
+
             // The target path is built the same way as in CopyInstallerSoftware: installer folder,
             // then service name, then the installer file name.
             bcLoad.RunWorkerAsync(new Dictionary<string, string>
@@ -565,10 +568,8 @@ namespace EMSServiceInstallation
                 else
                 {
                     #region Installation completed successfully
-                    // The service config is written first, then the application's config, then the
-                    // port list. RemoveDatafromTextBox must come after all three because they read
-                    // the text boxes it clears.
-                    UpdateConfigurationDetails(Path.Combine(txtServiceInstallerpath.Text, txtServiceName.Text));
+                    // The application's config is written, then the port list. RemoveDatafromTextBox
+                    // must come after both because they read the text boxes it clears.
                     UpdateConfig_MobileApplication();
 
                     // update latest port no range
