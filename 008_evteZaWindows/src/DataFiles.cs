@@ -19,7 +19,7 @@ namespace evteZaData
                 string path = Path.Combine(dir, fileName);
                 if (File.Exists(path))
                 {
-                    ds.ReadXml(path, XmlReadMode.ReadSchema);
+                    ds.ReadXml(path, XmlReadMode.Auto);
                     break;
                 }
             }
