@@ -7,7 +7,6 @@ using MDTComm;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using System.CustomExtensions;
 using System.Data;
 using System.Data.Common;
 using System.Data.SQLite;
@@ -32,7 +31,7 @@ namespace EMSWindowsDataAccess
         private readonly MobileDatabaseSQLite _database;
         private readonly IConnectionManager _connectionManager;
 
-        public event Communications.newEMSChartIDHandler NewEmsChartIdEvent;
+        public event meldaRel.Communications.newEMSChartIDHandler NewEmsChartIdEvent;
 
         #region Constructors
 
@@ -45,7 +44,7 @@ namespace EMSWindowsDataAccess
             _communication.ConnectionManager = connectionManager;
             _communication.ConfigDownloadProgressEvent += new Communications.ConfigDownloadProgressEventHandler(communication_ConfigDownloadProgressEvent);
             _communication.ChartUploadProgressEvent += new Communications.ChartUploadProgressEventHandler(communication_ChartUploadProgressEvent);
-            _communication.NewEmsChartIdEvent += new Communications.newEMSChartIDHandler(NewEMSChartPRID);
+            _communication.NewEmsChartIdEvent += new meldaRel.Communications.newEMSChartIDHandler(NewEMSChartPRID);
         }
 
         #endregion Constructors
@@ -168,7 +167,7 @@ namespace EMSWindowsDataAccess
                     _logservice.Info("EMSWindowsDataLayer", "UploadCharts", "After New Chart Id Generation");
                     if (_communication.NewPrid > 0)
                     {
-                        UpdateEMSCHARTSPRID(_communication.NewPrid, ChartId);
+                        UpdateEVTEZAPRID(_communication.NewPrid, ChartId);
                         UpdateParentPrid("PR_MAIN", _communication.NewPrid, ChartId);
                         DeleteChartForPRID(ChartId);
                         _communication.NewPrid = 0;
@@ -234,11 +233,11 @@ namespace EMSWindowsDataAccess
         }
 
         //insert the new obtained PRID from EMSCharts into the chart table as a reference to the uploaded charts
-        public void UpdateEMSCHARTSPRID(int newprid, int prid)
+        public void UpdateEVTEZAPRID(int newprid, int prid)
         {
             try
             {
-                string query = "Update PR_MAIN set EMSCHARTS_PRID = " + newprid.ToString() + " where PRID = " + prid.ToString();
+                string query = "Update PR_MAIN set EVTEZA_PRID = " + newprid.ToString() + " where PRID = " + prid.ToString();
 
                 using (DbConnection conn = _connectionManager.OpenConnection())
                 using (DbCommand cmd = conn.CreateCommand())
@@ -315,7 +314,7 @@ namespace EMSWindowsDataAccess
                 {
                     for (int i = 0; i < dsAllTables.Tables[0].Rows.Count; i++)
                     {
-                        string strTname = dsAllTables.Tables[0].Rows[i]["TableName"].ToString();
+                        string strTname = dsAllTables.Tables[0].Rows[i]["tbl_name"].ToString();
                         DeleteData(strTname, "PRID =" + prid.ToString());
                     }
                 }
@@ -363,7 +362,7 @@ namespace EMSWindowsDataAccess
                     _logservice.Info("EMSWindowsDataLayer", "PartialUploadCharts", "After New Chart Id Generation");
                     if (_communication.NewPrid > 0)
                     {
-                        UpdateEMSCHARTSPRID(_communication.NewPrid, ChartId);
+                        UpdateEVTEZAPRID(_communication.NewPrid, ChartId);
                         UpdateParentPrid("PR_MAIN", _communication.NewPrid, ChartId);
                         UpdateChartForPRID(_communication.NewPrid, ChartId);
                         /*Added to set newly generated PR ID- for Partial Chart Upload*/
@@ -376,7 +375,7 @@ namespace EMSWindowsDataAccess
                         Status = Status + "Error occurred while uploading Chart # " + Convert.ToString(ChartId);
                         /*Added For Partial Chart Upload Updataion*/
                         _communication.EmsChartsPrid = string.Empty;
-                        _communication.EmsChartsPrid = GetEmsChartsPrid(ChartId);
+                        _communication.EmsChartsPrid = GetEvteZaPrid(ChartId);
                         if (string.IsNullOrEmpty(_communication.EmsChartsPrid.ToSafeString()))
                         {
                             PartialUploadFails(ChartId, "P");
@@ -394,7 +393,7 @@ namespace EMSWindowsDataAccess
                 _objExceptionMessage.CustomMessage = ex.Message;
                 /*Added For Partial Chart Upload Updateion in excepion also*/
                 _communication.EmsChartsPrid = string.Empty;
-                _communication.EmsChartsPrid = GetEmsChartsPrid(ChartId);
+                _communication.EmsChartsPrid = GetEvteZaPrid(ChartId);
                 if (string.IsNullOrEmpty(_communication.EmsChartsPrid.ToSafeString()))
                 {
                     PartialUploadFails(ChartId, "P");
@@ -407,18 +406,18 @@ namespace EMSWindowsDataAccess
 
         /*Get EmsCharts Prid for respective Chart
         *  when EmsCharts Prid is blank we can say partial upload fails*/
-        public string GetEmsChartsPrid(int ChartId)
+        public string GetEvteZaPrid(int ChartId)
         {
             List<DatabaseParam> lstdbparam = new List<DatabaseParam>
             {
                 new DatabaseParam("@PRID", ChartId.ToString())
             };
 
-            DataSet dsEmsPrid = _objcommon.GetData(LookUpQuery.ResourceManager.GetString("Emschartsprid"), lstdbparam);
+            DataSet dsEmsPrid = _objcommon.GetData(LookUpQuery.ResourceManager.GetString("Evtezaprid"), lstdbparam);
             string emschartsPrid = string.Empty;
             if (dsEmsPrid != null && dsEmsPrid.Tables[0].Rows.Count > 0)
             {
-                emschartsPrid = dsEmsPrid.Tables[0].Rows[0]["Emscharts_prid"].ToSafeString();
+                emschartsPrid = dsEmsPrid.Tables[0].Rows[0]["EVTEZA_PRID"].ToSafeString();
             }
             return emschartsPrid;
         }
@@ -431,7 +430,7 @@ namespace EMSWindowsDataAccess
             {
                 for (int i = 0; i < dsAllTables.Tables[0].Rows.Count; i++)
                 {
-                    string strTname = dsAllTables.Tables[0].Rows[i]["TableName"].ToString();
+                    string strTname = dsAllTables.Tables[0].Rows[i]["tbl_name"].ToString();
                     string query = "Update " + strTname + " set PRID = " + newPrid.ToString() + " where PRID = " + oldPrId.ToString();
 
                     using (DbConnection conn = _connectionManager.OpenConnection())

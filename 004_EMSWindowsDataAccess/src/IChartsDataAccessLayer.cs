@@ -2,7 +2,7 @@ using System;
 using System.Data;
 using System.Collections.Generic;
 using EMSWindowsPropertyLayer;
-using meldaRel.Communications;
+using static meldaRel.Communications;
 
 namespace EMSWindowsDataAccess
 {
