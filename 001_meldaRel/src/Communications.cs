@@ -334,7 +334,7 @@ namespace meldaRel
             int result = 0;
             try
             {
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://www.probe-service.example/pub/cfprobe.cfm");
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ConfigurationManager.AppSettings["ProbeUrl"] ?? "http://www.probe-service.example/pub/cfprobe.cfm");
                 request.Timeout = 12000;
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 {
@@ -533,7 +533,7 @@ namespace meldaRel
                 {
                     CADEventArgs e = new CADEventArgs("The network disconnected from the Mobile server. " + ev.Message);
 
-                    commCADLost(e);
+                    OnCommCADLost(e);
                 }
             }
         }
@@ -564,7 +564,7 @@ namespace meldaRel
                     if (mobileCADServer.State == CommunicationState.Faulted)
                     {
                         CADEventArgs e = new CADEventArgs("The network disconnected from the Mobile server. " + ev.Message);
-                        commCADLost(e);
+                        OnCommCADLost(e);
                     }
             }
             return null;
@@ -595,7 +595,7 @@ namespace meldaRel
                 if (mobileCADServer.State == CommunicationState.Faulted)
                 {
                     CADEventArgs e = new CADEventArgs("The network disconnected from the Mobile server. " + ev.Message);
-                    commCADLost(e);
+                    OnCommCADLost(e);
                 }
             }
             return null;
@@ -818,7 +818,7 @@ namespace meldaRel
             mobileCEDB = CreateNewDatabase(connectionManager);
             CreateBSILDirectory(); //E2099
 
-            ConfigDownloadProgress(1, "Initializing Database");
+            OnConfigDownloadProgress(1, "Initializing Database");
 
             if (!DatabaseComplete(connectionManager))
                 mobileCEDB.Create(true); //create tyhe database file
@@ -829,7 +829,7 @@ namespace meldaRel
             SetRegistryValue(DBExistsKey, 0, false, connectionManager);
 
             // Lets process the DB Schema
-            ConfigDownloadProgress(Convert.ToInt32(DBCreationProgress), "Creating Schema");
+            OnConfigDownloadProgress(Convert.ToInt32(DBCreationProgress), "Creating Schema");
             LoadDBSchema(GetSchemaFromServer(deviceid), connectionManager);
             // Going to update our DBSchema key now that we've loaded the 
             //  schema.
@@ -842,7 +842,7 @@ namespace meldaRel
             // Lets load the state data first.  There are some rows in the DB referencing ID#1
             //   but we don't send down that row for security reasons.  To make this work we load
             //   the state data early on.
-            ConfigDownloadProgress(Convert.ToInt32(DBCreationProgress), "Loading FIPS Codes");
+            OnConfigDownloadProgress(Convert.ToInt32(DBCreationProgress), "Loading FIPS Codes");
             SetRegistryValue(PercentComplete, Convert.ToInt32(DBCreationProgress), false, connectionManager);
             LoadLocalDataset("tb_fips.xml");
 
@@ -850,14 +850,14 @@ namespace meldaRel
             ValidateMobileServer();
             if (mobileServer.GetNemsisValidationEnabled(CurrentServiceID))
             {
-                ConfigDownloadProgress(Convert.ToInt32(DBCreationProgress), "Loading NEMSIS Codes");
+                OnConfigDownloadProgress(Convert.ToInt32(DBCreationProgress), "Loading NEMSIS Codes");
                 ImportNEMSISCodes();
             }
 
             DBCreationProgress += 5.01;
 
             // Lets load the items from the DB.
-            ConfigDownloadProgress(Convert.ToInt32(DBCreationProgress), "Populating Tables");
+            OnConfigDownloadProgress(Convert.ToInt32(DBCreationProgress), "Populating Tables");
             SetRegistryValue(PercentComplete, Convert.ToInt32(DBCreationProgress), false, connectionManager);
             ContinueConfigDownload(connectionManager);
 
@@ -1231,7 +1231,7 @@ namespace meldaRel
                     colRow = dtResults.NewRow();
                     colRow["TABNAME"] = tableList.Rows[tablesProcessed]["TABNAME"].ToString();
                     dtResults.Rows.Add(colRow);
-                    ConfigDownloadProgress(Convert.ToInt32(DBCreationProgress), "Loading " + tableList.Rows[tablesProcessed]["READABLENAME"].ToString());
+                    OnConfigDownloadProgress(Convert.ToInt32(DBCreationProgress), "Loading " + tableList.Rows[tablesProcessed]["READABLENAME"].ToString());
                     DBCreationProgress += currentProgressIncrement;
                     if (DBCreationProgress > 100)
                         DBCreationProgress = 100;
@@ -1571,7 +1571,7 @@ namespace meldaRel
         {
             DataTable dataTable = mobileServer.GetNemsisFieldMeta();
             Nullable<DateTime> localLastUpdate = mobileCEDB.GetLastNEMSISSuccessfulUpdate(null);
-            if (localLastUpdate != null && (dataTable.Rows.Count == 0 || !dataTable.Columns.Contains("XML")))
+            if (dataTable.Rows.Count == 0 || !dataTable.Columns.Contains("XML"))
             {
                 xml = null;
                 return false;
@@ -2457,7 +2457,7 @@ namespace meldaRel
                     //Update Progress Bar...
                     DBCreationProgress = 1;
                     double progressIncrement = ((1.00 / updates.Tables.Count) * 100.00);
-                    ConfigDownloadProgress(Convert.ToInt32(DBCreationProgress), "Loading Updates...");
+                    OnConfigDownloadProgress(Convert.ToInt32(DBCreationProgress), "Loading Updates...");
 
                     // Process the TB_TB table first.  This is the table with child references
                     if (updates.Tables.Contains("TB_TB"))
@@ -2488,7 +2488,7 @@ namespace meldaRel
                             LogManager.GetLogger(LogType.Local).Info("Updating table: " + updateTable?.TableName + " is importing: " + updateTable?.DataSet?.GetXml());
                             columnList = mobileCEDB.GetColumnsFromLocalTable(table);
                             DBCreationProgress += progressIncrement;
-                            ConfigDownloadProgress(Convert.ToInt32(DBCreationProgress), "Loading Updates");
+                            OnConfigDownloadProgress(Convert.ToInt32(DBCreationProgress), "Loading Updates");
 
                             switch (updateTable.TableName)
                             {
@@ -3911,7 +3911,7 @@ namespace meldaRel
                     {
                         String docDesc = doc[1].ToString();
                         DBCreationProgress += currentProgressIncrement;
-                        ConfigDownloadProgress(Convert.ToInt32(DBCreationProgress), "Loading Document: " + docDesc);
+                        OnConfigDownloadProgress(Convert.ToInt32(DBCreationProgress), "Loading Document: " + docDesc);
                     }
                     WriteLocalDocument(mobileServer.GetDocumentData(Convert.ToInt32(doc[0].ToString()), machineId, mobileCEDB.GetServiceID()).ReturnData);
                 }
@@ -3953,7 +3953,7 @@ namespace meldaRel
         {
             try
             {
-                ConfigDownloadProgress(100, "Complete");
+                OnConfigDownloadProgress(100, "Complete");
                 SetRegistryValue(DBExistsKey, 100, false, connectionManager);
                 SetRegistryValue(DBProgressKey, "false", false, connectionManager);
                 SetRegistryValue(PercentComplete, 0, false, connectionManager);
@@ -4223,6 +4223,8 @@ namespace meldaRel
             {
                 if (mobileServiceClientInterfaceMTOM == null)
                 {
+                    if (mobileCEDB == null)
+                        mobileCEDB = CreateNewDatabase(connectionManager);
                     String username = mobileCEDB.GetUsername(m_currentUserID);
                     string encryptedPassword = CurrentPassword;
 
@@ -4234,6 +4236,8 @@ namespace meldaRel
 
         private static IMobileDatabase CreateNewDatabase(IConnectionManager connectionManager)
         {
+            if (connectionManager != null)
+                Communications.connectionManager = connectionManager;
             return new MobileDatabaseSQLite(connectionManager);
         }
 

@@ -52,9 +52,7 @@ namespace meldaRel
                 // calls, which compare against the raw numbers 401 and 0.
                 if (retValue.StatusCode == CloseChartResponseType.Unauthorized)
                 {
-                    // The renewed token is discarded and the retry reuses the same client, whose
-                    // behavior still holds the old token; the retry is sent with the same headers.
-                    GenerateNewToken();
+                    RenewToken(mobileService);
                     retValue = mobileService.CloseChart(username, password, prid, serviceId, deviceId);
                 }
 
@@ -88,7 +86,7 @@ namespace meldaRel
                 retValue = mobileService.GetPatientDetails2(serviceID, lname, fname, dob, ssn, deviceID);
                 if (retValue.StatusCode == 401)
                 {
-                    GenerateNewToken();
+                    RenewToken(mobileService);
                     retValue = mobileService.GetPatientDetails2(serviceID, lname, fname, dob, ssn, deviceID);
                 }
 
@@ -126,7 +124,7 @@ namespace meldaRel
                 retValue = mobileService.GetPatientInfo2( serviceID,  ptid,  deviceID);
                 if (retValue.StatusCode == 401)
                 {
-                    GenerateNewToken();
+                    RenewToken(mobileService);
                     retValue =  mobileService.GetPatientInfo2(serviceID, ptid, deviceID);
                 }
 
@@ -159,7 +157,7 @@ namespace meldaRel
 
                 if (retValue.StatusCode == 401)
                 {
-                    GenerateNewToken();
+                    RenewToken(mobileService);
                     retValue = mobileService.GetPatientDataSet2(serviceID, ptid, userID, deviceID, DLLversion);
 
                 }
@@ -194,7 +192,7 @@ namespace meldaRel
 
                 if (retValue.StatusCode == 401)
                 {
-                    GenerateNewToken();
+                    RenewToken(mobileService);
                     retValue = mobileService.FillLocalSqliteSchemaByVersion(deviceID, sourceVersion);
                 }
                 if (retValue.StatusCode != 0)
@@ -224,7 +222,7 @@ namespace meldaRel
 
                 if (retValue.StatusCode == 401)
                 {
-                    GenerateNewToken();
+                    RenewToken(mobileService);
                     retValue = mobileService.UploadChart( chartXML,  deviceID,  sourceVersion);
                 }
 
@@ -279,7 +277,7 @@ namespace meldaRel
 
                 if (retValue.StatusCode == 401)
                 {
-                    GenerateNewToken();
+                    RenewToken(mobileService);
                     retValue = mobileService.SubmitSupportTicket2(dtSupportInfo, deviceName);
                 }
                 if (retValue.StatusCode != 0)
@@ -309,7 +307,7 @@ namespace meldaRel
                 retValue = mobileService.GetCAD_Summary(serviceID);
                 if (retValue.StatusCode == 401)
                 {
-                    GenerateNewToken();
+                    RenewToken(mobileService);
                     retValue = mobileService.GetCAD_Summary(serviceID);
                 }
 
@@ -344,7 +342,7 @@ namespace meldaRel
                
                 if (retValue.StatusCode == 401)
                 {
-                    GenerateNewToken();
+                    RenewToken(mobileService);
                     retValue = mobileService.GetCAD_Mobile(deviceID, serviceID);
                 }
 
@@ -376,7 +374,7 @@ namespace meldaRel
                 retValue = mobileService.GetCAD_Row(deviceID, serviceID,dispID);
                 if (retValue.StatusCode == 401)
                 {
-                    GenerateNewToken();
+                    RenewToken(mobileService);
                     retValue = mobileService.GetCAD_Row(deviceID, serviceID, dispID);
                 }
                 if (retValue.StatusCode != 0)
@@ -406,7 +404,7 @@ namespace meldaRel
 
                 if (retValue.StatusCode == 401)
                 {
-                    GenerateNewToken();
+                    RenewToken(mobileService);
                     retValue = mobileService.GetCAD_TSModified(deviceID, serviceID, dispID);
                 }
                 if (retValue.StatusCode != 0)
@@ -428,8 +426,7 @@ namespace meldaRel
         {
             var mobileServiceClient = this.mobileServiceClientFactory.CreateMobileServiceClient(this._endpointConfigurationName);
 
-            // The header behavior is added only once per endpoint. It carries the token read now,
-            // so a token renewed later is not seen by a client already built.
+            // The header behavior is added only once per endpoint.
             if (!EndpointBehaviorsIsNull(mobileServiceClient) && !mobileServiceClient.Endpoint.EndpointBehaviors.Contains(typeof(EndpointBehavior)))
             { 
                 // GetToken may itself sign in to the server here, before the caller opens the
@@ -513,8 +510,19 @@ namespace meldaRel
         }
 
         /// <summary>
-        /// Signs in with the stored user name and password on the separate token endpoint. The
-        /// result is returned only; callers that ignore it do not update the cached token.
+        /// After a 401: signs in again, caches the new token and puts it in the header of the
+        /// client that is about to retry.
+        /// </summary>
+        private void RenewToken(IMobileServiceClient client)
+        {
+            TokenData = GenerateNewToken();
+            var behaviors = client.Endpoint?.EndpointBehaviors;
+            if (behaviors != null && behaviors.Contains(typeof(EndpointBehavior)))
+                ((EndpointBehavior)behaviors[typeof(EndpointBehavior)]).Token = TokenData.Token;
+        }
+
+        /// <summary>
+        /// Signs in with the stored user name and password on the separate token endpoint.
         /// </summary>
         private TokenInfo GenerateNewToken()
         {

@@ -1,6 +1,6 @@
 using meldaRel.MobileServer;
 
-namespace meldaRel
+namespace meldaRel.MobileServer
 {
     /// <summary>
     /// Builds the WCF clients used by MobileServerService; data calls use the endpoint name passed
