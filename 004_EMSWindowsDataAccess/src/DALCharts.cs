@@ -315,6 +315,7 @@ namespace EMSWindowsDataAccess
                     for (int i = 0; i < dsAllTables.Tables[0].Rows.Count; i++)
                     {
                         string strTname = dsAllTables.Tables[0].Rows[i]["tbl_name"].ToString();
+                        if (!_objcommon.GetData(string.Format(LookUpQuery.ResourceManager.GetString("AllColumns"), strTname), null).Tables[0].Columns.Contains("PRID")) continue;
                         DeleteData(strTname, "PRID =" + prid.ToString());
                     }
                 }
@@ -431,6 +432,7 @@ namespace EMSWindowsDataAccess
                 for (int i = 0; i < dsAllTables.Tables[0].Rows.Count; i++)
                 {
                     string strTname = dsAllTables.Tables[0].Rows[i]["tbl_name"].ToString();
+                    if (!_objcommon.GetData(string.Format(LookUpQuery.ResourceManager.GetString("AllColumns"), strTname), null).Tables[0].Columns.Contains("PRID")) continue;
                     string query = "Update " + strTname + " set PRID = " + newPrid.ToString() + " where PRID = " + oldPrId.ToString();
 
                     using (DbConnection conn = _connectionManager.OpenConnection())
