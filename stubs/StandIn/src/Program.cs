@@ -20,6 +20,9 @@ namespace StandIn
                 }
                 ports[kv[0]] = port;
             }
+            var store = new Store(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
+            var mobile = new MobileService(store);
+            MobileService.Host(mobile, "http://localhost:" + ports["mobile"] + "/MobileService");
             new Firebase().Start("http://localhost:" + ports["firebase"] + "/");
             new WebApi().Start("http://localhost:" + ports["webapi"] + "/");
             Console.WriteLine("Ready. Type <command> <arg> ... to send to the NotificationsHub clients; 'help' lists commands; 'quit' ends.");

@@ -30,8 +30,8 @@ namespace StandIn
             }
             Console.WriteLine("[WebAPI] " + ctx.Request.HttpMethod + " " + path + " " + body);
             JObject detail;
-            try { detail = JObject.Parse(body); }
-            catch (JsonException e)
+            try { detail = (JObject)Store.Json(body); }
+            catch (Exception e)
             {
                 Http.Reply(ctx, 400, new JObject { ["Status"] = "Rejected", ["Message"] = e.Message }.ToString(Formatting.None));
                 return;
