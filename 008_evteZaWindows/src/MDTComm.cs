@@ -39,14 +39,10 @@ namespace MDTComm
                 return transform.TransformFinalBlock(data, 0, data.Length);
         }
 
+        /// <summary>Reverses Encrypt(text, false), the form the protocol and the stored values use.</summary>
         public string Decrypt(byte[] data)
         {
-            return Decrypt(data, false);
-        }
-
-        public string Decrypt(byte[] data, bool useHashing)
-        {
-            using (var des = Provider(useHashing))
+            using (var des = Provider(false))
             using (ICryptoTransform transform = des.CreateDecryptor())
                 return Encoding.UTF8.GetString(transform.TransformFinalBlock(data, 0, data.Length));
         }

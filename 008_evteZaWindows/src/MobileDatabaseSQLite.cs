@@ -262,16 +262,12 @@ namespace evteZaWindows.Framework.Data.Sqlite
         }
 
         /// <summary>
-        /// Readies a downloaded schema for its data before the rows are read: batches arrive without
-        /// their parent rows, so constraints are off, and dates keep the wall time they were sent with.
+        /// Readies a downloaded schema before its rows are read: the rows go to SQLite table by table,
+        /// so the DataSet does not hold them to the server's keys and relations.
         /// </summary>
         public void SpecialCaseCorrectTable(DataSet dataSet)
         {
             dataSet.EnforceConstraints = false;
-            foreach (DataTable table in dataSet.Tables)
-                foreach (DataColumn column in table.Columns)
-                    if (column.DataType == typeof(DateTime))
-                        column.DateTimeMode = DataSetDateTime.Unspecified;
         }
 
         public DataRow[] Lookup(string tableName, string filter)
