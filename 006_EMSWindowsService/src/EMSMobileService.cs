@@ -1316,7 +1316,7 @@ namespace EMSWindowsService
 
                     objExceptionMessage = objBALSettings.SendLogDbFiles(DeviceId, ServiceId, fileName, out objHubService);
 
-                    _hub.Invoke("SendLogDbFilesFromWS", new string[] {DeviceId.ToSafeUpperString(),objHubService.FileNByteList,
+                    _hub.Invoke("SendLogDbFilesFromWS", new object[] {DeviceId.ToSafeUpperString(),objHubService.FileNByteList,
                     objExceptionMessage.CustomMessage??"",GUID, UserName.ToSafeUpperString(),ServiceId.ToSafeUpperString(), fileName, ConnectionID });
 
                 }
@@ -1352,7 +1352,7 @@ namespace EMSWindowsService
 
                     objExceptionMessage = objBALSettings.GetLogDbFilename(out objHubService);
 
-                    _hub.Invoke("GetLogDbFilenameFromWS", new string[] {DeviceId.ToSafeUpperString(),objHubService.FileNByteList,
+                    _hub.Invoke("GetLogDbFilenameFromWS", new object[] {DeviceId.ToSafeUpperString(),objHubService.FileNByteList,
                     objExceptionMessage.CustomMessage??"",GUID, UserName.ToSafeUpperString(),ServiceId.ToSafeUpperString(), ConnectionID});
 
                 }
@@ -1509,7 +1509,7 @@ namespace EMSWindowsService
                         bool Ack = false;
                         ERChatMessage objData = new ERChatMessage();
 
-                        List<ERChatMessage> lstUnread = objBALSettings.ReadERChatMsgCount(chartID);
+                        List<Patient> lstUnread = objBALSettings.ReadERChatMsgCount(chartID);
 
                         if (lstUnread.Count == 1)
                         {

@@ -1,10 +1,8 @@
 using EMSWindowsBusinessLayer;
-using EMSWindowsBusinessLayer.Common;
 using EMSWindowsCommon.Log;
 using EMSWindowsCommon.Log.Common.Log4Net;
 using EMSWindowsDataAccess;
 using EMSWindowsPropertyLayer;
-using EMSWindowsService.Properties;
 using Firebase.Database;
 using Microsoft.AspNet.SignalR.Client;
 using Newtonsoft.Json;
