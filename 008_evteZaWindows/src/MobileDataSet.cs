@@ -40,7 +40,7 @@ namespace evteZaWindows.Database
             if (main != null && main.Rows.Count > 0 && main.Columns.Contains("PTID") && main.Rows[0]["PTID"] != DBNull.Value)
             {
                 var patient = new DataTable("PT_MAIN");
-                DataAccessHelper.Fill(connectionManager, "SELECT * FROM PT_MAIN WHERE PTID = " + Convert.ToInt64(main.Rows[0]["PTID"]), patient);
+                Fill("SELECT * FROM PT_MAIN WHERE PTID = @id", main.Rows[0]["PTID"], patient);
                 if (chart.Tables.Contains("PT_MAIN"))
                     chart.Tables["PT_MAIN"].Merge(patient);
                 else
@@ -143,9 +143,17 @@ namespace evteZaWindows.Database
         public DataTable LoadTableData(string tableName, ulong id, string idType)
         {
             var table = new DataTable(tableName);
-            DataAccessHelper.Fill(connectionManager,
-                "SELECT * FROM " + MobileDatabaseSQLite.Quote(tableName) + " WHERE P" + idType + "ID = " + id, table);
+            Fill("SELECT * FROM " + MobileDatabaseSQLite.Quote(tableName) + " WHERE P" + idType + "ID = @id", (long)id, table);
             return table;
+        }
+
+        private void Fill(string sql, object id, DataTable table)
+        {
+            using (DbDataAdapter adapter = connectionManager.CreateDataAdapter(sql, connectionManager))
+            {
+                connectionManager.AddParameter(adapter.SelectCommand, "@id", id);
+                adapter.Fill(table);
+            }
         }
 
         private DataTable Vitals(string name, bool first)
@@ -179,7 +187,7 @@ namespace evteZaWindows.Database
                 if (!names.TryGetValue(element.InnerText, out name))
                 {
                     var user = new DataTable("USERS");
-                    DataAccessHelper.Fill(connectionManager, "SELECT FIRST_NAME, LAST_NAME FROM USERS WHERE USER_ID = " + userId, user);
+                    Fill("SELECT FIRST_NAME, LAST_NAME FROM USERS WHERE USER_ID = @id", userId, user);
                     name = user.Rows.Count == 0 ? "" : (user.Rows[0]["FIRST_NAME"] + " " + user.Rows[0]["LAST_NAME"]).Trim();
                     names[element.InnerText] = name;
                 }
