@@ -56,7 +56,7 @@ namespace evteZaWindows.Database
             {
                 using (DbCommand command = connectionManager.CreateCommand(connection))
                 {
-                    command.CommandText = "SELECT name FROM sqlite_master WHERE type = @type ORDER BY name";
+                    command.CommandText = "SELECT name FROM sqlite_master WHERE type = @type ORDER BY UPPER(name) <> 'PR_MAIN', name";
                     connectionManager.AddParameter(command, "@type", type);
                     using (DbDataReader reader = command.ExecuteReader())
                         while (reader.Read())
