@@ -131,11 +131,6 @@ namespace EMSWindowsService
                 throw new ConfigurationErrorsException("databasePath is missing");
             }
 
-            if (!File.Exists(databasePath))
-            {
-                throw new FileNotFoundException($"Database file is not found at '{databasePath}'");
-            }
-
             return new ConnectionManagerSQLite(new ConnectionManagerConfiguration(databasePath, "DATABASE_PASSWORD_PLACEHOLDER"));
 
         }
