@@ -2212,7 +2212,7 @@ namespace meldaRel
         {
             //Create a temporary directory and put files there:
             string dirname = AppDomain.CurrentDomain.BaseDirectory;
-            string dirpath = Path.Combine(dirname, "Print");
+            string dirpath = Path.Combine(dirname, "print");
             string path = Path.Combine(dirpath, filename);
             WriteToDisk(path, image);
             return path;
@@ -2226,7 +2226,7 @@ namespace meldaRel
         private static void ClearPrintTempFiles()
         {
             string dirname = AppDomain.CurrentDomain.BaseDirectory;
-            string dirpath = Path.Combine(dirname, "Print");
+            string dirpath = Path.Combine(dirname, "print");
 
             foreach (string pattern in new[] { "*.gif", "*.png" })
             {
@@ -3611,7 +3611,7 @@ namespace meldaRel
                     val = Convert.ToBase64String(new tripleDES().Encrypt(val.ToString(), false));
                 }
                 //E2096
-                MobileRegistryKey(false).SetValue(key, val, RegistryValueKind.String);
+                MobileRegistryKey(false).SetValue(key, val.ToString(), RegistryValueKind.String);
             }
             else
             {
@@ -3705,6 +3705,8 @@ namespace meldaRel
 
         private static void SetDirectoryPermissions(string dbpath = "")
         {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return; // Windows ACLs; other systems keep their own file permissions
             string basedir = AppDomain.CurrentDomain.BaseDirectory;
             //Now Update the permissions
             try
