@@ -77,7 +77,7 @@ namespace evteZaWindows.Framework.Data.Sqlite
         /// <summary>The adapter owns its connection; it opens it when it fills or updates.</summary>
         public DbDataAdapter CreateDataAdapter(string sql, IConnectionManager connectionManager)
         {
-            var connection = new SQLiteConnection(((ConnectionManagerSQLite)(connectionManager ?? this)).ConnectionString);
+            var connection = new SQLiteConnection((connectionManager as ConnectionManagerSQLite ?? this).ConnectionString);
             var adapter = new SQLiteDataAdapter(new SQLiteCommand(sql, connection));
             adapter.Disposed += (s, e) => connection.Dispose();
             return adapter;
