@@ -2321,7 +2321,7 @@ namespace meldaRel
                 var cb = connectionManager.CreateCommandBuilder(da);
                 DataSet ds = new DataSet();
                 da.Fill(ds);
-                DataRow rowUpdate = ((DataTable)ds.Tables[0]).Select(selectStatement)[0];
+                DataRow rowUpdate = ((DataTable)ds.Tables[0]).Select(selectStatement).FirstOrDefault();
                 if (rowUpdate != null)
                 {
                     foreach (DataColumn column in columnList)

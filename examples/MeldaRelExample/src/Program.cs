@@ -122,7 +122,7 @@ namespace MeldaRelExample
                 string tract = Lib.GetCensusTract("12 Elm St", "", "Springfield", "IN", "46000"), bad = Lib.GetCensusTract("12 Elm St", "", "Springfield", "IN", "x");
                 var update = (meldaRel.MobileServer.GenericReturnType)Lib.GetMobileAutomaticUpdateConfig(comm.CurrentServiceId.Value, System.Reflection.Assembly.GetEntryAssembly().GetName().Version);
                 return "state IN: " + Rows(state, "ELEMENTNUMBER", "VALUE") + "; census tract: '" + tract + "' (accepted), bad zip: '" + bad + "'; update: "
-                    + (update.ReturnDataXML?.ToString() ?? "none");
+                    + (update.ReturnDataXML?.ToString(System.Xml.Linq.SaveOptions.DisableFormatting) ?? "none");
             });
             Job("Charts left for the service", () =>
             {
