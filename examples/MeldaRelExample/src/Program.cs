@@ -29,6 +29,8 @@ namespace MeldaRelExample
             db = new ConnectionManagerSQLite(new ConnectionManagerConfiguration(dbPath, DatabasePassword));
             var comm = EMSWindowsDataAccess.Communications.GetInstanceOfEmsCommunication;
             comm.ConnectionManager = db;
+            // Each run makes the database anew (meldaRel keeps a complete one, and its sample charts and imports would repeat).
+            if (File.Exists(dbPath)) File.Delete(dbPath);
             Console.WriteLine("Database: " + dbPath);
 
             Job("L1 open", () => comm.OpenConnection() ? "mobile server reachable (probe answered)" : throw comm.ConnectionException);
