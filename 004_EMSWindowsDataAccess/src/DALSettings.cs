@@ -67,13 +67,27 @@ namespace EMSWindowsDataAccess
             return lstdbparam;
         }
 
+        /// <summary>Opening a missing database would create an empty one, so queries need the file.</summary>
+        private void ThrowIfNoDatabase()
+        {
+            if (!File.Exists(DatabasePath))
+                throw new FileNotFoundException("Database file is not found.", DatabasePath);
+        }
+
+        private object Single(string key, List<DatabaseParam> lstdbparam)
+        {
+            return File.Exists(DatabasePath) ? _objcommon.GetSingleRow(Query(key), lstdbparam) : null;
+        }
+
         private DataTable Rows(string key, List<DatabaseParam> lstdbparam)
         {
+            ThrowIfNoDatabase();
             return _objcommon.GetData(Query(key), lstdbparam).Tables[0];
         }
 
         private int Execute(string key, List<DatabaseParam> lstdbparam)
         {
+            ThrowIfNoDatabase();
             using (DbConnection conn = _connectionManager.OpenConnection())
             using (DbCommand cmd = _connectionManager.CreateCommand(conn))
             {
@@ -121,7 +135,8 @@ namespace EMSWindowsDataAccess
 
         private static Process[] MobileAppProcesses()
         {
-            return Process.GetProcessesByName(ConfigurationManager.AppSettings.Get("Process") ?? string.Empty);
+            string name = ConfigurationManager.AppSettings.Get("Process");
+            return string.IsNullOrEmpty(name) ? new Process[0] : Process.GetProcessesByName(name);
         }
 
         /// <summary>Log files of the service's logger and the database file, by name.</summary>
@@ -155,12 +170,12 @@ namespace EMSWindowsDataAccess
 
         public string GetDeviceId()
         {
-            return _objcommon.GetSingleRow(Query("DeviceId"), null).ToSafeString();
+            return Single("DeviceId", null).ToSafeString();
         }
 
         public string GetServiceId()
         {
-            return _objcommon.GetSingleRow(Query("ServiceId"), null).ToSafeString();
+            return Single("ServiceId", null).ToSafeString();
         }
 
         /// <summary>The database's device id while the database file exists, else appSetting DeviceId.</summary>
@@ -179,7 +194,7 @@ namespace EMSWindowsDataAccess
 
         public int GetUserId(string username)
         {
-            return IntValue(_objcommon.GetSingleRow(Query("GetUserId"), Params("@USERNAME", username))) ?? 0;
+            return IntValue(Single("GetUserId", Params("@USERNAME", username))) ?? 0;
         }
 
         #endregion Ids
@@ -190,7 +205,7 @@ namespace EMSWindowsDataAccess
         {
             try
             {
-                return Rows("CheckLoggedInUser", null).Rows.Count > 0;
+                return File.Exists(DatabasePath) && Rows("CheckLoggedInUser", null).Rows.Count > 0;
             }
             catch (Exception ex)
             {
@@ -313,7 +328,7 @@ namespace EMSWindowsDataAccess
             {
                 if (string.IsNullOrEmpty(objHubService.GUID))
                     return 0;
-                if (IntValue(_objcommon.GetSingleRow(Query("CheckCommandRespondedByGuid"), Params("@GUID", objHubService.GUID))) == 1)
+                if (IntValue(Single("CheckCommandRespondedByGuid", Params("@GUID", objHubService.GUID))) == 1)
                     return 1;
                 InsertRequest(objHubService.DeviceId, objHubService.ServiceId, objHubService.GUID, objHubService.UserName, objHubService.MethodName, objHubService.InputParam, 1);
                 return 0;
@@ -328,7 +343,7 @@ namespace EMSWindowsDataAccess
         /// <summary>Number of requests recorded under the command's GUID.</summary>
         public short CheckServiceCommandExists(HubService objHubService)
         {
-            return Convert.ToInt16(IntValue(_objcommon.GetSingleRow(Query("CheckServiceCommandExistsByGuid"), Params("@GUID", objHubService.GUID))) ?? 0);
+            return Convert.ToInt16(IntValue(Single("CheckServiceCommandExistsByGuid", Params("@GUID", objHubService.GUID))) ?? 0);
         }
 
         public void DeleteCommandsonReconnect(HubService objHubService)
@@ -351,7 +366,7 @@ namespace EMSWindowsDataAccess
             {
                 if (string.IsNullOrEmpty(objHubService.MethodName))
                     return;
-                if (IntValue(_objcommon.GetSingleRow(Query("ConnFailureDataExists"), Params("@COMMANDID", objHubService.GUID))) > 0)
+                if (IntValue(Single("ConnFailureDataExists", Params("@COMMANDID", objHubService.GUID))) > 0)
                     return;
                 Execute("INSERTCONNFAILUREPARAM", Params("@DEVICEID", objHubService.DeviceId, "@SERVICEID", objHubService.ServiceId,
                     "@COMMANDID", objHubService.GUID, "@MESSAGE", JsonConvert.SerializeObject(objHubService)));
@@ -471,16 +486,16 @@ namespace EMSWindowsDataAccess
 
         #region Patients
 
-        /// <summary>The patient id of the chart when it is an assigned ER patient in the database, else 0.</summary>
+        /// <summary>The patient id of the chart when its patient is in the database, else 0.</summary>
         public long GetPatientIdForAssignRoom(long PatientId)
         {
-            DataTable patients = Rows("GetPatientForAssignRoom", Params("@PRID", PatientId.ToString()));
+            DataTable patients = Rows("PatientIdForAssignRoom", Params("@PRID", PatientId.ToString()));
             return patients.Rows.Count > 0 ? Convert.ToInt64(patients.Rows[0]["PATIENTID"]) : 0;
         }
 
         public string GetPatientName(string PRID)
         {
-            return _objcommon.GetSingleRow(Query("GetPatientName"), Params("@PRID", PRID)).ToSafeString();
+            return Single("GetPatientName", Params("@PRID", PRID)).ToSafeString();
         }
 
         public List<Patient> ReadERChatMsgCount(long prid)
@@ -505,7 +520,7 @@ namespace EMSWindowsDataAccess
         public string GetLastDbUpdateDate()
         {
             DateTime lastUpdate;
-            string stored = DateText(_objcommon.GetSingleRow(Query("LastUpdateSyncDate"), null));
+            string stored = DateText(Single("LastUpdateSyncDate", null));
             if (!DateTime.TryParse(stored, CultureInfo.InvariantCulture, DateTimeStyles.None, out lastUpdate))
                 lastUpdate = DateTime.MinValue;
             return lastUpdate.ToString(DateFormat, CultureInfo.InvariantCulture);
@@ -655,7 +670,7 @@ namespace EMSWindowsDataAccess
                 string password = null;
                 if (File.Exists(DatabasePath))
                 {
-                    userId = _objcommon.GetSingleRow(Query("GetUserIdByName"), Params("@USERNAME", UserName)).ToSafeString();
+                    userId = Single("GetUserIdByName", Params("@USERNAME", UserName)).ToSafeString();
                     if (userId.Length > 0)
                         password = new tripleDES().Decrypt(Convert.FromBase64String(new MobileDatabaseSQLite(_connectionManager).GetSecurePassword(Convert.ToDecimal(userId))));
                     SQLiteConnection.ClearAllPools();
@@ -766,7 +781,7 @@ namespace EMSWindowsDataAccess
         /// </summary>
         public string PostDataUserDetailsUsingAPI(SynDeviceDetailAPI objDeviceDetailAPI)
         {
-            string url = ConfigurationManager.AppSettings.Get("WebAPIUrl");
+            string url = ConfigurationManager.AppSettings.Get("WebAPIUrl") ?? throw new ConfigurationErrorsException("WebAPIUrl is missing");
             url += (url.Contains("?") ? "&" : "?") + "DeviceID=" + Uri.EscapeDataString(GetDeviceIddbOrCnfg());
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = "POST";

@@ -112,6 +112,8 @@ namespace EMSWindows.Tests
             Assert.True(deleted.Status);
             Assert.Equal("", result.CustomMessage);
             Assert.False(File.Exists(dbPath));
+            Assert.Equal("", dal.GetDeviceId());
+            Assert.False(File.Exists(dbPath));
         }
     }
 }
