@@ -306,7 +306,7 @@ namespace EMSWindowsDataAccess
                 int ptid = 0;
                 if (dsPtid != null)
                 {
-                    ptid = Convert.ToInt32(dsPtid.Tables[0].Rows[0]["PTID"].ToString());
+                    int.TryParse(dsPtid.Tables[0].Rows[0]["PTID"].ToString(), out ptid);
                 }
                 DataSet dsAllTables = new DataSet();
                 dsAllTables = _objcommon.GetData(LookUpQuery.ResourceManager.GetString("AllTablesWithPRID"), null);

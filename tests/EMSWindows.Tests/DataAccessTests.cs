@@ -106,6 +106,20 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
+        public void AnUploadedChartIsDeletedFromEveryTableWithPrid()
+        {
+            Sql("CREATE TABLE PR_MAIN (PRID INTEGER, PTID INTEGER); INSERT INTO PR_MAIN VALUES (5, NULL), (6, NULL);" +
+                "CREATE TABLE PR_VITALS (PRID INTEGER, BP INTEGER); INSERT INTO PR_VITALS VALUES (5, 120), (6, 110);");
+            new DALCharts(cm, new CommonCRUD(cm)).DeleteChartForPRID(5);
+            using (DbConnection conn = cm.OpenConnection())
+            using (DbCommand cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = "SELECT (SELECT group_concat(PRID) FROM PR_MAIN) || '/' || (SELECT group_concat(PRID) FROM PR_VITALS) || '/' || (SELECT COUNT(*) FROM SERVICES)";
+                Assert.Equal("6/6/1", cmd.ExecuteScalar());
+            }
+        }
+
+        [Fact]
         public void TheDatabaseIsDeleted()
         {
             var result = dal.DeleteDatabase("7", out HubService deleted);
