@@ -38,7 +38,8 @@ namespace StandIn
             string usersStamp = Stamp(File.GetLastWriteTimeUtc(Path.Combine(dataDir, "users.json")));
             AddTable("USERS", Users.Select(u => new JObject
             {
-                ["USER_ID"] = u["USER_ID"], ["USERNAME"] = u["USERNAME"], ["FIRST_NAME"] = u["FIRST_NAME"], ["LAST_NAME"] = u["LAST_NAME"],
+                ["USER_ID"] = u["USER_ID"], ["USERNAME"] = u["USERNAME"],
+                ["PASSWORD"] = Convert.ToBase64String(new MDTComm.tripleDES().Encrypt((string)u["PASSWORD"], false)), ["FIRST_NAME"] = u["FIRST_NAME"], ["LAST_NAME"] = u["LAST_NAME"],
                 ["SERVICE_ID"] = u["SERVICES"].First, ["USERID"] = u["USER_ID"], ["TS_MODIFIED"] = usersStamp
             }).ToList());
             AddTable("SERVICE_USER", Users.SelectMany(u => u["SERVICES"].Select(s => new JObject
@@ -97,10 +98,13 @@ namespace StandIn
         /// <summary>The scripts with an ID above afterId, as meldaRel's LoadDBSchema reads them.</summary>
         public string SchemaXml(int afterId)
         {
-            var root = new XElement("SCHEMA");
+            // Carriage returns are written as &#xD; so the "\r\nGO" separators survive XML parsing.
+            var xml = new StringBuilder("<SCHEMA>");
             foreach (var script in Scripts.Where(s => s.Key > afterId))
-                root.Add(new XElement("SCRIPT", new XElement("ID", script.Key), new XElement("DDL", string.Join("\r\nGO\r\n", script.Value) + "\r\nGO")));
-            return root.ToString(SaveOptions.DisableFormatting);
+                xml.Append("<SCRIPT><ID>" + script.Key + "</ID><DDL>")
+                    .Append(System.Security.SecurityElement.Escape(string.Join("\r\nGO\r\n", script.Value) + "\r\nGO").Replace("\r", "&#xD;"))
+                    .Append("</DDL></SCRIPT>");
+            return xml.Append("</SCHEMA>").ToString();
         }
 
         public JObject User(string name)
