@@ -537,8 +537,8 @@ namespace EMSWindowsService
 
                     logservice.Info("EMSWindowsService", "UpdateCodeTables:", "ForceCodetable will not work as expected if Mobile Application version is lower than v3.7.11.");
 
-                    Version appVersion1 = new Version(mobileverion);
-                    Version appVersion2 = new Version(windowsversion);
+                    Version.TryParse(mobileverion, out Version appVersion1);
+                    Version.TryParse(windowsversion, out Version appVersion2);
 
                     if (lastDBtime <= currentTime  || fromMobAdm)
                     {
