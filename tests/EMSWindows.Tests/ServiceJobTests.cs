@@ -1,0 +1,162 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using Microsoft.AspNet.SignalR.Client;
+using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
+
+namespace EMSWindows.Tests
+{
+    /// <summary>Runs the service jobs in name order: the ones that remove the database come last.</summary>
+    public class ByName : ITestCaseOrderer
+    {
+        public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> testCases) where T : ITestCase
+        {
+            return testCases.OrderBy(t => t.TestMethod.Method.Name, StringComparer.Ordinal);
+        }
+    }
+
+    /// <summary>
+    /// Each job typed into the NotificationsHub stand-in as a user types it, answered by the service under
+    /// mono-service on the database the meldaRel example made (device 1 of service 5); the mobile app is not running.
+    /// </summary>
+    [TestCaseOrderer("EMSWindows.Tests.ByName", "EMSWindows.Tests")]
+    public class ServiceJobTests : IClassFixture<ServiceWorld>
+    {
+        readonly ServiceWorld world;
+
+        public ServiceJobTests(ServiceWorld world)
+        {
+            this.world = world;
+        }
+
+        [Fact]
+        public void S01_StartHostsMyHubAndPatchesTheFirebaseDeviceRecord()
+        {
+            using (var client = new WebClient())
+            {
+                Assert.Contains("ConnectionToken", client.DownloadString("http://localhost:29085/signalr/negotiate?clientProtocol=1.5&connectionData=%5B%7B%22name%22%3A%22myhub%22%7D%5D"));
+                int from = world.Count;
+                client.UploadString("http://localhost:29087/Service5/D1/D1.json", "PUT", "{\"Active\":0}");
+                string patch = world.WaitFor("[Firebase] PATCH /Service5/D1/D1", from);
+                Assert.Contains("\"Active\":1", patch);
+                Assert.Contains("WSversion", patch);
+                // The service's own PATCH changes the record once more: wait for its answer to that too.
+                world.WaitFor("[Firebase] PATCH /Service5/D1/D1", Array.IndexOf(world.Since(from), patch) + from + 1);
+            }
+        }
+
+        [Fact]
+        public void S02_CodeTablesSyncAtStartAndOnForceCodetableSync()
+        {
+            world.WaitFor("[MobileServer] ContinueConfigurationUpdates2", 0);
+            Assert.Contains("Code Table sync done successfully", world.Command("ForceCodetableSync 1 5 g-s2 ADMIN c-2", "ForceCodetableSyncFromWS", "g-s2"));
+        }
+
+        [Fact]
+        public void S03_DeviceDetailsArePostedToTheWebApi()
+        {
+            Assert.Contains("\"LAST_SERVICE\":5", world.WaitFor("[WebAPI] POST /api/DeviceDetails", 0));
+        }
+
+        [Fact]
+        public void S04_ForceChartUploadUploadsAndDeletesTheChart()
+        {
+            Assert.Contains("Chart # 2 has been deleted from local database after successful upload.",
+                world.Command("ForceChartUpload 2 \"\" 1|c-4 g-s4 ADMIN 5 TRUE|OK", "ForceChartUploadFromWS", "g-s4"));
+        }
+
+        [Fact]
+        public void S05_ForceChartPartialUploadUploadsTheChart()
+        {
+            Assert.Contains("Chart # 3 has been uploaded successfully.",
+                world.Command("ForceChartPartialUpload 3 1 g-s5 ADMIN 5 c-5", "ForceChartPartialUploadFromWS", "g-s5"));
+        }
+
+        [Fact]
+        public void S06_GetAllFilesOnDiskListsTheDatabase()
+        {
+            Assert.Contains("evteZaWindows.db", world.Command("getAllFilesOnDisk 1 g-s6 ADMIN 5 c-6", "getAllFilesOnDiskFromWS", "g-s6"));
+        }
+
+        [Fact]
+        public void S07_GetLogDbFilenameNamesTheLogAndTheDatabase()
+        {
+            string reply = world.Command("GetLogDbFilename 1 g-s7 ADMIN 5 c-7", "GetLogDbFilenameFromWS", "g-s7");
+            Assert.Contains("EMSWindows.log", reply);
+            Assert.Contains("evteZaWindows.db", reply);
+        }
+
+        [Fact]
+        public void S08_SendLogDbFilesSendsTheFileContents()
+        {
+            Assert.Contains("{\"Name\":\"EMSWindows.log\",\"Data\":\"", world.Command("SendLogDbFiles 1 g-s8 ADMIN 5 EMSWindows.log c-8", "SendLogDbFilesFromWS", "g-s8"));
+        }
+
+        [Fact]
+        public void S12_GetLoggedInUserDetailsAnswers()
+        {
+            Assert.Contains("GetLoginUsername", world.Command("GetLoggedInUserDetails 1 g-s12 ADMIN 5", "GetLoggedInUserDetailsFromWS", "g-s12"));
+        }
+
+        [Fact]
+        public void S13_GetAllPatientsListsTheLocalPatients()
+        {
+            Assert.Contains("SMITH", world.Command("GetAllPatients 1 g-s13 ADMIN 5 c-13", "getAllPatientsFromWS", "g-s13"));
+        }
+
+        [Fact]
+        public void S15_AssignRoomNumberIsDoneForALocalPatient()
+        {
+            world.Command("AssignRoomNumber 1 R12 g-s15 HOSPITAL", "AssignRoomFromWS", "Assign Room Done");
+        }
+
+        [Fact]
+        public void S16_SendMsgToMobileAppSaysTheAppIsNotRunning()
+        {
+            world.Command("SendMsgToMobileApp 1 hello", "MobileAppNotAccessible", "not running");
+        }
+
+        [Fact]
+        public void S17_RefreshMobileAppPatientGridReachesTheAppThroughMyHub()
+        {
+            using (var app = new HubConnection("http://localhost:29085/"))
+            {
+                var received = new TaskCompletionSource<string>();
+                app.CreateHubProxy("MyHub").On<string, string, string>("ReceiveRefreshMobileAppPatientGridFromWS", (d, s, c) => received.TrySetResult(d + s + c));
+                app.Start().Wait();
+                world.StandIn.StandardInput.WriteLine("RefreshMobileAppPatientGrid 1 5 c-17");
+                Assert.True(received.Task.Wait(TimeSpan.FromSeconds(30)));
+                Assert.Equal("15c-17", received.Task.Result);
+            }
+        }
+
+        [Fact]
+        public void S18_CheckIfWindowsServiceAliveAnswersForThisDeviceOnly()
+        {
+            int from = world.Count;
+            world.StandIn.StandardInput.WriteLine("CheckIfWindowsServiceAlive 9 5 c-18x");
+            Assert.Contains("[\"1\",\"5\",\"c-18\",true,", world.Command("CheckIfWindowsServiceAlive 1 5 c-18", "CheckIfWindowsServiceAliveFromWS", "c-18"));
+            Assert.DoesNotContain(world.Since(from), l => l.Contains("\"c-18x\",true"));
+        }
+
+        [Fact]
+        public void T1_S10_ReinstallDatabaseMakesItAgainFromTheServer()
+        {
+            Assert.Contains("[\"1\",\"True\",\"\"", world.Command("ReinstallDatabase 1 g-s10 MEDIC1 5 c-10", "ReinstallDatabaseFromWS", "g-s10"));
+            Assert.True(File.Exists(world.DbPath));
+        }
+
+        [Fact]
+        public void T2_S09_DeleteDatabaseRemovesTheFile()
+        {
+            Assert.Contains("[\"1\",\"True\",\"\"", world.Command("DeleteDatabase 1 g-s9 ADMIN 5 c-9", "DeleteDatabaseFromWS", "g-s9"));
+            Assert.False(File.Exists(world.DbPath));
+            Assert.Contains("No Database found", world.Command("GetAllPatients 1 g-s9b ADMIN 5 c-9", "getAllPatientsFromWS", "g-s9b"));
+        }
+    }
+}
