@@ -98,6 +98,22 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
+        public void S11_UnInstallApplicationStartsTheInstallersUninstallCommand()
+        {
+            // The Windows Installer product of the mobile app, with a plain stand-in command as its UninstallString.
+            string app = Path.Combine(world.Dir, "app"), done = Path.Combine(app, "uninstalled");
+            Directory.CreateDirectory(app);
+            File.WriteAllText(Path.Combine(app, "evteZaWindows.exe"), "");
+            world.Start("csharp", "-e 'var k = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64)"
+                + ".CreateSubKey(\"SOFTWARE\\\\Microsoft\\\\Windows\\\\CurrentVersion\\\\Installer\\\\UserData\\\\S-1-5-18\\\\Products\\\\APP\\\\InstallProperties\");"
+                + " k.SetValue(\"InstallLocation\", \"" + app + "/\"); k.SetValue(\"UninstallString\", \"/bin/touch " + done + "\"); k.Close();'", app, null).WaitForExit();
+
+            Assert.Contains("[\"1\",\"True\",\"\"", world.Command("UnInstallApplication 1 g-s11 ADMIN 5 c-11", "UnInstallApplicationFromWS", "g-s11"));
+            for (int i = 0; i < 50 && !File.Exists(done); i++) System.Threading.Thread.Sleep(200);
+            Assert.True(File.Exists(done));
+        }
+
+        [Fact]
         public void S12_GetLoggedInUserDetailsAnswers()
         {
             Assert.Contains("GetLoginUsername", world.Command("GetLoggedInUserDetails 1 g-s12 ADMIN 5", "GetLoggedInUserDetailsFromWS", "g-s12"));
@@ -142,6 +158,18 @@ namespace EMSWindows.Tests
             world.StandIn.StandardInput.WriteLine("CheckIfWindowsServiceAlive 9 5 c-18x");
             Assert.Contains("[\"1\",\"5\",\"c-18\",true,", world.Command("CheckIfWindowsServiceAlive 1 5 c-18", "CheckIfWindowsServiceAliveFromWS", "c-18"));
             Assert.DoesNotContain(world.Since(from), l => l.Contains("\"c-18x\",true"));
+        }
+
+        [Fact]
+        public void S19_AReplySavedWhileTheHubIsDownIsSentWhenItIsBack()
+        {
+            world.Command("ForceChartUpload 1 \"\" 1|c-19 g-s19 ADMIN 5 TRUE|OK", "ForceChartUploadFromWS", "g-s19");
+            world.StandIn.StandardInput.WriteLine("quit");
+            world.StandIn.WaitForExit();
+            System.Threading.Thread.Sleep(TimeSpan.FromSeconds(50));
+            int from = world.Count;
+            world.StartStandIn();
+            Assert.Contains("Chart # 1 has been deleted", world.WaitFor("[NotificationsHub] ForceChartUploadFromWS ", from, "g-s19"));
         }
 
         [Fact]

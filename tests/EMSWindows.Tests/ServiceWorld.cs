@@ -77,10 +77,12 @@ namespace EMSWindows.Tests
             WaitFor("Ready.", Count);
         }
 
-        static Process Start(string program, string arguments, string folder, List<string> output)
+        /// <summary>Starts a program of this world: Mono's path mapping, and Mono's emulated registry kept in Dir.</summary>
+        public Process Start(string program, string arguments, string folder, List<string> output)
         {
             var info = new ProcessStartInfo(program, arguments) { UseShellExecute = false, WorkingDirectory = folder, RedirectStandardInput = output != null, RedirectStandardOutput = true, RedirectStandardError = true };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Dir, "registry");
             Process process = Process.Start(info);
             process.OutputDataReceived += (s, e) => { if (e.Data != null && output != null) lock (output) { output.Add(e.Data); Monitor.PulseAll(output); } };
             process.ErrorDataReceived += (s, e) => { if (e.Data != null && output != null) lock (output) output.Add(e.Data); };
