@@ -114,7 +114,7 @@ namespace EMSWindowsService
 //==============================Start for SendMessage==========================
         public void SendMsgToMobileAppFromWPF(HubService objsendmsg)//call function from WPF and raise event to all client[Service]
         {
-            Clients.All.ReceiveSendMsgToMobileAppFromWPF(objsendmsg.ChartId);
+            Clients.All.ReceiveSendMsgToMobileAppFromWPF(objsendmsg);
         }
     }
 }
