@@ -343,6 +343,8 @@ namespace EMSWindowsService
 
                 _hub.On<long, string, string, string>("AssignRoomNumber", (x, y, z, a) => AssignRoomNumber(x, y, z, a));
 
+                _hub.On<long, string>("SendMsgToMobileApp", (x, a) => SendMsgToMobileApp(x, a));
+
                 _hub.On<string, string, string>("CheckIfWindowsServiceAlive", (x, y, c) => CheckIfWindowsServiceAlive(x, y, c));
 
                 _hub.On<string, string, string, string, string>("ForceCodetableSync", (x, y, z, u, c) => ForceCodetableSync(x, y, z, u, c));
@@ -745,6 +747,7 @@ namespace EMSWindowsService
                         this.objHubService.UserName = UserName.ToSafeUpperString();
                         this.objHubService.Message = "SERVICEID";
                         this.objHubService.MessageParam = ChartId;
+                        this.objHubService.ChartId = ChartId;
                         this.objHubService.OpenChartId = OpenChartId;
                         this.objHubService.ReqAction = "CHARTOPEN";
                         this.objHubService.AdminResponse = IsAdminResponded.ToSafeUpperString();
