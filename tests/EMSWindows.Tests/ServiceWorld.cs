@@ -12,12 +12,15 @@ namespace EMSWindows.Tests
     /// The service's world as the README runs it, on test ports in a temporary folder: the stand-in servers
     /// (stubs/StandIn), the database the meldaRel example makes, and the service under mono-service.
     /// </summary>
-    public sealed class ServiceWorld : IDisposable
+    public class ServiceWorld : IDisposable
     {
         public readonly string Dir, DbPath, Root, Config, Ports;
         public Process StandIn;
         Process service;
-        readonly List<string> lines = new List<string>();
+        protected readonly List<string> lines = new List<string>();
+
+        /// <summary>The mobile app's process name in the service's config (appSetting Process).</summary>
+        protected virtual string AppProcess { get { return "evteZaWindows"; } }
 
         public ServiceWorld() : this("2908")
         {
@@ -67,7 +70,8 @@ namespace EMSWindows.Tests
                 File.Copy(file, target);
             }
             string path = Path.Combine(to, configFile);
-            File.WriteAllText(path, File.ReadAllText(path).Replace("localhost:808", "localhost:" + Ports).Replace("/tmp/EMSWindows/Database/evteZaWindows.db", DbPath));
+            File.WriteAllText(path, File.ReadAllText(path).Replace("localhost:808", "localhost:" + Ports).Replace("/tmp/EMSWindows/Database/evteZaWindows.db", DbPath)
+                .Replace("\"Process\" value=\"evteZaWindows\"", "\"Process\" value=\"" + AppProcess + "\""));
         }
 
         public void StartStandIn()
