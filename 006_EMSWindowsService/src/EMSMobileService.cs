@@ -880,7 +880,7 @@ namespace EMSWindowsService
                             chartstatus = chartstatus + "*" + str;
                         }
 
-                        int start = objHubService.Response.IndexOf("has") - 1 - (objHubService.Response.IndexOf("#") + 2);
+                        int start = (objHubService.Response.IndexOf("has") < 0 ? objHubService.Response.Length + 1 : objHubService.Response.IndexOf("has")) - 1 - (objHubService.Response.IndexOf("#") + 2);
 
                         objHubService.Response = objHubService.Response.Remove(objHubService.Response.IndexOf("#") + 2, start);
                         objHubService.Response = objHubService.Response.Insert(objHubService.Response.IndexOf("#") + 2, string.Join(", ", chartstatus.Split(new string[] { "*" }, StringSplitOptions.RemoveEmptyEntries)));
@@ -1415,7 +1415,7 @@ namespace EMSWindowsService
                                     chartstatus = chartstatus + "*" + str;
                                 }
 
-                                int start = objHubService.Response.IndexOf("has") - 1 - (objHubService.Response.IndexOf("#") + 2);
+                                int start = (objHubService.Response.IndexOf("has") < 0 ? objHubService.Response.Length + 1 : objHubService.Response.IndexOf("has")) - 1 - (objHubService.Response.IndexOf("#") + 2);
 
                                 objHubService.Response = objHubService.Response.Remove(objHubService.Response.IndexOf("#") + 2, start);
                                 objHubService.Response = objHubService.Response.Insert(objHubService.Response.IndexOf("#") + 2, string.Join(", ", chartstatus.Split(new string[] { "*" }, StringSplitOptions.RemoveEmptyEntries)));
@@ -2239,7 +2239,7 @@ namespace EMSWindowsService
                         {
                             chartstatus = string.Join("*", totalarr);
 
-                            int start = objserv.Response.IndexOf("has") - 1 - (objserv.Response.IndexOf("#") + 2);
+                            int start = (objserv.Response.IndexOf("has") < 0 ? objserv.Response.Length + 1 : objserv.Response.IndexOf("has")) - 1 - (objserv.Response.IndexOf("#") + 2);
 
                             objserv.Response = objserv.Response.Remove(objserv.Response.IndexOf("#") + 2, start);
                             objserv.Response = objserv.Response.Insert(objserv.Response.IndexOf("#") + 2, string.Join(", ", chartstatus.Split(new string[] { "*" }, StringSplitOptions.RemoveEmptyEntries)));
@@ -2260,7 +2260,7 @@ namespace EMSWindowsService
                                 chartstatus = chartstatus + "*" + str;
                             }
 
-                            int start = objserv.Response.IndexOf("has") - 1 - (objserv.Response.IndexOf("#") + 2);
+                            int start = (objserv.Response.IndexOf("has") < 0 ? objserv.Response.Length + 1 : objserv.Response.IndexOf("has")) - 1 - (objserv.Response.IndexOf("#") + 2);
 
                             objserv.Response = objserv.Response.Remove(objserv.Response.IndexOf("#") + 2, start);
                             objserv.Response = objserv.Response.Insert(objserv.Response.IndexOf("#") + 2, string.Join(", ", chartstatus.Split(new string[] { "*" }, StringSplitOptions.RemoveEmptyEntries)));
@@ -2359,7 +2359,7 @@ namespace EMSWindowsService
                             chartstatus = chartstatus + "*" + str;
                         }
 
-                        int start = objserv.Response.IndexOf("has") - 1 - (objserv.Response.IndexOf("#") + 2);
+                        int start = (objserv.Response.IndexOf("has") < 0 ? objserv.Response.Length + 1 : objserv.Response.IndexOf("has")) - 1 - (objserv.Response.IndexOf("#") + 2);
 
                         objserv.Response = objserv.Response.Remove(objserv.Response.IndexOf("#") + 2, start);
                         objserv.Response = objserv.Response.Insert(objserv.Response.IndexOf("#") + 2, string.Join(", ", chartstatus.Split(new string[] { "*" }, StringSplitOptions.RemoveEmptyEntries)));
@@ -2383,7 +2383,7 @@ namespace EMSWindowsService
                         chartstatus = chartstatus + "*" + str;
                     }
                     {
-                        int start = objHubService.Response.IndexOf("has") - 1 - (objHubService.Response.IndexOf("#") + 2);
+                        int start = (objHubService.Response.IndexOf("has") < 0 ? objHubService.Response.Length + 1 : objHubService.Response.IndexOf("has")) - 1 - (objHubService.Response.IndexOf("#") + 2);
 
                         objHubService.Response = objHubService.Response.Remove(objHubService.Response.IndexOf("#") + 2, start);
                         objHubService.Response = objHubService.Response.Insert(objHubService.Response.IndexOf("#") + 2, string.Join(", ", chartstatus.Split(new string[] { "*" }, StringSplitOptions.RemoveEmptyEntries)));
@@ -2454,7 +2454,7 @@ namespace EMSWindowsService
                     session = session + "*" + str;
                 }
 
-                int start = objHubService.Response.IndexOf("has") - 1 - (objHubService.Response.IndexOf("#") + 2);
+                int start = (objHubService.Response.IndexOf("has") < 0 ? objHubService.Response.Length + 1 : objHubService.Response.IndexOf("has")) - 1 - (objHubService.Response.IndexOf("#") + 2);
 
                 objHubService.Response = objHubService.Response.Remove(objHubService.Response.IndexOf("#") + 2, start);
                 objHubService.Response = objHubService.Response.Insert(objHubService.Response.IndexOf("#") + 2, string.Join(", ", session.Split(new string[] { "*" }, StringSplitOptions.RemoveEmptyEntries)));
