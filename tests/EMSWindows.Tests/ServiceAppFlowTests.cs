@@ -122,6 +122,19 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
+        public void D1_S16_ChatReachesTheAppAgainAfterTheHubReconnects()
+        {
+            world.StandIn.StandardInput.WriteLine("quit");
+            world.StandIn.WaitForExit();
+            System.Threading.Thread.Sleep(50000);
+            int from = world.Count;
+            world.StartStandIn();
+            world.WaitFor("[NotificationsHub] connected", from);
+            world.StandIn.StandardInput.WriteLine("SendMsgToMobileApp 1 hello-again");
+            world.WaitFor("[MobileApp] ReceiveSendMsgToMobileAppFromWPF", from, "\"Data\":\"hello-again\"");
+        }
+
+        [Fact]
         public void F_S14_ShutDownAppAlertAsksTheLoggedInUserElseEndsTheApp()
         {
             Assert.Contains("Application shutdown done by the user.", world.Command("ShutDownAppAlert 1 5 g-a14 ADMIN c-14", "ShutDownAppAlertFromWS", "g-a14"));
