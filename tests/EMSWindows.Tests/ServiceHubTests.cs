@@ -5,6 +5,9 @@ using Microsoft.AspNet.SignalR.Client;
 using Microsoft.Owin.Hosting;
 using Xunit;
 
+// The service worlds start whole programs; one class at a time keeps the machine's load and ports apart.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace EMSWindows.Tests
 {
     public class ServiceHubTests
