@@ -165,6 +165,8 @@ namespace EMSServiceInstallation
                 System.Windows.Forms.DialogResult result = fbd.ShowDialog();
                 if (result == System.Windows.Forms.DialogResult.OK)
                 {
+                    // The trailing '\' matters, because the service name is appended directly to
+                    // this path later.
                     txtServiceInstallerpath.Text = fbd.SelectedPath + "\\";
                     ClearErrorMsg();
                 }
@@ -248,14 +250,15 @@ namespace EMSServiceInstallation
             #endregion
 
             // The service's config is written before InstallUtil starts the service, which reads it once.
-            UpdateConfigurationDetails(Path.Combine(txtServiceInstallerpath.Text, txtServiceName.Text));
+            UpdateConfigurationDetails(txtServiceInstallerpath.Text + txtServiceName.Text);
 
             // The target path is built the same way as in CopyInstallerSoftware: installer folder,
-            // then service name, then the installer file name.
+            // then service name, then the installer file name. The folder path ends in '\' when it
+            // was chosen with Browse.
             bcLoad.RunWorkerAsync(new Dictionary<string, string>
             {
                 { "ServiceID", txtServiceName.Text },
-                { "_serviceInstallerpath", Path.Combine(txtServiceInstallerpath.Text, txtServiceName.Text) + PATHSLASH + WindowsServiceInstallerName }
+                { "_serviceInstallerpath", txtServiceInstallerpath.Text + txtServiceName.Text + PATHSLASH + WindowsServiceInstallerName }
             });
         }
 
@@ -335,7 +338,7 @@ namespace EMSServiceInstallation
                 #endregion
 
                 #region Installation Service Installer process on given location -1
-                string _serviceInstallerpath = Path.Combine(txtServiceInstallerpath.Text, txtServiceName.Text);
+                string _serviceInstallerpath = txtServiceInstallerpath.Text + txtServiceName.Text;
 
                 _installLogger.Info("CopyInstallerSoftware : read service installer path successfully");
 
@@ -797,8 +800,8 @@ namespace EMSServiceInstallation
                                     case "DatabasePath":
                                         // Browse leaves a trailing '\' on the database folder, so
                                         // the result can contain a doubled separator, e.g.
-                                        // "C:\Data\\emschartsWindows.db".
-                                        chileNode.Attributes["value"].Value = Convert.ToString(txtDatabasePath.Text + PATHSLASH + "emschartsWindows.db");
+                                        // "C:\Data\\evteZaWindows.db".
+                                        chileNode.Attributes["value"].Value = Convert.ToString(txtDatabasePath.Text + PATHSLASH + "evteZaWindows.db");
                                         break;
                                     case "SignalRHubPath":
                                         chileNode.Attributes["value"].Value = txtSignalRHUBpath.Text;
@@ -1067,7 +1070,7 @@ namespace EMSServiceInstallation
 
             // This records the folder that Back and Cancel delete. It must be set before the user
             // can leave this page.
-            strServiceInstallerFolderPath = Path.Combine(txtServiceInstallerpath.Text, txtServiceName.Text);
+            strServiceInstallerFolderPath = txtServiceInstallerpath.Text + txtServiceName.Text;
             btnServiceInstaller.Visibility = Visibility.Visible;
         }
 
@@ -1615,7 +1618,7 @@ namespace EMSServiceInstallation
             bool IsExists = false;
 
             //Check ems charts database file availability
-            if (File.Exists(txtDatabasePath.Text + PATHSLASH + "emschartsWindows.db"))
+            if (File.Exists(txtDatabasePath.Text + PATHSLASH + "evteZaWindows.db"))
             {
                 IsExists = true;
             }
@@ -1628,7 +1631,7 @@ namespace EMSServiceInstallation
         {
             // The connection uses the path from this executable's settings, not the path typed in
             // the wizard.
-            string dbPath = ConfigurationManager.AppSettings.Get("DatabasePath") + PATHSLASH + "emschartsWindows.db";
+            string dbPath = ConfigurationManager.AppSettings.Get("DatabasePath") + PATHSLASH + "evteZaWindows.db";
 
             if (string.IsNullOrWhiteSpace(dbPath))
                 throw new ConfigurationErrorsException("databasePath is missing");
@@ -1638,7 +1641,7 @@ namespace EMSServiceInstallation
             if (!System.IO.File.Exists(dbPath))
                 throw new FileNotFoundException("Database file is not found at '" + dbPath + "'");
 
-            var connManagerConfig = new ConnectionManagerConfiguration(dbPath, "<database-password>");
+            var connManagerConfig = new ConnectionManagerConfiguration(dbPath, "DATABASE_PASSWORD_PLACEHOLDER");
             return new ConnectionManagerSQLite(connManagerConfig);
         }
 
