@@ -131,6 +131,11 @@ namespace EMSWindowsService
                 throw new ConfigurationErrorsException("databasePath is missing");
             }
 
+            if (!File.Exists(databasePath))
+            {
+                throw new FileNotFoundException($"Database file is not found at '{databasePath}'");
+            }
+
             return new ConnectionManagerSQLite(new ConnectionManagerConfiguration(databasePath, "DATABASE_PASSWORD_PLACEHOLDER"));
 
         }
@@ -539,8 +544,8 @@ namespace EMSWindowsService
 
                     logservice.Info("EMSWindowsService", "UpdateCodeTables:", "ForceCodetable will not work as expected if Mobile Application version is lower than v3.7.11.");
 
-                    Version.TryParse(mobileverion, out Version appVersion1);
-                    Version.TryParse(windowsversion, out Version appVersion2);
+                    Version appVersion1 = new Version(mobileverion);
+                    Version appVersion2 = new Version(windowsversion);
 
                     if (lastDBtime <= currentTime  || fromMobAdm)
                     {

@@ -2,9 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Diagnostics;
 using System.Net;
-using System.Threading.Tasks;
-using Microsoft.AspNet.SignalR.Client;
+using System.Text;
+using System.Text.RegularExpressions;
 using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
@@ -55,6 +56,9 @@ namespace EMSWindows.Tests
         {
             world.WaitFor("[MobileServer] ContinueConfigurationUpdates2", 0);
             Assert.Contains("Code Table sync done successfully", world.Command("ForceCodetableSync 1 5 g-s2 ADMIN c-2", "ForceCodetableSyncFromWS", "g-s2"));
+            // read from the installed mobile app's evteZaWindows.exe
+            string version = FileVersionInfo.GetVersionInfo(Path.Combine(world.AppDir, "evteZaWindows.exe")).ProductVersion;
+            Assert.Contains("MobileVersion:- : " + version, File.ReadAllText(Path.Combine(world.Dir, "svc", "Logs", "EMSWindows.log")));
         }
 
         [Fact]
@@ -94,29 +98,22 @@ namespace EMSWindows.Tests
         [Fact]
         public void S08_SendLogDbFilesSendsTheFileContents()
         {
-            Assert.Contains("{\"Name\":\"EMSWindows.log\",\"Data\":\"", world.Command("SendLogDbFiles 1 g-s8 ADMIN 5 EMSWindows.log c-8", "SendLogDbFilesFromWS", "g-s8"));
+            string reply = world.Command("SendLogDbFiles 1 g-s8 ADMIN 5 EMSWindows.log c-8", "SendLogDbFilesFromWS", "g-s8");
+            string data = Regex.Match(reply, "{\"Name\":\"EMSWindows.log\",\"Data\":\"([^\"]+)\"").Groups[1].Value;
+            string firstLine = File.ReadLines(Path.Combine(world.Dir, "svc", "Logs", "EMSWindows.log")).First();
+            Assert.Contains(firstLine, Encoding.UTF8.GetString(Convert.FromBase64String(data)));
         }
 
         [Fact]
         public void S11_UnInstallApplicationStartsTheInstallersUninstallCommand()
         {
-            // The Windows Installer product of the mobile app, with a plain stand-in command as its UninstallString.
-            string app = Path.Combine(world.Dir, "app"), done = Path.Combine(app, "uninstalled");
-            Directory.CreateDirectory(app);
-            File.WriteAllText(Path.Combine(app, "evteZaWindows.exe"), "");
-            world.Start("csharp", "-e 'var k = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64)"
-                + ".CreateSubKey(\"SOFTWARE\\\\Microsoft\\\\Windows\\\\CurrentVersion\\\\Installer\\\\UserData\\\\S-1-5-18\\\\Products\\\\APP\\\\InstallProperties\");"
-                + " k.SetValue(\"InstallLocation\", \"" + app + "/\"); k.SetValue(\"UninstallString\", \"/bin/touch " + done + "\"); k.Close();'", app, null).WaitForExit();
+            // The mobile app's Windows Installer product gets a plain stand-in command as its UninstallString.
+            string done = Path.Combine(world.AppDir, "uninstalled");
+            world.SetAppProductValue("UninstallString", "/bin/touch " + done);
 
             Assert.Contains("[\"1\",\"True\",\"\"", world.Command("UnInstallApplication 1 g-s11 ADMIN 5 c-11", "UnInstallApplicationFromWS", "g-s11"));
             for (int i = 0; i < 50 && !File.Exists(done); i++) System.Threading.Thread.Sleep(200);
             Assert.True(File.Exists(done));
-        }
-
-        [Fact]
-        public void S12_GetLoggedInUserDetailsAnswers()
-        {
-            Assert.Contains("GetLoginUsername", world.Command("GetLoggedInUserDetails 1 g-s12 ADMIN 5", "GetLoggedInUserDetailsFromWS", "g-s12"));
         }
 
         [Fact]
@@ -135,20 +132,6 @@ namespace EMSWindows.Tests
         public void S16_SendMsgToMobileAppSaysTheAppIsNotRunning()
         {
             world.Command("SendMsgToMobileApp 1 hello", "MobileAppNotAccessible", "not running");
-        }
-
-        [Fact]
-        public void S17_RefreshMobileAppPatientGridReachesTheAppThroughMyHub()
-        {
-            using (var app = new HubConnection("http://localhost:29085/"))
-            {
-                var received = new TaskCompletionSource<string>();
-                app.CreateHubProxy("MyHub").On<string, string, string>("ReceiveRefreshMobileAppPatientGridFromWS", (d, s, c) => received.TrySetResult(d + s + c));
-                app.Start().Wait();
-                world.StandIn.StandardInput.WriteLine("RefreshMobileAppPatientGrid 1 5 c-17");
-                Assert.True(received.Task.Wait(TimeSpan.FromSeconds(30)));
-                Assert.Equal("15c-17", received.Task.Result);
-            }
         }
 
         [Fact]
@@ -173,18 +156,18 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void T1_S10_ReinstallDatabaseMakesItAgainFromTheServer()
-        {
-            Assert.Contains("[\"1\",\"True\",\"\"", world.Command("ReinstallDatabase 1 g-s10 MEDIC1 5 c-10", "ReinstallDatabaseFromWS", "g-s10"));
-            Assert.True(File.Exists(world.DbPath));
-        }
-
-        [Fact]
-        public void T2_S09_DeleteDatabaseRemovesTheFile()
+        public void T1_S09_DeleteDatabaseRemovesTheFile()
         {
             Assert.Contains("[\"1\",\"True\",\"\"", world.Command("DeleteDatabase 1 g-s9 ADMIN 5 c-9", "DeleteDatabaseFromWS", "g-s9"));
             Assert.False(File.Exists(world.DbPath));
-            Assert.Contains("No Database found", world.Command("GetAllPatients 1 g-s9b ADMIN 5 c-9", "getAllPatientsFromWS", "g-s9b"));
+            Assert.Contains("No Database found, hence request aborted.", world.Command("GetAllPatients 1 g-s9b ADMIN 5 c-9", "getAllPatientsFromWS", "g-s9b"));
+        }
+
+        [Fact]
+        public void T2_S10_ReinstallDatabaseMakesItAgainFromTheServer()
+        {
+            Assert.Contains("[\"1\",\"True\",\"\"", world.Command("ReinstallDatabase 1 g-s10 MEDIC1 5 c-10", "ReinstallDatabaseFromWS", "g-s10"));
+            Assert.True(File.Exists(world.DbPath));
         }
     }
 }

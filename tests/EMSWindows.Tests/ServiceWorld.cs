@@ -14,7 +14,7 @@ namespace EMSWindows.Tests
     /// </summary>
     public class ServiceWorld : IDisposable
     {
-        public readonly string Dir, DbPath, Root, Config, Ports;
+        public readonly string Dir, DbPath, Root, Config, Ports, AppDir;
         public Process StandIn;
         Process service;
         protected readonly List<string> lines = new List<string>();
@@ -35,6 +35,7 @@ namespace EMSWindows.Tests
             while (!File.Exists(Path.Combine(Root, "EMSWindows.sln"))) Root = Path.GetDirectoryName(Root.TrimEnd('/'));
             Dir = Path.Combine(Path.GetTempPath(), "ems-world-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             DbPath = Path.Combine(Dir, "db", "evteZaWindows.db");
+            AppDir = Path.Combine(Dir, "app");
             Copy(Path.Combine(Root, "006_EMSWindowsService", "bin", config, "net48"), Path.Combine(Dir, "svc"), "EMSWindowsService.exe.config");
             Copy(Path.Combine(Root, "examples", "MeldaRelExample", "bin", config, "net48"), Path.Combine(Dir, "ex"), "MeldaRelExample.exe.config");
             try
@@ -54,6 +55,11 @@ namespace EMSWindows.Tests
             var made = new List<string>();
             Process example = Start("mono", "MeldaRelExample.exe", Path.Combine(Dir, "ex"), made);
             Assert.True(example.WaitForExit(300000) && example.ExitCode == 0, "the meldaRel example made no database:\n" + string.Join("\n", made));
+            // The device has the mobile app installed: stubs/MobileApp's build as <Process>.exe in the InstallLocation
+            // of its Windows Installer product, where the service reads the app's version.
+            Directory.CreateDirectory(AppDir);
+            File.Copy(Path.Combine(Root, "stubs", "MobileApp", "bin", Config, "net48", "MobileApp.exe"), Path.Combine(AppDir, AppProcess + ".exe"));
+            SetAppProductValue("InstallLocation", AppDir + "/");
             service = Start("mono-service", "--no-daemon -l:" + Path.Combine(Dir, "svc.lock") + " EMSWindowsService.exe", Path.Combine(Dir, "svc"), null);
             WaitFor("[NotificationsHub] connected", 0);
         }
@@ -79,6 +85,14 @@ namespace EMSWindows.Tests
             StandIn = Start("mono", Path.Combine(Root, "stubs", "StandIn", "bin", Config, "net48", "StandIn.exe") + string.Format(" --hub={0}6 --firebase={0}7 --webapi={0}8 --mobile={0}9", Ports), Dir, lines);
             StandIn.StandardInput.AutoFlush = true;
             WaitFor("Ready.", Count);
+        }
+
+        /// <summary>Sets a value of the mobile app's Windows Installer product in Mono's emulated registry.</summary>
+        public void SetAppProductValue(string name, string value)
+        {
+            Start("csharp", "-e 'var k = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64)"
+                + ".CreateSubKey(\"SOFTWARE\\\\Microsoft\\\\Windows\\\\CurrentVersion\\\\Installer\\\\UserData\\\\S-1-5-18\\\\Products\\\\APP\\\\InstallProperties\");"
+                + " k.SetValue(\"" + name + "\", \"" + value + "\"); k.Close();'", Dir, null).WaitForExit();
         }
 
         /// <summary>Starts a program of this world: Mono's path mapping, and Mono's emulated registry kept in Dir.</summary>
