@@ -51,11 +51,12 @@ namespace EMSWindows.Tests
         [Fact]
         public void LoggersWriteToTheLogFile()
         {
-            Singleton.GetObject(typeof(CommonTests)).Fatal("Tests", "Log", "fatal-line");
-            ErrorLog_1.WriteErrorLog(new EMSWindowsPropertyLayer.ExceptionMessage { Message = "ConnectionState.Connected" });
+            string run = System.Guid.NewGuid().ToString("N");
+            Singleton.GetObject(typeof(CommonTests)).Fatal("Tests", "Log", "fatal-" + run);
+            ErrorLog_1.WriteErrorLog(new EMSWindowsPropertyLayer.ExceptionMessage { Message = "ConnectionState.Connected " + run });
             string text = File.ReadAllText(Path.Combine(LogFiles.Folder, "EMSWindows.log"));
-            Assert.Contains("Tests : Log : fatal-line", text);
-            Assert.Contains("ConnectionState.Connected", text);
+            Assert.Contains("Tests : Log : fatal-" + run, text);
+            Assert.Contains("ConnectionState.Connected " + run, text);
         }
 
         [Fact]

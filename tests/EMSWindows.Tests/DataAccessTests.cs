@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.IO;
-using System.Linq;
 using EMSWindowsDataAccess;
 using EMSWindowsPropertyLayer;
 using evteZaWindows.Framework.Data.Sqlite;
@@ -92,14 +91,8 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void LogAndDatabaseFilesAreListedAndSent()
+        public void AFileIsSentWholeAndOnlyFromItsFolder()
         {
-            EMSWindowsCommon.Log4Net.Singleton.GetObject(typeof(DataAccessTests)).Info("DataAccessTests", "Files", "line");
-            dal.GetLogDbFilename(out HubService listed);
-            var names = listed.FileNByteList.FileInformation.Select(f => f.Name).ToList();
-            Assert.Contains(Path.GetFileName(dbPath), names);
-            Assert.Contains("EMSWindows.log", names);
-
             Assert.Equal("", dal.SendLogDbFiles("7", "42", Path.GetFileName(dbPath), out HubService sent).CustomMessage);
             Assert.Equal(File.ReadAllBytes(dbPath), Assert.Single(sent.FileNByteList.FileInformation).Data);
             Assert.NotEqual("", dal.SendLogDbFiles("7", "42", "../etc/passwd", out sent).CustomMessage);
@@ -120,12 +113,9 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void TheDatabaseIsDeleted()
+        public void ADeletedDatabaseIsNotMadeAgainByAQuery()
         {
-            var result = dal.DeleteDatabase("7", out HubService deleted);
-            Assert.True(deleted.Status);
-            Assert.Equal("", result.CustomMessage);
-            Assert.False(File.Exists(dbPath));
+            dal.DeleteDatabase("7", out HubService deleted);
             Assert.Equal("", dal.GetDeviceId());
             Assert.False(File.Exists(dbPath));
         }

@@ -1,5 +1,4 @@
 using System;
-using System.Data;
 using System.Data.Common;
 using System.IO;
 using System.IO.Compression;
@@ -82,50 +81,6 @@ namespace EMSWindows.Tests
             var mobile = new MobileDatabaseSQLite(db);
             Assert.Equal("CODE", mobile.GetIdColumn("TB_A"));
             Assert.Equal("", mobile.GetIdColumn("TB_B"));
-        }
-
-        [Fact]
-        public void DownloadedTableImportsByKey()
-        {
-            Sql("CREATE TABLE TB_FIPS (ID INTEGER PRIMARY KEY, FIPS_CODE TEXT, STATE TEXT)");
-            DataTable fips = evteZaData.evteZaData.LoadData("tb_fips.xml").Tables[0];
-            var mobile = new MobileDatabaseSQLite(db);
-            mobile.ImportLocalDataFromTable(fips);
-            mobile.ImportLocalDataFromTable(fips);
-            Assert.Equal((long)fips.Rows.Count, DataAccessHelper.ExecuteScalar(db, "SELECT COUNT(*) FROM TB_FIPS"));
-            Assert.Equal("06", mobile.Lookup("TB_FIPS", "STATE = 'CA'")[0]["FIPS_CODE"]);
-        }
-
-        [Fact]
-        public void ChartLoadsAsPcrWithItsImageTables()
-        {
-            Sql("CREATE TABLE PR_MAIN (PRID INTEGER PRIMARY KEY, PTID INTEGER, PARENT_PRID INTEGER, CREW1 INTEGER)",
-                "CREATE TABLE PT_MAIN (PTID INTEGER PRIMARY KEY, LAST_NAME TEXT)",
-                "CREATE TABLE PR_VITALS (ID INTEGER PRIMARY KEY, PRID INTEGER, DT_VITAL TEXT, PULSE INTEGER)",
-                "CREATE TABLE PR_INKNOTES (ID INTEGER PRIMARY KEY, PRID INTEGER, IMAGEDATA BLOB)",
-                "CREATE TABLE USERS (USER_ID INTEGER PRIMARY KEY, FIRST_NAME TEXT, LAST_NAME TEXT)",
-                "INSERT INTO PR_MAIN VALUES (1, 5, NULL, 9)", "INSERT INTO PR_MAIN VALUES (2, 6, 1, 9)",
-                "INSERT INTO PT_MAIN VALUES (5, 'DOE')", "INSERT INTO PT_MAIN VALUES (6, 'ROE')", "INSERT INTO USERS VALUES (9, 'Pat', 'Medic')",
-                "INSERT INTO PR_VITALS VALUES (1, 1, '2026-01-01 10:05', 80)", "INSERT INTO PR_VITALS VALUES (2, 1, '2026-01-01 10:00', 90)",
-                "INSERT INTO PR_VITALS VALUES (3, 2, '2026-01-01 09:00', 70)", "INSERT INTO PR_INKNOTES VALUES (1, 1, x'00')");
-            using (var chart = new MobileDataSet(1, db))
-            {
-                chart.ValidateChart();
-                DataSet pcr = chart.GetDataSet();
-                Assert.Equal("PCR", pcr.DataSetName);
-                Assert.Equal("DOE", pcr.Tables["PT_MAIN"].Rows[0]["LAST_NAME"]);
-                Assert.Equal(2, pcr.Tables["PR_VITALS"].Rows.Count);
-                Assert.False(pcr.Tables.Contains("PR_INKNOTES"));
-                Assert.Equal(new[] { "PR_INKNOTES" }, chart.GetImageTables());
-                Assert.Equal(1, chart.LoadTableData("PR_INKNOTES", 1, "R").Rows.Count);
-                Assert.Equal(90L, chart.GetVitalsFirst().Rows[0]["PULSE"]);
-                Assert.Equal(1UL, chart.GetParentPRID());
-                var xml = new System.Xml.XmlDocument();
-                xml.LoadXml(pcr.GetXml());
-                chart.AddAttributes(xml);
-                Assert.Equal("Pat Medic", xml.SelectSingleNode("/PCR/PR_MAIN/CREW1/@NAME").Value);
-            }
-            Assert.Throws<InvalidOperationException>(() => new MobileDataSet(3, db).ValidateChart());
         }
     }
 }

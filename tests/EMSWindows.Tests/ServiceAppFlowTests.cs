@@ -69,6 +69,13 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
+        public void A1_S12_GetLoggedInUserDetailsNamesTheLoggedInUserAndTheTime()
+        {
+            string reply = world.Command("GetLoggedInUserDetails 1 g-a12 ADMIN 5", "GetLoggedInUserDetailsFromWS", "g-a12");
+            Assert.Matches(@"GetLoginUsername\\"":\\""ADMIN\\"",\\""GetLoginDate\\"":\\""\d{4}-\d\d-\d\d \d\d:\d\d", reply);
+        }
+
+        [Fact]
         public void B_S05_PartialUploadAsksTheAppForItsOpenCharts()
         {
             world.Type("answer CANCEL");

@@ -91,8 +91,8 @@ namespace MobileApp
                 {
                     case "answer": answer = rest.ToUpperInvariant(); break;
                     case "open": open = rest.Split(new[] { '*' }, StringSplitOptions.RemoveEmptyEntries); break;
-                    case "login": Console.WriteLine("[MobileApp] logged in: " + Execute("UPDATE USERS SET LOGGEDIN = 1 WHERE USERNAME = @USERNAME", "@USERNAME", rest)); break;
-                    case "logout": Console.WriteLine("[MobileApp] logged out: " + Execute("UPDATE USERS SET LOGGEDIN = 0 WHERE LOGGEDIN = 1")); break;
+                    case "login": Console.WriteLine("[MobileApp] logged in: " + Execute("UPDATE USERS SET LOGGEDIN = 1, LOGIN_DATE = @NOW WHERE USERNAME = @USERNAME", "@USERNAME", rest, "@NOW", Now())); break;
+                    case "logout": Console.WriteLine("[MobileApp] logged out: " + Execute("UPDATE USERS SET LOGGEDIN = 0, LOGOUT_DATE = @NOW WHERE LOGGEDIN = 1", "@NOW", Now())); break;
                     case "chat": hub.Invoke("SendMsgFromMobileFromWPF", rest).Wait(); break;
                     case "refresh": hub.Invoke("SendRefreshMobileAppPatientGridFromWPF", rest.Split(' ').Cast<object>().ToArray()).Wait(); break;
                     case "quit": connection.Stop(); Console.WriteLine("[MobileApp] quit"); Environment.Exit(0); break;
@@ -146,6 +146,11 @@ namespace MobileApp
         static Task Call(string method, params object[] args)
         {
             return hub.Invoke(method, args).ContinueWith(t => Console.WriteLine("[MobileApp] " + method + (t.IsFaulted ? " failed: " + t.Exception.GetBaseException().Message : " called")));
+        }
+
+        static string Now()
+        {
+            return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
         }
 
         static int Execute(string sql, params string[] nameValues)
