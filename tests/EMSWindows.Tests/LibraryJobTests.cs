@@ -126,6 +126,9 @@ namespace EMSWindows.Tests
             DataAccessHelper.ExecuteNonQuery(w.Db, "DELETE FROM V_NEMSIS3_STATE_ELEMENTS; UPDATE mobiledb_info SET NextTable = ''");
             Communications.ContinueConfigDownloadNEMSIS(w.Db);
             Assert.Equal("2", w.Scalar("SELECT COUNT(*) FROM V_NEMSIS3_STATE_ELEMENTS"));
+            var local = new MobileDatabaseSQLite(w.Db);
+            Assert.Equal(3, local.Lookup("TB_NEMSIS3_GNIS_CITY", "STATE_FIPS = '18'").Length);
+            Assert.NotNull(local.GetLastNEMSISSuccessfulUpdate(Assembly.GetEntryAssembly().GetName().Version));
         }
 
         [Fact]

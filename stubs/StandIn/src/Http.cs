@@ -40,7 +40,11 @@ namespace StandIn
 
         public static void Reply(HttpListenerContext ctx, int status, string text, string contentType = "application/json")
         {
-            byte[] bytes = Encoding.UTF8.GetBytes(text);
+            Reply(ctx, status, Encoding.UTF8.GetBytes(text), contentType);
+        }
+
+        public static void Reply(HttpListenerContext ctx, int status, byte[] bytes, string contentType)
+        {
             ctx.Response.StatusCode = status;
             ctx.Response.ContentType = contentType;
             ctx.Response.ContentLength64 = bytes.Length;

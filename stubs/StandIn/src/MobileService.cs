@@ -6,7 +6,9 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Net;
 using System.ServiceModel;
 using System.Text;
 using System.Xml.Linq;
@@ -38,6 +40,8 @@ namespace StandIn
 
         readonly Store store;
         readonly List<JObject> cad, autoUpdate;
+        readonly JObject nemsis;
+        string nemsisUrl;
         readonly Dictionary<string, Tuple<string, DateTime>> tokens = new Dictionary<string, Tuple<string, DateTime>>();
         readonly Dictionary<ulong, Chart> charts = new Dictionary<ulong, Chart>();
         readonly Dictionary<string, Device> devices = new Dictionary<string, Device>(StringComparer.OrdinalIgnoreCase);
@@ -52,6 +56,7 @@ namespace StandIn
             JObject held = (JObject)Store.Json(File.ReadAllText(Path.Combine(store.DataDir, "server.json")));
             cad = held["CAD"].Children<JObject>().ToList();
             autoUpdate = held["AUTOUPDATE"].Children<JObject>().ToList();
+            nemsis = (JObject)held["NEMSIS"];
         }
 
         public static ServiceHost Host(MobileService service, string baseUrl)
@@ -64,6 +69,9 @@ namespace StandIn
             mtom.AddServiceEndpoint(typeof(IMobileService), Binding(WSMessageEncoding.Text), "");
             mtom.Open();
             Console.WriteLine("[MobileServer] XMLBasedMobileComm at " + baseUrl + ", MTOMBasedMobileComm at " + baseUrl + "/mtom");
+            // The NEMSIS zips beside the endpoints; Mono's WCF listens on every address of the port, so this listener does too.
+            service.nemsisUrl = baseUrl + "/nemsis/";
+            Http.Serve(service.nemsisUrl.Replace("//localhost:", "//*:"), "MobileServer", service.ServeZip);
             return host;
         }
 
@@ -607,25 +615,64 @@ namespace StandIn
             return Ok(zip.Substring(0, 5) + "." + number.ToString("D4"));
         }
 
-        // The stand-in holds no NEMSIS export files: these answer with empty tables.
+        // --- NEMSIS validation files (server.json NEMSIS, data/nemsis/) ---------------------------------------
+
+        /// <summary>GET nemsis/NAME.zip: a zip of the files in data/nemsis/NAME, built when asked.</summary>
+        void ServeZip(HttpListenerContext ctx, string body)
+        {
+            string path = ctx.Request.Url.AbsolutePath, dir = Path.Combine(store.DataDir, "nemsis", Path.GetFileNameWithoutExtension(path));
+            if (!path.EndsWith(".zip") || !Directory.Exists(dir))
+            {
+                Log("GET " + path + " -> 404");
+                Http.Reply(ctx, 404, "no such file", "text/plain");
+                return;
+            }
+            var zip = new MemoryStream();
+            using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+                foreach (string file in Directory.GetFiles(dir, "*", SearchOption.AllDirectories).OrderBy(f => f))
+                    archive.CreateEntryFromFile(file, file.Substring(dir.Length + 1).Replace('\\', '/'));
+            Log("GET " + path + " -> " + zip.Length + " bytes");
+            Http.Reply(ctx, 200, zip.ToArray(), "application/zip");
+        }
+
+        /// <summary>The NEMSIS file row of a kind for a program version: the highest VERSION not above it.</summary>
+        JObject NemsisRow(string kind, Version version)
+        {
+            return nemsis[kind].Children<JObject>().Where(r => version != null && new Version((string)r["VERSION"]) <= version)
+                .OrderByDescending(r => new Version((string)r["VERSION"])).FirstOrDefault();
+        }
+
+        DataTable NemsisZip(string operation, string kind, Version version)
+        {
+            JObject row = NemsisRow(kind, version);
+            Log(operation + " version " + version + " -> " + (row == null ? "none" : row["ZIP"] + ".zip of " + row["TS_MODIFIED"]));
+            var rows = row == null ? new JObject[0] : new[] { new JObject { ["PATH"] = nemsisUrl + row["ZIP"] + ".zip", ["TS_MODIFIED"] = row["TS_MODIFIED"] } };
+            return Store.ToTable("NEMSIS_" + kind, rows, "PATH", "TS_MODIFIED");
+        }
+
         public DataTable GetNemsisFieldMeta()
         {
-            return Store.ToTable("NEMSIS_META", new JObject[0], "XML", "TS");
+            JObject meta = (JObject)nemsis["FIELDMETA"];
+            Log("GetNemsisFieldMeta -> " + meta["FILE"] + " of " + meta["TS"]);
+            string xml = File.ReadAllText(Path.Combine(store.DataDir, "nemsis", (string)meta["FILE"]));
+            return Store.ToTable("NEMSIS_META", new[] { new JObject { ["XML"] = xml, ["TS"] = meta["TS"] } }, "XML", "TS");
         }
 
         public DataTable GetNemsisExportValidationData(Version version)
         {
-            return Store.ToTable("NEMSIS_VALIDATION", new JObject[0], "PATH", "TS_MODIFIED");
+            return NemsisZip("GetNemsisExportValidationData", "VALIDATION", version);
         }
 
         public DataTable GetNemsisExportBinariesData(Version version)
         {
-            return Store.ToTable("NEMSIS_BINARIES", new JObject[0], "PATH", "TS_MODIFIED");
+            return NemsisZip("GetNemsisExportBinariesData", "BINARIES", version);
         }
 
         public string GetMobileExportDataPath(Version version)
         {
-            return "";
+            JObject row = NemsisRow("EXPORTDATA", version);
+            Log("GetMobileExportDataPath version " + version + " -> " + (row == null ? "none" : row["ZIP"] + ".zip"));
+            return row == null ? "" : nemsisUrl + row["ZIP"] + ".zip";
         }
 
         public string Summary()
