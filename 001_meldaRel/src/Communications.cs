@@ -1571,7 +1571,7 @@ namespace meldaRel
         {
             DataTable dataTable = mobileServer.GetNemsisFieldMeta();
             Nullable<DateTime> localLastUpdate = mobileCEDB.GetLastNEMSISSuccessfulUpdate(null);
-            if (dataTable.Rows.Count == 0 || !dataTable.Columns.Contains("XML"))
+            if (localLastUpdate != null && (dataTable.Rows.Count == 0 || !dataTable.Columns.Contains("XML")))
             {
                 xml = null;
                 return false;
