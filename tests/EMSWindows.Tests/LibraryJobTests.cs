@@ -202,7 +202,8 @@ namespace EMSWindows.Tests
             var info = new DataTable("SUPPORTINFO");
             info.Columns.Add("SUBJECT");
             info.Rows.Add("help");
-            Assert.True(Communications.SubmitSupportTicket(info, Encoding.UTF8.GetBytes("app"), Encoding.UTF8.GetBytes("comm")) > 4000);
+            int ticket = Communications.SubmitSupportTicket(info, Encoding.UTF8.GetBytes("app"), Encoding.UTF8.GetBytes("comm"));
+            Assert.Matches(ticket + @" SUPPORTINFO \d+ bytes, applicationErrorLog.txt 3 bytes, commErrorLog.txt 4 bytes", Summary);
         }
 
         [Fact]

@@ -45,7 +45,8 @@ namespace StandIn
         readonly Dictionary<string, Tuple<string, DateTime>> tokens = new Dictionary<string, Tuple<string, DateTime>>();
         readonly Dictionary<ulong, Chart> charts = new Dictionary<ulong, Chart>();
         readonly Dictionary<string, Device> devices = new Dictionary<string, Device>(StringComparer.OrdinalIgnoreCase);
-        readonly Dictionary<int, List<string>> tickets = new Dictionary<int, List<string>>();
+        // Support tickets: the info table's XML, then each attached document.
+        readonly Dictionary<int, List<Tuple<string, byte[]>>> tickets = new Dictionary<int, List<Tuple<string, byte[]>>>();
         ulong nextPrid = 700001;
         decimal nextResultId = 880001;
         int nextPtid = 20001;
@@ -493,7 +494,7 @@ namespace StandIn
             var sw = new StringWriter();
             supportInfo.WriteXml(sw);
             int id;
-            lock (tickets) tickets[id = 4000 + tickets.Count + 1] = new List<string> { sw.ToString() };
+            lock (tickets) tickets[id = 4000 + tickets.Count + 1] = new List<Tuple<string, byte[]>> { Tuple.Create("SUPPORTINFO", Encoding.UTF8.GetBytes(sw.ToString())) };
             Log("SubmitSupportTicket2 from " + deviceName + " -> ticket " + id + ": " + sw);
             return Ok(id.ToString(CultureInfo.InvariantCulture));
         }
@@ -503,7 +504,7 @@ namespace StandIn
             lock (tickets)
             {
                 if (!tickets.TryGetValue(ticketID, out var docs)) throw new FaultException("Ticket " + ticketID + " does not exist.");
-                docs.Add(fileName);
+                docs.Add(Tuple.Create(fileName, document ?? new byte[0]));
             }
             Log("AttachSupportDoc ticket " + ticketID + " " + fileName + " " + (document?.Length ?? 0) + " bytes");
         }
@@ -677,9 +678,10 @@ namespace StandIn
 
         public string Summary()
         {
-            lock (charts) lock (devices)
+            lock (charts) lock (devices) lock (tickets)
                 return devices.Count + " device(s): " + string.Join("; ", devices.Values.Select(d => d.Id + " " + d.MachineId + " " + d.Name + " " + d.Status))
-                    + "\n" + charts.Count + " chart(s): " + string.Join("; ", charts.Values.Select(c => c.WebPrid + " from " + c.Device + (c.Finalized ? " finalized" : "") + (c.Closed ? " closed" : "") + " " + c.Images.Count + " image(s)"));
+                    + "\n" + charts.Count + " chart(s): " + string.Join("; ", charts.Values.Select(c => c.WebPrid + " from " + c.Device + (c.Finalized ? " finalized" : "") + (c.Closed ? " closed" : "") + " " + c.Images.Count + " image(s)"))
+                    + "\n" + tickets.Count + " ticket(s): " + string.Join("; ", tickets.Select(t => t.Key + " " + string.Join(", ", t.Value.Select(d => d.Item1 + " " + d.Item2.Length + " bytes"))));
         }
     }
 }
