@@ -32,6 +32,10 @@ namespace MeldaRelExample
             // Each run makes the database anew (meldaRel keeps a complete one, and its sample charts and imports would repeat).
             if (File.Exists(dbPath)) File.Delete(dbPath);
             Console.WriteLine("Database: " + dbPath);
+            // meldaRel downloads and extracts the NEMSIS files into the current folder: "work" beside the program, made anew too.
+            string work = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "work");
+            if (Directory.Exists(work)) Directory.Delete(work, true);
+            Directory.SetCurrentDirectory(Directory.CreateDirectory(work).FullName);
 
             Job("L1 open", () => comm.OpenConnection() ? "mobile server reachable (probe answered)" : throw comm.ConnectionException);
             Job("L1 verify user", () =>
@@ -52,7 +56,9 @@ namespace MeldaRelExample
                 string dir = AppDomain.CurrentDomain.BaseDirectory;
                 return "complete " + comm.IsDataBaseComplete(dbPath) + "; " + Scalar("SELECT COUNT(*) FROM sqlite_master WHERE type = 'table'") + " tables; "
                     + Scalar("SELECT 'users ' || (SELECT COUNT(*) FROM USERS) || ', services ' || (SELECT COUNT(*) FROM SERVICES) || ', FIPS codes ' || (SELECT COUNT(*) FROM TB_FIPS)")
-                    + "; documents " + string.Join(",", Files(dir, "refDocs")) + "; print " + string.Join(",", Files(dir, "print")) + "; templates " + string.Join(",", Files(dir, "Template"));
+                    + "; documents " + string.Join(",", Files(dir, "refDocs")) + "; print " + string.Join(",", Files(dir, "print")) + "; templates " + string.Join(",", Files(dir, "Template"))
+                    + "; NEMSIS files " + string.Join(",", Directory.GetFiles(".", "*", SearchOption.AllDirectories).Select(f => f.Substring(2)).OrderBy(f => f))
+                    + ", GNIS cities " + Scalar("SELECT COUNT(*) FROM TB_NEMSIS3_GNIS_CITY") + ", " + ExportStatus();
             });
             Job("L2 NEMSIS tables", () =>
             {
@@ -72,8 +78,10 @@ namespace MeldaRelExample
             Job("L3 configuration updates", () =>
             {
                 string before = Scalar("SELECT LastUpdate FROM mobiledb_info");
+                DateTime meta = File.GetLastWriteTime("metaDataSet.xml");
                 bool ok = comm.StartConfigurationUpdates(dbPath);
-                return "updated " + ok + "; LastUpdate " + before + " -> " + Scalar("SELECT LastUpdate FROM mobiledb_info") + ", schema script " + Scalar("SELECT NextScript FROM mobiledb_info");
+                return "updated " + ok + "; LastUpdate " + before + " -> " + Scalar("SELECT LastUpdate FROM mobiledb_info") + ", schema script " + Scalar("SELECT NextScript FROM mobiledb_info")
+                    + "; NEMSIS " + (File.GetLastWriteTime("metaDataSet.xml") == meta ? "nothing new (metaDataSet.xml kept)" : "metaDataSet.xml written again") + ", " + ExportStatus();
             });
             Job("L4 upload chart, close chart", () =>
             {
@@ -178,6 +186,12 @@ namespace MeldaRelExample
         static string Scalar(string sql)
         {
             return Convert.ToString(evteZaWindows.Database.DataAccessHelper.ExecuteScalar(db, sql));
+        }
+
+        /// <summary>meldaRel's latest NEMSIS download record: 1 when all of it succeeded.</summary>
+        static string ExportStatus()
+        {
+            return "export status " + Scalar("SELECT SUCCESS || ' at ' || UPDATE_TIME FROM MOBILE_EXPORT_STATUS ORDER BY rowid DESC LIMIT 1");
         }
 
         static string Rows(DataTable t, params string[] columns)
