@@ -126,6 +126,9 @@ namespace EMSWindows.Tests
             DataAccessHelper.ExecuteNonQuery(w.Db, "DELETE FROM V_NEMSIS3_STATE_ELEMENTS; UPDATE mobiledb_info SET NextTable = ''");
             Communications.ContinueConfigDownloadNEMSIS(w.Db);
             Assert.Equal("2", w.Scalar("SELECT COUNT(*) FROM V_NEMSIS3_STATE_ELEMENTS"));
+            var local = new MobileDatabaseSQLite(w.Db);
+            Assert.Equal(3, local.Lookup("TB_NEMSIS3_GNIS_CITY", "STATE_FIPS = '18'").Length);
+            Assert.NotNull(local.GetLastNEMSISSuccessfulUpdate(Assembly.GetEntryAssembly().GetName().Version));
         }
 
         [Fact]
@@ -199,7 +202,8 @@ namespace EMSWindows.Tests
             var info = new DataTable("SUPPORTINFO");
             info.Columns.Add("SUBJECT");
             info.Rows.Add("help");
-            Assert.True(Communications.SubmitSupportTicket(info, Encoding.UTF8.GetBytes("app"), Encoding.UTF8.GetBytes("comm")) > 4000);
+            int ticket = Communications.SubmitSupportTicket(info, Encoding.UTF8.GetBytes("app"), Encoding.UTF8.GetBytes("comm"));
+            Assert.Matches(ticket + @" SUPPORTINFO \d+ bytes, applicationErrorLog.txt 3 bytes, commErrorLog.txt 4 bytes", Summary);
         }
 
         [Fact]
