@@ -55,7 +55,10 @@ namespace EMSWindows.Tests
         public void S02_CodeTablesSyncAtStartAndOnForceCodetableSync()
         {
             world.WaitFor("[MobileServer] ContinueConfigurationUpdates2", 0);
+            int from = world.Count;
             Assert.Contains("Code Table sync done successfully", world.Command("ForceCodetableSync 1 5 g-s2 ADMIN c-2", "ForceCodetableSyncFromWS", "g-s2"));
+            // the update ran to its end: documents and templates written, then the NEMSIS check
+            Assert.Contains(world.Since(from), l => l.StartsWith("[MobileServer] GetNemsisFieldMeta"));
             // read from the installed mobile app's evteZaWindows.exe
             string version = FileVersionInfo.GetVersionInfo(Path.Combine(world.AppDir, "evteZaWindows.exe")).ProductVersion;
             Assert.Contains("MobileVersion:- : " + version, File.ReadAllText(Path.Combine(world.Dir, "svc", "Logs", "EMSWindows.log")));
