@@ -388,15 +388,21 @@ namespace meldaRel
                     bool publicInternet = false;
                     foreach (string site in publicSites)
                     {
-                        HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://" + site);
-                        request.Timeout = 8000;
-                        using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                        try
                         {
-                            if (response.StatusCode == HttpStatusCode.OK)
+                            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://" + site);
+                            request.Timeout = 8000;
+                            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                             {
-                                publicInternet = true;
+                                if (response.StatusCode == HttpStatusCode.OK)
+                                {
+                                    publicInternet = true;
+                                }
+                                response.Close();
                             }
-                            response.Close();
+                        }
+                        catch
+                        {
                         }
                     }
                     if (publicInternet)
@@ -592,7 +598,7 @@ namespace meldaRel
             }
             catch (Exception ev)
             {
-                if (mobileCADServer.State == CommunicationState.Faulted)
+                if (mobileCADServer != null && mobileCADServer.State == CommunicationState.Faulted)
                 {
                     CADEventArgs e = new CADEventArgs("The network disconnected from the Mobile server. " + ev.Message);
                     OnCommCADLost(e);
@@ -971,6 +977,7 @@ namespace meldaRel
             {
                 mobileServer.Abort();
                 LogManager.GetLogger(LogType.File).Error("Aborted during Configuration update", e);
+                return false;
             }
 
             if (returnValue.StatusCode != 0)
@@ -1571,7 +1578,7 @@ namespace meldaRel
         {
             DataTable dataTable = mobileServer.GetNemsisFieldMeta();
             Nullable<DateTime> localLastUpdate = mobileCEDB.GetLastNEMSISSuccessfulUpdate(null);
-            if (localLastUpdate != null && (dataTable.Rows.Count == 0 || !dataTable.Columns.Contains("XML")))
+            if (dataTable.Rows.Count == 0 || !dataTable.Columns.Contains("XML"))
             {
                 xml = null;
                 return false;
@@ -2172,11 +2179,17 @@ namespace meldaRel
                         foreach (DataColumn column in dt.Columns)
                         {
                             string colname = column.ColumnName;
+                            if (dt.Columns.Contains(colname + "_IMAGEPATH") && !Convert.IsDBNull(dr[column]))
+                            {
+                                filename = WriteImageToFilename((byte[])dr[column], dt.TableName + "_" + colname + (pagenum++).ToString() + ".png");
+                                SwapImageFromColumn(dr, colname + "_IMAGEPATH", filename);
+                            }
                         }
-                        has_binary = dt.Columns["DRAWING"];
                         break;
                     case "PR_BURNS_ANNOTATION":
-                        has_binary = dt.Columns["CONTENTS"];
+                        filename = WriteImageToFilename((byte[])dr["IMAGEDATA"], dt.TableName + pagenum++.ToString() + ".png");
+                        SwapImageFromColumn(dr, "IMAGEPATH", filename);
+                        has_binary = dt.Columns["IMAGEDATA"];
                         break;
                     default:
                         break;
@@ -3560,7 +3573,7 @@ namespace meldaRel
                 return Convert.ToInt32(GetRegistryValue(ScriptUpdateKey, false, connectionManager).ToString());
             else
             {
-                SetRegistryValue(DBProgressKey, "false", false, connectionManager);
+                SetRegistryValue(ScriptUpdateKey, "2", false, connectionManager);
                 return 2;
             }
 
@@ -3918,8 +3931,9 @@ namespace meldaRel
                     WriteLocalDocument(mobileServer.GetDocumentData(Convert.ToInt32(doc[0].ToString()), machineId, mobileCEDB.GetServiceID()).ReturnData);
                 }
             }
-            catch
+            catch (Exception e)
             {
+                throw new ComConfigurationException("Problem downloading documents. " + e.Message);
             }
         }
 

@@ -100,10 +100,10 @@ namespace meldaRel
               
 
             }
-            catch (FaultException ex)
+            catch (Exception ex)
             {
                 mobileService.Abort();
-                FaultException faultException = ex;
+                Exception faultException = ex;
                 // Rethrowing by variable resets the stack trace to this line.
                 throw faultException;
             }

@@ -32,7 +32,8 @@ namespace meldaRel {
         IConnectionManager _connectionManager;
 
         /// <summary>
-        /// The constructor reads and validates the chart, and ValidateChart may throw. The upload
+        /// The constructor reads and validates the chart, and ValidateChart may throw (the chart's
+        /// data set is then disposed). The upload
         /// size is measured once, here.
         /// </summary>
         public UploadHandler(ulong localprid, IConnectionManager connectionManager) : base() {
@@ -41,7 +42,13 @@ namespace meldaRel {
             uploadComplete = false;
             currentStatus = 0;
             mobileDS = new MobileDataSet(localprid, _connectionManager);
-            mobileDS.ValidateChart();
+            try {
+                mobileDS.ValidateChart();
+            }
+            catch {
+                mobileDS.Dispose();
+                throw;
+            }
             PRimageTables = mobileDS.GetImageTables();
             SetUploadSize(GetDataSet());
             UTCOffset = mobileDS.GetUTCOffset();
@@ -63,7 +70,7 @@ namespace meldaRel {
 
         public void Dispose() {
             try {
-                this.imageTable.Dispose();
+                this.imageTable?.Dispose();
                 mobileDS.Dispose();
             }
             catch { }

@@ -188,11 +188,9 @@ namespace EMSWindowsBusinessLayer
         {
             try
             {
-                // Fixed positions: skips the first 17 characters and takes the next 4, e.g. a
-                // 17-character prefix followed by "8085/..." gives "8085". A 5-digit or 3-digit
-                // port is cut or runs into the next character. A null or too-short URL throws,
-                // which is logged and turned into "".
-                return URL.Remove(0, 17).Substring(0, 4);
+                // The port of the URL, e.g. "8085" for "http://localhost:8085/". A null or
+                // malformed URL throws, which is logged and turned into "".
+                return new Uri(URL).Port.ToString();
             }
             catch (Exception ex)
             {

@@ -211,8 +211,9 @@ namespace EMSWindowsDataAccess
             {
                 return meldaRel.Communications.StartConfigurationUpdates(this.connectionManager);
             }
-            catch
+            catch (Exception ex)
             {
+                EMSWindowsCommon.Log4Net.Singleton.GetObject(typeof(Communications)).Fatal("EMSWindowsDataLayer", "StartConfigurationUpdates", ex.ToString());
                 return false;
             }
         }

@@ -304,7 +304,7 @@ namespace EMSWindowsDataAccess
                 DataSet dsPtid = new DataSet();
                 dsPtid = _objcommon.GetData(LookUpQuery.ResourceManager.GetString("PatientId"), lstdbparam);
                 int ptid = 0;
-                if (dsPtid != null)
+                if (dsPtid != null && dsPtid.Tables[0].Rows.Count > 0)
                 {
                     int.TryParse(dsPtid.Tables[0].Rows[0]["PTID"].ToString(), out ptid);
                 }
@@ -467,7 +467,7 @@ namespace EMSWindowsDataAccess
                 }
                 else
                 {
-                    objHubService.Response = "{Config:[" + JsonConvert.SerializeObject(obj) + "]}";
+                    objHubService.Response = "{\"Config\":[" + JsonConvert.SerializeObject(obj) + "]}";
                     _objExceptionMessage.Response = Messages.ResourceManager.GetString("NoPatients");
                     /*Added to set Sucess Flags
                       * means request type as success*/

@@ -182,7 +182,7 @@ namespace EMSWindowsDataAccess {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to SELECT	PH.FIRSTNAME || &apos;  &apos;  || PH.LASTNAME AS PATIENTNAME FROM PATIENT P 	INNER JOIN (select * from PATIENTHISTORY) PH               On P.PRID = PH.PRID and ph.patienthistorid in (select max(patienthistorid) from patienthistory)                         WHERE P.PRID   = @PRID.
+        ///   Looks up a localized string similar to SELECT	PH.FIRSTNAME || &apos;  &apos;  || PH.LASTNAME AS PATIENTNAME FROM PATIENT P 	INNER JOIN (select * from PATIENTHISTORY) PH               On P.PRID = PH.PRID and ph.patienthistorid in (select max(patienthistorid) from patienthistory where prid = P.PRID)                         WHERE P.PRID   = @PRID.
         /// </summary>
         internal static string GetPatientName {
             get {
@@ -218,7 +218,7 @@ namespace EMSWindowsDataAccess {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to INSERT INTO CONNLOGDETAILS        (        DEVICEID        ,SERVICEID        ,COMMANDID        ,MESSAGE        )        VALUES        (        @DEVICEID        ,@SERVICEID        ,@COMMANDID        ,@MESSAGE        );.
+        ///   Looks up a localized string similar to INSERT INTO ASSIGNROOM        (        PRID        ,ID        ,PATIENTID        ,PROVIDERID        ,PROVIDERNAME        ,PROVIDERROLE        ,TRANSFERTOROOMID        ,TRANSFERTOROOM        ,TRANSFERTOSTATUS        ,TRANSFERTOCOMMENTS        ,TRANSFERTOUSERID        ,TRANSFERFROMROOMID        ,TRANSFERFROMROOM        ,TRANSFERFROMSTATUS        ,TRANSFERFROMCOMMENTS        ,TRANSFERFROMUSERID        ,RESPONSE        ,COMMENTS        ,INSERT_USERID        ,INSERT_DATE        ,UPDATE_USERID        ,UPDATE_DATE        )        VALUES        (        @PRID        ,@ID        ,@PATIENTID        ,@PROVIDERID        ,@PROVIDERNAME        ,@PROVIDERROLE        ,@TRANSFERTOROOMID        ,@TRANSFERTOROOM        ,@TRANSFERTOSTATUS        ,@TRANSFERTOCOMMENTS        ,@TRANSFERTOUSERID        ,@TRANSFERFROMROOMID        ,@TRANSFERFROMROOM        ,@TRANSFERFROMSTATUS        ,@TRANSFERFROMCOMMENTS        ,@TRANSFERFROMUSERID        ,@RESPONSE        ,@COMMENTS        ,@INSERT_USERID        ,@INSERT_DATE        ,@UPDATE_USERID        ,@UPDATE_DATE        );.
         /// </summary>
         internal static string InsertAssignRoom {
             get {
@@ -326,7 +326,7 @@ namespace EMSWindowsDataAccess {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to SELECT * FROM NOTIFICATIONDETAILS AND NOTIFICATIONSTATUS =@NOTIFICATIONSTATUS.
+        ///   Looks up a localized string similar to SELECT * FROM NOTIFICATIONDETAILS WHERE NOTIFICATIONSTATUS =@NOTIFICATIONSTATUS.
         /// </summary>
         internal static string SelectServiceCommands {
             get {

@@ -186,7 +186,7 @@ namespace EMSWindowsService
 
         protected override void OnStop()
         {
-            this.SignalR.Dispose();
+            this.SignalR?.Dispose();
 
             tmrInterval.Stop();
         }
@@ -311,6 +311,9 @@ namespace EMSWindowsService
             try
             {
                 bool startrespnse = false;
+
+                // the connection of the previous attempt is released before a new one is made
+                connection?.Dispose();
 
                 //create connection to target server
                 connection = new HubConnection(_strSignalRURL, "DeviceID=" + objBALSettings.GetDeviceId());
@@ -819,7 +822,7 @@ namespace EMSWindowsService
                 {
 
                     _hub.Invoke("ForceChartUploadFromWS", new string[] {string.Empty,string.Empty,DeviceId.ToSafeUpperString(),
-                                "No database found, hence request aborted.",GUID,UserName.ToSafeUpperString(),ServiceId,objHubService.ConnectionID});
+                                "No database found, hence request aborted.",GUID,UserName.ToSafeUpperString(),ServiceId,ConnectionID});
                 }
             }
             catch (Exception exp)
@@ -827,7 +830,7 @@ namespace EMSWindowsService
                 logservice.Fatal("EMSWindowsService", "ForceChartUpload", exp.ToString());
 
                 _hub.Invoke("ForceChartUploadFromWS", new string[] {string.Join("*", lstchartstatus), string.Join("*", openChartStatus),DeviceId.ToSafeUpperString(),objExceptionMessage.CustomMessage??"",
-                                GUID,UserName.ToSafeUpperString(),ServiceId,objHubService.ConnectionID});
+                                GUID,UserName.ToSafeUpperString(),ServiceId,ConnectionID});
             }
         }
 
@@ -899,7 +902,7 @@ namespace EMSWindowsService
                 else
                 {
                     _hub.Invoke("ForceChartUploadFromWS", new string[] {chartstatus,string.Empty,DeviceId.ToSafeUpperString(),
-                                "No database found,hence requested aborted.",GUID,UserName.ToSafeUpperString(),ServiceId});
+                                "No database found,hence requested aborted.",GUID,UserName.ToSafeUpperString(),ServiceId,ConnectionID});
                 }
             }
             catch (Exception exp)
@@ -1067,9 +1070,9 @@ namespace EMSWindowsService
                 {
                     logservice.Fatal("EMSWindowsService", "ForceCodetableSync", "No Database found, hence request aborted.");
 
-                    if (DeviceId.ToSafeUpperString() == objBALSettings.GetDeviceIddbOrCnfg().ToSafeString() && ServiceId.ToSafeUpperString() == objBALSettings.GetServiceIddbOrCnfg().ToSafeString())
+                    if (DeviceId.ToSafeUpperString() == objBALSettings.GetDeviceIddbOrCnfg().ToSafeUpperString() && ServiceId.ToSafeUpperString() == objBALSettings.GetServiceIddbOrCnfg().ToSafeUpperString())
                     {
-                        _hub.Invoke("ForceCodetableSyncFromWS", new string[] {objHubService.DeviceId.ToSafeUpperString(),objHubService.ServiceId.ToSafeUpperString(),
+                        _hub.Invoke("ForceCodetableSyncFromWS", new string[] {DeviceId.ToSafeUpperString(),ServiceId.ToSafeUpperString(),
                                 "No Database found, hence request aborted.","",UserName.ToSafeUpperString(),GUID,ConnectionID});
                     }
                 }
@@ -1436,7 +1439,7 @@ namespace EMSWindowsService
                 {
 
                     _hub.Invoke("ForceChartPartialUploadFromWS", new string[] {string.Empty,DeviceId.ToSafeUpperString(),
-                                "No database found, request aborted.",GUID,UserName.ToSafeUpperString(),ServiceId, objHubService.ConnectionID});
+                                "No database found, request aborted.",GUID,UserName.ToSafeUpperString(),ServiceId, ConnectionID});
                 }
             }
             catch (Exception exp)
@@ -1444,7 +1447,7 @@ namespace EMSWindowsService
                 logservice.Fatal("EMSWindowsService", "ForceChartPartialUpload", exp.ToString());
 
                 _hub.Invoke("ForceChartPartialUploadFromWS", new string[] {ChartId,DeviceId.ToSafeUpperString(),exp.Message??"",
-                                GUID,UserName.ToSafeUpperString(),ServiceId, objHubService.ConnectionID});
+                                GUID,UserName.ToSafeUpperString(),ServiceId, ConnectionID});
             }
         }
 
@@ -2260,7 +2263,7 @@ namespace EMSWindowsService
                             foreach (string str in result)
                             {
                                 objExceptionMessage = objBALCharts.PartialUploadCharts(Convert.ToInt32(str), objserv.DeviceId, objserv.ServiceId, objserv.UserName, out responsepartial);
-                                objHubService.Response = responsepartial;
+                                objserv.Response = responsepartial;
                                 session = session + str + ",";
                                 chartstatus = chartstatus + "*" + str;
                             }

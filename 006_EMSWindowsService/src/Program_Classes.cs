@@ -100,8 +100,7 @@ namespace EMSWindowsService
 
         protected override void OnBeforeInstall(System.Collections.IDictionary savedState)
         {
-            // Any failure here rolls the install back rather than letting the error reach the
-            // install tool.
+            // Any failure here rolls the install back, and the error reaches the install tool.
             try
             {
                 base.OnBeforeInstall(savedState);
@@ -110,6 +109,7 @@ namespace EMSWindowsService
             catch (Exception)
             {
                 base.Rollback(savedState);
+                throw;
             }
         }
 
@@ -137,6 +137,7 @@ namespace EMSWindowsService
             catch (Exception)
             {
                 base.Rollback(savedState);
+                throw;
             }
         }
 

@@ -113,6 +113,34 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
+        public void LookUpQueriesUseTheirOwnTablesAndRows()
+        {
+            Sql("CREATE TABLE PATIENT (PRID INTEGER, PATIENTID INTEGER); INSERT INTO PATIENT VALUES (1, 11), (2, 12);" +
+                "CREATE TABLE PATIENTHISTORY (PATIENTHISTORID INTEGER, PRID INTEGER, FIRSTNAME TEXT, LASTNAME TEXT); INSERT INTO PATIENTHISTORY VALUES (1, 1, 'ANN', 'OLD'), (2, 1, 'ANN', 'LEE'), (3, 2, 'BOB', 'RAY');" +
+                "CREATE TABLE ASSIGNROOM (PRID INTEGER, ID, PATIENTID, PROVIDERID, PROVIDERNAME, PROVIDERROLE, TRANSFERTOROOMID, TRANSFERTOROOM, TRANSFERTOSTATUS, TRANSFERTOCOMMENTS, TRANSFERTOUSERID," +
+                " TRANSFERFROMROOMID, TRANSFERFROMROOM, TRANSFERFROMSTATUS, TRANSFERFROMCOMMENTS, TRANSFERFROMUSERID, RESPONSE, COMMENTS, INSERT_USERID, INSERT_DATE, UPDATE_USERID, UPDATE_DATE);" +
+                "INSERT INTO NOTIFICATIONDETAILS (GUID, NOTIFICATIONSTATUS) VALUES ('g-5', 'OPEN')");
+            // the newest history row of this patient, not of the whole table
+            Assert.Equal("ANN  LEE", dal.GetPatientName("1"));
+            var queries = new System.Resources.ResourceManager("EMSWindowsDataAccess.LookUpQuery", typeof(DALSettings).Assembly);
+            using (DbConnection conn = cm.OpenConnection())
+            using (DbCommand cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = queries.GetString("SelectServiceCommands");
+                cmd.Parameters.Add(new System.Data.SQLite.SQLiteParameter("@NOTIFICATIONSTATUS", "OPEN"));
+                using (DbDataReader pending = cmd.ExecuteReader())
+                    Assert.True(pending.Read() && pending["GUID"].Equals("g-5"));
+                cmd.CommandText = queries.GetString("InsertAssignRoom");
+                cmd.Parameters.Clear();
+                foreach (System.Text.RegularExpressions.Match name in System.Text.RegularExpressions.Regex.Matches(cmd.CommandText, "@\\w+"))
+                    cmd.Parameters.Add(new System.Data.SQLite.SQLiteParameter(name.Value, name.Value));
+                cmd.ExecuteNonQuery();
+                cmd.CommandText = "SELECT PRID || TRANSFERTOROOM FROM ASSIGNROOM";
+                Assert.Equal("@PRID@TRANSFERTOROOM", cmd.ExecuteScalar());
+            }
+        }
+
+        [Fact]
         public void ADeletedDatabaseIsNotMadeAgainByAQuery()
         {
             dal.DeleteDatabase("7", out HubService deleted);

@@ -140,6 +140,35 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
+        public void L3_FirstNemsisSetupWithoutFieldMetaOnTheServerSucceeds()
+        {
+            var nemsis = (JObject)w.Mobile.GetType().GetField("nemsis", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(w.Mobile);
+            JToken meta = nemsis["FIELDMETA"];
+            nemsis.Remove("FIELDMETA");
+            try
+            {
+                DataAccessHelper.ExecuteNonQuery(w.Db, "DELETE FROM MOBILE_EXPORT_STATUS");
+                Assert.True(Communications.StartConfigurationUpdates(w.Db));
+                Assert.NotNull(new MobileDatabaseSQLite(w.Db).GetLastNEMSISSuccessfulUpdate(null));
+            }
+            finally { nemsis["FIELDMETA"] = meta; }
+        }
+
+        [Fact]
+        public void L3_AnUpdateThatFailsAfterTheServerAnsweredIsReportedAsFailed()
+        {
+            // a device folder without Template\: the print templates cannot be written
+            string dir = AppDomain.CurrentDomain.BaseDirectory, templates = Path.Combine(dir, "Template");
+            File.Delete(Path.Combine(dir, "templatecomplete.xsl"));
+            Directory.Move(templates, templates + ".away");
+            try
+            {
+                Assert.False(Communications.StartConfigurationUpdates(w.Db));
+            }
+            finally { Directory.Move(templates + ".away", templates); }
+        }
+
+        [Fact]
         public void L4_UploadAndCloseChart()
         {
             int prid = w.Chart("UPLOAD", true);
@@ -158,6 +187,13 @@ namespace EMSWindows.Tests
             Assert.Contains("Patient Care Report " + prid, html);
             Assert.Contains("PRINTED, ANN", html);
             Assert.Equal("PRINTED", Communications.GetXMLDocument((ulong)prid, w.Db).SelectSingleNode("/PCR/PT_MAIN/LAST_NAME").InnerText);
+            // exam drawing and burn annotation images are written to the print folder
+            DataAccessHelper.ExecuteNonQuery(w.Db, $"INSERT INTO PR_EXAM_DRAWING (ID, PRID, IMAGEDATA_TOP) VALUES ({prid}, {prid}, X'0A0B')");
+            DataAccessHelper.ExecuteNonQuery(w.Db, $"INSERT INTO PR_BURNS_ANNOTATION (ID, PRID, IMAGEDATA) VALUES ({prid}, {prid}, X'0C0D')");
+            Communications.PrintChart((ulong)prid, w.Db);
+            string print = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "print");
+            Assert.Equal(new byte[] { 10, 11 }, File.ReadAllBytes(Assert.Single(Directory.GetFiles(print, "PR_EXAM_DRAWING_IMAGEDATA_TOP*.png"))));
+            Assert.Equal(new byte[] { 12, 13 }, File.ReadAllBytes(Assert.Single(Directory.GetFiles(print, "PR_BURNS_ANNOTATION*.png"))));
         }
 
         [Fact]

@@ -122,7 +122,9 @@ namespace EMSWindows.Tests
         [Fact]
         public void S13_GetAllPatientsListsTheLocalPatients()
         {
-            Assert.Contains("SMITH", world.Command("GetAllPatients 1 g-s13 ADMIN 5 c-13", "getAllPatientsFromWS", "g-s13"));
+            string reply = world.Command("GetAllPatients 1 g-s13 ADMIN 5 c-13", "getAllPatientsFromWS", "g-s13");
+            Assert.Contains("SMITH", reply);
+            Assert.Contains("WSPortNo\\\":\\\"29085\\\"", reply);
         }
 
         [Fact]
@@ -164,6 +166,9 @@ namespace EMSWindows.Tests
             Assert.Contains("[\"1\",\"True\",\"\"", world.Command("DeleteDatabase 1 g-s9 ADMIN 5 c-9", "DeleteDatabaseFromWS", "g-s9"));
             Assert.False(File.Exists(world.DbPath));
             Assert.Contains("No Database found, hence request aborted.", world.Command("GetAllPatients 1 g-s9b ADMIN 5 c-9", "getAllPatientsFromWS", "g-s9b"));
+            // the replies without a database carry this request's ids
+            Assert.Contains("[\"1\",\"5\",\"No Database found", world.Command("ForceCodetableSync 1 5 g-s9c ADMIN c-9c", "ForceCodetableSyncFromWS", "g-s9c"));
+            world.Command("ForceChartUpload 2 \"\" 1|c-9d g-s9d ADMIN 5 TRUE|OK", "ForceChartUploadFromWS", "\"c-9d\"");
         }
 
         [Fact]

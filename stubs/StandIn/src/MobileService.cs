@@ -654,6 +654,8 @@ namespace StandIn
         public DataTable GetNemsisFieldMeta()
         {
             JObject meta = (JObject)nemsis["FIELDMETA"];
+            if (meta == null)   // a server without field meta answers no rows
+                return Store.ToTable("NEMSIS_META", new JObject[0], "XML", "TS");
             Log("GetNemsisFieldMeta -> " + meta["FILE"] + " of " + meta["TS"]);
             string xml = File.ReadAllText(Path.Combine(store.DataDir, "nemsis", (string)meta["FILE"]));
             return Store.ToTable("NEMSIS_META", new[] { new JObject { ["XML"] = xml, ["TS"] = meta["TS"] } }, "XML", "TS");
