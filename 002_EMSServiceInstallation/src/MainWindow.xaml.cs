@@ -55,7 +55,7 @@ namespace EMSServiceInstallation
         int intSignalRMsgURL = 0;
 
         private static readonly ILog _installLogger = evteZaWindows.Common.Logger.LogManager.GetLogger(LogType.InstallationLog);
-        readonly IConnectionManager ConnectionManager;
+        IConnectionManager ConnectionManager;
         private static readonly Regex naturalPattern = new Regex("[^0-9A-Za-z]");
 
         string strGetInstallPathMobileApp = string.Empty;
@@ -87,7 +87,7 @@ namespace EMSServiceInstallation
 
             InitializeComponent();
             InitializeControls();
-            ConnectionManager = OpenLocalDBConnection();
+            ConnectionManager = OpenLocalDBConnection(ConfigurationManager.AppSettings.Get("DatabasePath"));
 
             // Handlers are attached after the connection is opened. If that throws, the window is
             // never built.
@@ -250,7 +250,17 @@ namespace EMSServiceInstallation
             #endregion
 
             // The service's config is written before InstallUtil starts the service, which reads it once.
-            UpdateConfigurationDetails(txtServiceInstallerpath.Text + txtServiceName.Text);
+            // If it cannot be written, the service is not installed and the page is usable again.
+            if (!UpdateConfigurationDetails(txtServiceInstallerpath.Text + txtServiceName.Text))
+            {
+                progressBar.Visibility = Visibility.Hidden;
+                lblProgressMsg.Visibility = Visibility.Hidden;
+                btnServiceInstaller.IsEnabled = true;
+                btnBack.IsEnabled = true;
+                btnCancel.IsEnabled = true;
+                lblErrorMsg.Content = "Sorry! Error occured while installation, please contact admin";
+                return;
+            }
 
             // The target path is built the same way as in CopyInstallerSoftware: installer folder,
             // then service name, then the installer file name. The folder path ends in '\' when it
@@ -275,17 +285,21 @@ namespace EMSServiceInstallation
                 string keyPath = Convert.ToString(txtGetUnInstallPath.Text);
 
                 // Get installation path of mobile application
-                RegistryKey currentKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                RegistryKey ics = currentKey.OpenSubKey(keyPath, false);
-                foreach (string productCode in ics.GetSubKeyNames())
+                using (RegistryKey currentKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                using (RegistryKey ics = currentKey.OpenSubKey(keyPath, false))
                 {
-                    RegistryKey applicationKey = ics.OpenSubKey(productCode + "\\InstallProperties");
-                    // Each product subkey is matched by its InstallProperties DisplayName,
-                    // compared case-insensitively. When several match, the last one wins.
-                    if (applicationKey != null && string.Equals(Convert.ToString(applicationKey.GetValue(DISPLAYNAME)), SERVICENAME, StringComparison.CurrentCultureIgnoreCase))
+                    foreach (string productCode in ics.GetSubKeyNames())
                     {
-                        //locate installation path in windows installer registry
-                        installPath = Convert.ToString(applicationKey.GetValue("InstallLocation"));
+                        using (RegistryKey applicationKey = ics.OpenSubKey(productCode + "\\InstallProperties"))
+                        {
+                            // Each product subkey is matched by its InstallProperties DisplayName,
+                            // compared case-insensitively. When several match, the last one wins.
+                            if (applicationKey != null && string.Equals(Convert.ToString(applicationKey.GetValue(DISPLAYNAME)), SERVICENAME, StringComparison.CurrentCultureIgnoreCase))
+                            {
+                                //locate installation path in windows installer registry
+                                installPath = Convert.ToString(applicationKey.GetValue("InstallLocation"));
+                            }
+                        }
                     }
                 }
 
@@ -385,11 +399,12 @@ namespace EMSServiceInstallation
                 #region Config file process -2
                 _installLogger.Info("CopyInstallerSoftware : Start to read system root directory process -2");
 
-                // The database is looked up in the folder from the Database Path box. The
-                // connection itself was opened from the configured path when the window was
-                // created.
+                // The database is looked up in the folder from the Database Path box, and the ids
+                // are read from it: that is the database written into the service's config.
                 if (CheckForEMSChartsDatabase())
                 {
+                    ConnectionManager = OpenLocalDBConnection(txtDatabasePath.Text);
+
                     // A failed service-id query yields null and an error message, not an
                     // exception. The config reader then shows its placeholder text.
                     string strServiceID = GetValueFromDatabase(GETSERVICEID);
@@ -513,15 +528,17 @@ namespace EMSServiceInstallation
 
                 InstallProcess.Start();
                 InstallProcess.BeginOutputReadLine();
+                // The error output is read too, so a full error pipe cannot block the utility.
+                InstallProcess.BeginErrorReadLine();
                 InstallProcess.WaitForExit();
 
                 if (InstallProcess.HasExited)
                 {
                     _installLogger.Info("BcLoad_DoWork : executed installation command process -4");
 
-                    // Install output containing the rollback success line is treated as a failed
-                    // install; any other exit counts as a pass. The exit code is not consulted.
-                    if (output.ToString().Contains("The Rollback phase completed successfully."))
+                    // A nonzero exit code or install output containing the rollback success line
+                    // is treated as a failed install; any other exit counts as a pass.
+                    if (InstallProcess.ExitCode != 0 || output.ToString().Contains("The Rollback phase completed successfully."))
                     {
                         e.Result = "Fails";
                     }
@@ -534,10 +551,14 @@ namespace EMSServiceInstallation
             catch (Exception ex)
             {
                 // UI updates from this worker thread have to be marshalled to the dispatcher.
+                // Install, Back and Cancel are enabled again, as on a failed install.
                 Dispatcher.Invoke(new Action(() =>
                 {
                     lblErrorMsg.Content = "Sorry! Error occured while installation, please contact admin";
                     btnServiceInsAgain.Visibility = Visibility.Hidden;
+                    btnServiceInstaller.IsEnabled = true;
+                    btnCancel.IsEnabled = true;
+                    btnBack.IsEnabled = true;
                 }));
                 _installLogger.Error("BcLoad_DoWork : " + ex.ToString());
             }
@@ -573,7 +594,7 @@ namespace EMSServiceInstallation
                     #region Installation completed successfully
                     // The application's config is written, then the port list. RemoveDatafromTextBox
                     // must come after both because they read the text boxes it clears.
-                    UpdateConfig_MobileApplication();
+                    bool mobileAppConfigUpdated = UpdateConfig_MobileApplication();
 
                     // update latest port no range
                     UpdateConfigFileValue("strSignalRMessURLPort", glSignalRMessURLPortNumber);
@@ -582,7 +603,9 @@ namespace EMSServiceInstallation
                     RemoveDatafromTextBox();
 
                     lblProgressMsg.Visibility = Visibility.Hidden;
-                    OnSuccessfulInstallation("The installation completed successfully");
+                    // The service is installed either way; a failed write of the application's config
+                    // is shown in place of the success message.
+                    OnSuccessfulInstallation(mobileAppConfigUpdated ? "The installation completed successfully" : "The service was installed, but the application's config could not be updated, please contact admin");
                     #endregion
                 }
             }
@@ -753,7 +776,7 @@ namespace EMSServiceInstallation
         /// <summary>
         /// Update Config File of emsChartsWindowsService on specified location
         /// </summary>
-        private void UpdateConfigurationDetails(string appConfigPath)
+        private bool UpdateConfigurationDetails(string appConfigPath)
         {
             try
             {
@@ -843,13 +866,15 @@ namespace EMSServiceInstallation
             catch (Exception ex)
             {
                 _installLogger.Error("UpdateConfigurationDetails : error during write config file : " + ex.ToString());
+                return false;
             }
+            return true;
         }
 
         /// <summary>
         /// Update Service name on mobile application exe.Config file after successful installation
         /// </summary>
-        private void UpdateConfig_MobileApplication()
+        private bool UpdateConfig_MobileApplication()
         {
             try
             {
@@ -921,7 +946,9 @@ namespace EMSServiceInstallation
             catch (Exception ex)
             {
                 _installLogger.Error("UpdateConfig_MobileApplication : error during re - write config file : " + ex.ToString());
+                return false;
             }
+            return true;
         }
 
         /// <summary>
@@ -1293,9 +1320,9 @@ namespace EMSServiceInstallation
         {
             ArrayList arr = arrList;
 
-            // Sort and Reverse work in place on the caller's list. The comparison is default
-            // object ordering on strings, not numeric ordering.
-            arr.Sort();
+            // Sort and Reverse work in place on the caller's list. The entries are compared as
+            // numbers, so 10000 sorts above 9000; an empty entry sorts lowest.
+            arr.Sort(Comparer<string>.Create((a, b) => (a == "" ? -1 : Convert.ToInt32(a)).CompareTo(b == "" ? -1 : Convert.ToInt32(b))));
             arr.Reverse();
             object objvalue = arr[0];
             // An empty string sorts lowest, so it reaches index 0 only when every entry is empty,
@@ -1627,11 +1654,11 @@ namespace EMSServiceInstallation
         }
 
         #region Misc Helper Methods
-        public IConnectionManager OpenLocalDBConnection()
+        public IConnectionManager OpenLocalDBConnection(string databasePath)
         {
-            // The connection uses the path from this executable's settings, not the path typed in
-            // the wizard.
-            string dbPath = ConfigurationManager.AppSettings.Get("DatabasePath") + PATHSLASH + "evteZaWindows.db";
+            // The window opens it from the path in this executable's settings; the wizard opens it
+            // again from the path the user selected.
+            string dbPath = databasePath + PATHSLASH + "evteZaWindows.db";
 
             if (string.IsNullOrWhiteSpace(dbPath))
                 throw new ConfigurationErrorsException("databasePath is missing");
