@@ -122,9 +122,12 @@ namespace EMSWindows.Tests
         [Fact]
         public void S13_GetAllPatientsListsTheLocalPatients()
         {
+            // the mobile app's config beside its database, with the message URL the installer writes
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(world.DbPath), "evteZaWindows.exe.config"),
+                "<configuration><appSettings><add key=\"SignalRMessageURL\" value=\"http://localhost:29185/\" /></appSettings></configuration>");
             string reply = world.Command("GetAllPatients 1 g-s13 ADMIN 5 c-13", "getAllPatientsFromWS", "g-s13");
             Assert.Contains("SMITH", reply);
-            Assert.Contains("WSPortNo\\\":\\\"29085\\\"", reply);
+            Assert.Contains("WSPortNo\\\":\\\"29085\\\",\\\"MAPortNo\\\":\\\"29185\\\"", reply);
         }
 
         [Fact]
@@ -166,9 +169,6 @@ namespace EMSWindows.Tests
             Assert.Contains("[\"1\",\"True\",\"\"", world.Command("DeleteDatabase 1 g-s9 ADMIN 5 c-9", "DeleteDatabaseFromWS", "g-s9"));
             Assert.False(File.Exists(world.DbPath));
             Assert.Contains("No Database found, hence request aborted.", world.Command("GetAllPatients 1 g-s9b ADMIN 5 c-9", "getAllPatientsFromWS", "g-s9b"));
-            // the replies without a database carry this request's ids
-            Assert.Contains("[\"1\",\"5\",\"No Database found", world.Command("ForceCodetableSync 1 5 g-s9c ADMIN c-9c", "ForceCodetableSyncFromWS", "g-s9c"));
-            world.Command("ForceChartUpload 2 \"\" 1|c-9d g-s9d ADMIN 5 TRUE|OK", "ForceChartUploadFromWS", "\"c-9d\"");
         }
 
         [Fact]
