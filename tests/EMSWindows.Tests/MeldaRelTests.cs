@@ -52,7 +52,7 @@ namespace EMSWindows.Tests
             }
 
             public GenericReturnType CloseChart(string u, byte[] p, long prid, long s, string d) { throw new NotSupportedException(); }
-            public GenericReturnType GetPatientDetails2(int s, string l, string f, DateTime dob, string ssn, string d) { throw new NotSupportedException(); }
+            public GenericReturnType GetPatientDetails2(int s, string l, string f, DateTime dob, string ssn, string d) { return new GenericReturnType { StatusCode = server.ErrorStatus, StatusMessage = "refused" }; }
             public GenericReturnType GetPatientInfo2(int s, int ptid, string d) { throw new NotSupportedException(); }
             public GenericReturnType GetPatientDataSet2(int s, int ptid, int u, string d, string v) { throw new NotSupportedException(); }
             public GenericReturnType FillLocalSqliteSchemaByVersion(string d, string v) { throw new NotSupportedException(); }
@@ -103,6 +103,8 @@ namespace EMSWindows.Tests
             var e = Assert.Throws<ComConfigurationException>(() => service.GetCAD_Summary(7));
             Assert.Equal("refused", e.Message);
             Assert.Equal(1, server.Aborts);
+            Assert.Throws<ComConfigurationException>(() => service.GetPatientDetails2(7, "DOE", "JOHN", DateTime.Today, "", "D1"));
+            Assert.Equal(2, server.Aborts);
         }
     }
 }
