@@ -36,7 +36,7 @@ namespace EMSWindows.Tests
             Dir = Path.Combine(Path.GetTempPath(), "ems-world-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             DbPath = Path.Combine(Dir, "db", "evteZaWindows.db");
             AppDir = Path.Combine(Dir, "app");
-            Copy(Path.Combine(Root, "006_EMSWindowsService", "bin", config, "net48"), Path.Combine(Dir, "svc"), "EMSWindowsService.exe.config");
+            Copy(Path.Combine(Root, "EMSWindowsService", "bin", config, "net48"), Path.Combine(Dir, "svc"), "EMSWindowsService.exe.config");
             Copy(Path.Combine(Root, "examples", "MeldaRelExample", "bin", config, "net48"), Path.Combine(Dir, "ex"), "MeldaRelExample.exe.config");
             try
             {
