@@ -79,11 +79,10 @@ namespace EMSWindowsBusinessLayer
             try
             {
                 _logservice.Info("BALcharts:getAllPatients");
-                SendConfigDetails _objSendConfigDetails = new SendConfigDetails();
                 // Configuration is gathered on every call and passed to the data layer;
                 // GetConfigrationDetails never throws, so a configuration failure arrives here as
                 // a filled ErrorMessage rather than an exception.
-                _objSendConfigDetails = GetConfigrationDetails();
+                SendConfigDetails _objSendConfigDetails = GetConfigrationDetails();
                 return _objDALCharts.getAllPatients(DeviceId, ServiceId, out objHubService, _objSendConfigDetails);
             }
             catch (Exception ex)
