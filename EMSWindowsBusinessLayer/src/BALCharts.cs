@@ -106,9 +106,9 @@ namespace EMSWindowsBusinessLayer
                 _objExceptionMessage.Message = ex.Message;
                 _objExceptionMessage.MethodName = "BALCharts:NoOfChartsOnDevice";
                 _objExceptionMessage.ProjectName = "EMSWindowsBusinessLayer";
-                // Unlike the other members, this failure goes through ErrorLog_1 with method and
+                // Unlike the other members, this failure goes through ErrorLog with method and
                 // project names set on the shared ExceptionMessage instead of the log4net service.
-                ErrorLog_1.WriteErrorLog(_objExceptionMessage);
+                ErrorLog.WriteErrorLog(_objExceptionMessage);
                 throw ex;
             }
         }
@@ -124,7 +124,7 @@ namespace EMSWindowsBusinessLayer
                 _objExceptionMessage.Message = ex.Message;
                 _objExceptionMessage.MethodName = "BALCharts:CurrentLogIn";
                 _objExceptionMessage.ProjectName = "EMSWindowsBusinessLayer";
-                ErrorLog_1.WriteErrorLog(_objExceptionMessage);
+                ErrorLog.WriteErrorLog(_objExceptionMessage);
                 throw ex;
             }
         }

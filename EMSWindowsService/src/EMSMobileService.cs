@@ -281,7 +281,7 @@ namespace EMSWindowsService
             {
                 tmrIntervalForReconncet.Start();
                 objExceptionMessage.Message = "ConnectionState.Disconnected";
-                ErrorLog_1.WriteErrorLog(objExceptionMessage);
+                ErrorLog.WriteErrorLog(objExceptionMessage);
 
                 if (Common.CheckForEvteZaDatabase())
                 {
@@ -291,7 +291,7 @@ namespace EMSWindowsService
             else if (state.NewState == ConnectionState.Connected)
             {
                 objExceptionMessage.Message = "ConnectionState.Connected";
-                ErrorLog_1.WriteErrorLog(objExceptionMessage);
+                ErrorLog.WriteErrorLog(objExceptionMessage);
             }
         }
 

@@ -53,7 +53,7 @@ namespace EMSWindows.Tests
         {
             string run = System.Guid.NewGuid().ToString("N");
             Singleton.GetObject(typeof(CommonTests)).Fatal("Tests", "Log", "fatal-" + run);
-            ErrorLog_1.WriteErrorLog(new EMSWindowsPropertyLayer.ExceptionMessage { Message = "ConnectionState.Connected " + run });
+            ErrorLog.WriteErrorLog(new EMSWindowsPropertyLayer.ExceptionMessage { Message = "ConnectionState.Connected " + run });
             string text = File.ReadAllText(Path.Combine(LogFiles.Folder, "EMSWindows.log"));
             Assert.Contains("Tests : Log : fatal-" + run, text);
             Assert.Contains("ConnectionState.Connected " + run, text);

@@ -48,9 +48,9 @@ namespace EMSWindowsCommon.Log
         }
     }
 
-    public static class ErrorLog_1
+    public static class ErrorLog
     {
-        private static readonly ILog Logger = LogFiles.GetLogger(typeof(ErrorLog_1));
+        private static readonly ILog Logger = LogFiles.GetLogger(typeof(ErrorLog));
 
         public static void WriteErrorLog(EMSWindowsPropertyLayer.ExceptionMessage exceptionMessage)
         {
