@@ -168,9 +168,8 @@ namespace StandIn
             Log("GetServiceList user " + userID + " module " + type);
             if (user == null || !user["MODULES"].Values<int>().Contains(type)) return null;
             var ids = user["SERVICES"].Values<int>().ToList();
-            DataTable services = Store.ToTable("SERVICES", store.Tables["SERVICES"].Where(s => ids.Contains((int)s["SERVICE_ID"]))
+            return Store.ToTable("SERVICES", store.Tables["SERVICES"].Where(s => ids.Contains((int)s["SERVICE_ID"]))
                 .Select(s => new JObject { ["SERVICE_ID"] = s["SERVICE_ID"], ["NAME"] = s["NAME"] }), "SERVICE_ID", "NAME");
-            return services;
         }
 
         // --- schema, code tables, documents ---------------------------------------------------------------
