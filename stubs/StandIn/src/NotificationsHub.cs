@@ -28,7 +28,7 @@ namespace StandIn
     {
         static readonly Dictionary<string, string> devices = new Dictionary<string, string>();
 
-        static void P(string method, params J[] args)
+        static void Print(string method, params J[] args)
         {
             Console.WriteLine("[NotificationsHub] " + method + " " + new JArray(args).ToString(Formatting.None));
         }
@@ -54,48 +54,48 @@ namespace StandIn
             lock (devices) return devices.Count == 0 ? "no clients connected" : string.Join(", ", devices.Select(d => "DeviceID=" + d.Value + " (" + d.Key + ")"));
         }
 
-        public void ForceCodetableSyncFromWS(J a, J b, J c, J d, J e, J f, J g) => P(nameof(ForceCodetableSyncFromWS), a, b, c, d, e, f, g);
-        public void getAllPatientsFromWS(J a, J b, J c, J d, J e, J f, J g) => P(nameof(getAllPatientsFromWS), a, b, c, d, e, f, g);
-        public void ForceChartUploadFromWS(J a, J b, J c, J d, J e, J f, J g) => P(nameof(ForceChartUploadFromWS), a, b, c, d, e, f, g);
-        public void ForceChartUploadFromWS(J a, J b, J c, J d, J e, J f, J g, J h) => P(nameof(ForceChartUploadFromWS), a, b, c, d, e, f, g, h);
-        public void getAllFilesOnDiskFromWS(J a, J b, J c, J d, J e, J f, J g) => P(nameof(getAllFilesOnDiskFromWS), a, b, c, d, e, f, g);
-        public void ShutDownAppAlertFromWS(J a, J b, J c, J d, J e, J f) => P(nameof(ShutDownAppAlertFromWS), a, b, c, d, e, f);
-        public void ShutDownAppAlertFromWS(J a, J b, J c, J d, J e, J f, J g) => P(nameof(ShutDownAppAlertFromWS), a, b, c, d, e, f, g);
-        public void ShutDownAppFromWS(J a, J b, J c, J d, J e, J f, J g) => P(nameof(ShutDownAppFromWS), a, b, c, d, e, f, g);
-        public void DeleteDatabaseFromWS(J a, J b, J c, J d, J e, J f, J g) => P(nameof(DeleteDatabaseFromWS), a, b, c, d, e, f, g);
-        public void ReinstallDatabaseFromWS(J a, J b, J c, J d, J e, J f, J g) => P(nameof(ReinstallDatabaseFromWS), a, b, c, d, e, f, g);
-        public void GetLoggedInUserDetailsFromWS(J a, J b, J c, J d, J e, J f) => P(nameof(GetLoggedInUserDetailsFromWS), a, b, c, d, e, f);
-        public void GetLoggedInUserDetailsFromWS(J a, J b, J c, J d, J e, J f, J g) => P(nameof(GetLoggedInUserDetailsFromWS), a, b, c, d, e, f, g);
-        public void UnInstallApplicationFromWS(J a, J b, J c, J d, J e, J f, J g) => P(nameof(UnInstallApplicationFromWS), a, b, c, d, e, f, g);
-        public void SendLogDbFilesFromWS(J a, J b, J c, J d, J e, J f, J g) => P(nameof(SendLogDbFilesFromWS), a, b, c, d, e, f, g);
-        public void SendLogDbFilesFromWS(J a, J b, J c, J d, J e, J f, J g, J h) => P(nameof(SendLogDbFilesFromWS), a, b, c, d, e, f, g, h);
-        public void GetLogDbFilenameFromWS(J a, J b, J c, J d, J e, J f, J g) => P(nameof(GetLogDbFilenameFromWS), a, b, c, d, e, f, g);
-        public void ForceChartPartialUploadFromWS(J a, J b, J c, J d, J e, J f, J g) => P(nameof(ForceChartPartialUploadFromWS), a, b, c, d, e, f, g);
-        public void CheckIfWindowsServiceAliveFromWS(J a, J b, J c, J d, J e) => P(nameof(CheckIfWindowsServiceAliveFromWS), a, b, c, d, e);
-        public void RefreshMobileAppPatientGridFromWS(J a, J b, J c) => P(nameof(RefreshMobileAppPatientGridFromWS), a, b, c);
-        public void RefreshMobileAppPatientGridFromWS(J a, J b, J c, J d) => P(nameof(RefreshMobileAppPatientGridFromWS), a, b, c, d);
-        public void AssignRoomFromWS(J a) => P(nameof(AssignRoomFromWS), a);
-        public void MobileAppNotAccessible(J a) => P(nameof(MobileAppNotAccessible), a);
-        public void ReceiveMSgFromMobileFromWPF(J a) => P(nameof(ReceiveMSgFromMobileFromWPF), a);
+        public void ForceCodetableSyncFromWS(J a, J b, J c, J d, J e, J f, J g) => Print(nameof(ForceCodetableSyncFromWS), a, b, c, d, e, f, g);
+        public void getAllPatientsFromWS(J a, J b, J c, J d, J e, J f, J g) => Print(nameof(getAllPatientsFromWS), a, b, c, d, e, f, g);
+        public void ForceChartUploadFromWS(J a, J b, J c, J d, J e, J f, J g) => Print(nameof(ForceChartUploadFromWS), a, b, c, d, e, f, g);
+        public void ForceChartUploadFromWS(J a, J b, J c, J d, J e, J f, J g, J h) => Print(nameof(ForceChartUploadFromWS), a, b, c, d, e, f, g, h);
+        public void getAllFilesOnDiskFromWS(J a, J b, J c, J d, J e, J f, J g) => Print(nameof(getAllFilesOnDiskFromWS), a, b, c, d, e, f, g);
+        public void ShutDownAppAlertFromWS(J a, J b, J c, J d, J e, J f) => Print(nameof(ShutDownAppAlertFromWS), a, b, c, d, e, f);
+        public void ShutDownAppAlertFromWS(J a, J b, J c, J d, J e, J f, J g) => Print(nameof(ShutDownAppAlertFromWS), a, b, c, d, e, f, g);
+        public void ShutDownAppFromWS(J a, J b, J c, J d, J e, J f, J g) => Print(nameof(ShutDownAppFromWS), a, b, c, d, e, f, g);
+        public void DeleteDatabaseFromWS(J a, J b, J c, J d, J e, J f, J g) => Print(nameof(DeleteDatabaseFromWS), a, b, c, d, e, f, g);
+        public void ReinstallDatabaseFromWS(J a, J b, J c, J d, J e, J f, J g) => Print(nameof(ReinstallDatabaseFromWS), a, b, c, d, e, f, g);
+        public void GetLoggedInUserDetailsFromWS(J a, J b, J c, J d, J e, J f) => Print(nameof(GetLoggedInUserDetailsFromWS), a, b, c, d, e, f);
+        public void GetLoggedInUserDetailsFromWS(J a, J b, J c, J d, J e, J f, J g) => Print(nameof(GetLoggedInUserDetailsFromWS), a, b, c, d, e, f, g);
+        public void UnInstallApplicationFromWS(J a, J b, J c, J d, J e, J f, J g) => Print(nameof(UnInstallApplicationFromWS), a, b, c, d, e, f, g);
+        public void SendLogDbFilesFromWS(J a, J b, J c, J d, J e, J f, J g) => Print(nameof(SendLogDbFilesFromWS), a, b, c, d, e, f, g);
+        public void SendLogDbFilesFromWS(J a, J b, J c, J d, J e, J f, J g, J h) => Print(nameof(SendLogDbFilesFromWS), a, b, c, d, e, f, g, h);
+        public void GetLogDbFilenameFromWS(J a, J b, J c, J d, J e, J f, J g) => Print(nameof(GetLogDbFilenameFromWS), a, b, c, d, e, f, g);
+        public void ForceChartPartialUploadFromWS(J a, J b, J c, J d, J e, J f, J g) => Print(nameof(ForceChartPartialUploadFromWS), a, b, c, d, e, f, g);
+        public void CheckIfWindowsServiceAliveFromWS(J a, J b, J c, J d, J e) => Print(nameof(CheckIfWindowsServiceAliveFromWS), a, b, c, d, e);
+        public void RefreshMobileAppPatientGridFromWS(J a, J b, J c) => Print(nameof(RefreshMobileAppPatientGridFromWS), a, b, c);
+        public void RefreshMobileAppPatientGridFromWS(J a, J b, J c, J d) => Print(nameof(RefreshMobileAppPatientGridFromWS), a, b, c, d);
+        public void AssignRoomFromWS(J a) => Print(nameof(AssignRoomFromWS), a);
+        public void MobileAppNotAccessible(J a) => Print(nameof(MobileAppNotAccessible), a);
+        public void ReceiveMSgFromMobileFromWPF(J a) => Print(nameof(ReceiveMSgFromMobileFromWPF), a);
     }
 
     /// <summary>The commands the service registers (_hub.On), with their parameters, and how a typed line becomes one.</summary>
     static class HubCommands
     {
-        const string DGUSC = "DeviceId GUID UserName ServiceId ConnectionID";
+        const string CommonParameters = "DeviceId GUID UserName ServiceId ConnectionID";
 
         static readonly Dictionary<string, string> Commands = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
             ["ForceChartUpload"] = "ChartId OpenChartId DeviceId|ConnectionID GUID UserName ServiceId IsAdminResponded",
             ["ForceChartPartialUpload"] = "ChartId DeviceId GUID UserName ServiceId ConnectionID",
-            ["getAllFilesOnDisk"] = DGUSC,
-            ["DeleteDatabase"] = DGUSC,
-            ["ReinstallDatabase"] = DGUSC,
+            ["getAllFilesOnDisk"] = CommonParameters,
+            ["DeleteDatabase"] = CommonParameters,
+            ["ReinstallDatabase"] = CommonParameters,
             ["GetLoggedInUserDetails"] = "DeviceId GUID UserName ServiceId",
-            ["UnInstallApplication"] = DGUSC,
-            ["GetAllPatients"] = DGUSC,
+            ["UnInstallApplication"] = CommonParameters,
+            ["GetAllPatients"] = CommonParameters,
             ["SendLogDbFiles"] = "DeviceId GUID UserName ServiceId fileName ConnectionID",
-            ["GetLogDbFilename"] = DGUSC,
+            ["GetLogDbFilename"] = CommonParameters,
             ["RefreshMobileAppPatientGrid"] = "DeviceId ServiceID ConnectionID",
             ["ShutDownAppAlert"] = "DeviceId ServiceId GUID UserName ConnectionID",
             ["AssignRoomNumber"] = "PatientId:long RoomNo GUID HospitalName",
