@@ -485,7 +485,7 @@ namespace EMSServiceInstallation
 
                 // The controls are read on the UI thread and passed in as this dictionary because
                 // this handler runs on a worker thread and must not touch WPF controls.
-                var dModelTestPlatform = e.Argument as Dictionary<string, string>;
+                var installArgs = e.Argument as Dictionary<string, string>;
 
                 string SystemRoot = Environment.GetEnvironmentVariable("SystemRoot");
                 _installLogger.Info("BcLoad_DoWork : Get system root directory successfully");
@@ -498,7 +498,7 @@ namespace EMSServiceInstallation
                 // Double quotes are removed from both values before they are wrapped in quotes, so
                 // a name or path cannot end the quoted argument early. Example: /PARAM="MyService"
                 // "C:\Svc\MyService\installer.exe", where PARAM is the configured parameter name.
-                InstallProcess.StartInfo.Arguments = "/" + WSParameterName + "=\"" + dModelTestPlatform["ServiceID"].Replace("\"", string.Empty) + "\" " + "\"" + dModelTestPlatform["_serviceInstallerpath"].Replace("\"", string.Empty) + "\"";
+                InstallProcess.StartInfo.Arguments = "/" + WSParameterName + "=\"" + installArgs["ServiceID"].Replace("\"", string.Empty) + "\" " + "\"" + installArgs["_serviceInstallerpath"].Replace("\"", string.Empty) + "\"";
                 InstallProcess.StartInfo.CreateNoWindow = true;
                 // Shell execute must be off for the output redirection below to work.
                 InstallProcess.StartInfo.UseShellExecute = false;
@@ -510,13 +510,13 @@ namespace EMSServiceInstallation
                 StringBuilder output = new StringBuilder();
                 int lineCount = 0;
 
-                InstallProcess.OutputDataReceived += (sender1, e1) =>
+                InstallProcess.OutputDataReceived += (outputSender, outputArgs) =>
                 {
-                    if (!string.IsNullOrWhiteSpace(e1.Data))
+                    if (!string.IsNullOrWhiteSpace(outputArgs.Data))
                     {
                         // Blank lines are skipped so they neither count as lines nor advance the
                         // progress bar.
-                        output.Append("\n[" + (++lineCount) + "]: " + e1.Data);
+                        output.Append("\n[" + (++lineCount) + "]: " + outputArgs.Data);
 
                         // Progress is reported before the step is added, so the first line reports
                         // 0 and each later line adds 3. Long output goes past 100, and WPF coerces
