@@ -52,7 +52,7 @@ namespace EMSServiceInstallation
         readonly string WSXMLConfigFileName = Convert.ToString(ConfigurationManager.AppSettings["WindowsServiceXMLConfigFileName"]);
 
         ArrayList ArrySignalRMessURLPortNumber;
-        int intSignalRMsgURL = 0;
+        int intSignalRMsgURLPort = 0;
 
         private static readonly ILog _installLogger = evteZaWindows.Common.Logger.LogManager.GetLogger(LogType.InstallationLog);
         IConnectionManager ConnectionManager;
@@ -1234,7 +1234,7 @@ namespace EMSServiceInstallation
             {
                 p = pmax;
             }
-            bool useablePort;
+            bool portInUse;
             do
             {
                 // Ports are tried upward one at a time until no active TCP listener uses the port.
@@ -1242,14 +1242,14 @@ namespace EMSServiceInstallation
                 // it.
                 if (PortInUse(p))
                 {
-                    useablePort = true;
+                    portInUse = true;
                     p += 1;
                 }
                 else
                 {
-                    useablePort = false;
+                    portInUse = false;
                 }
-            } while (useablePort);
+            } while (portInUse);
             return p;
         }
 
@@ -1257,7 +1257,7 @@ namespace EMSServiceInstallation
         {
             string MessageURL = null;
 
-            StringBuilder stbldr1 = new StringBuilder();
+            StringBuilder urlBuilder = new StringBuilder();
 
             _installLogger.Info("GetFreePortSignalRMessURL : start to read free port for signalR message URL");
 
@@ -1272,26 +1272,26 @@ namespace EMSServiceInstallation
 
                 ArrySignalRMessageURL = SignalRMessURL.Split('/');
 
-                foreach (string strPort in ArrySignalRMessageURL)
+                foreach (string strURLPart in ArrySignalRMessageURL)
                 {
-                    strNewMsgURL = strPort;
+                    strNewMsgURL = strURLPart;
 
-                    if (strPort.Contains("localhost"))
+                    if (strURLPart.Contains("localhost"))
                     {
                         // A segment such as "localhost:8080" gives 8080 as the start port. If a
                         // segment holds "localhost" with no numeric port, Convert.ToInt32 throws,
                         // the catch below returns null, and the caller falls back to the raw URL
                         // through ??.
-                        intSignalRMsgURL = GetPortNumber(Convert.ToInt32(strPort.Replace("localhost:", "")), intMaxPortNumber);
+                        intSignalRMsgURLPort = GetPortNumber(Convert.ToInt32(strURLPart.Replace("localhost:", "")), intMaxPortNumber);
 
-                        strNewMsgURL = "localhost:" + intSignalRMsgURL;
+                        strNewMsgURL = "localhost:" + intSignalRMsgURLPort;
                     }
 
-                    stbldr1.Append(strNewMsgURL);
-                    stbldr1.Append("/");
+                    urlBuilder.Append(strNewMsgURL);
+                    urlBuilder.Append("/");
                 }
 
-                MessageURL = stbldr1.ToString();
+                MessageURL = urlBuilder.ToString();
                 MessageURL = MessageURL.TrimEnd(MessageURL[MessageURL.Length - 1]) + "/";
 
                 _installLogger.Info("GetFreePortSignalRMessURL : get free port for signalR message URL successfully.");
@@ -1300,7 +1300,7 @@ namespace EMSServiceInstallation
                 // e.g. "8080,8081," plus 8082 gives "8080,8081,8082,". This list is saved to this
                 // application's settings only after a successful install, so the next run starts
                 // searching from it.
-                strSignalRMessURLPortNumber = strSignalRMessURLPortNumber + intSignalRMsgURL + ",";
+                strSignalRMessURLPortNumber = strSignalRMessURLPortNumber + intSignalRMsgURLPort + ",";
                 // This field is what gets written back to the app settings after installation, so
                 // it must be set here on the UI thread before the worker starts.
                 glSignalRMessURLPortNumber = strSignalRMessURLPortNumber;
