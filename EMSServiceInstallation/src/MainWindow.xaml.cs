@@ -1318,13 +1318,11 @@ namespace EMSServiceInstallation
         /// </summary>
         public int GetMaxValue(ArrayList arrList)
         {
-            ArrayList arr = arrList;
-
             // Sort and Reverse work in place on the caller's list. The entries are compared as
             // numbers, so 10000 sorts above 9000; an empty entry sorts lowest.
-            arr.Sort(Comparer<string>.Create((a, b) => (a == "" ? -1 : Convert.ToInt32(a)).CompareTo(b == "" ? -1 : Convert.ToInt32(b))));
-            arr.Reverse();
-            object objvalue = arr[0];
+            arrList.Sort(Comparer<string>.Create((a, b) => (a == "" ? -1 : Convert.ToInt32(a)).CompareTo(b == "" ? -1 : Convert.ToInt32(b))));
+            arrList.Reverse();
+            object objvalue = arrList[0];
             // An empty string sorts lowest, so it reaches index 0 only when every entry is empty,
             // as with an unset setting. That case is treated as 0, which makes GetPortNumber keep
             // the port from the URL.
@@ -1429,10 +1427,6 @@ namespace EMSServiceInstallation
         {
             try
             {
-                string AssmblyDirectory = string.Empty;
-
-                AssmblyDirectory = AssemblyDirectory;
-
                 ClearErrorMsg();
                 // The button is hidden immediately so a second click cannot start another setup or
                 // launch.
@@ -1467,7 +1461,7 @@ namespace EMSServiceInstallation
 
                             // The bundled setup is expected in a DiagnosticToolSetup folder next
                             // to this executable.
-                            InstallProcess.StartInfo.FileName = AssmblyDirectory + @"\DiagnosticToolSetup\setup.exe";
+                            InstallProcess.StartInfo.FileName = AssemblyDirectory + @"\DiagnosticToolSetup\setup.exe";
                             InstallProcess.EnableRaisingEvents = true;
                             InstallProcess.Start();
                         }
@@ -1485,7 +1479,7 @@ namespace EMSServiceInstallation
                     Process InstallProcess = new Process();
                     InstallProcess.Exited += this.LaunchDiagnosisToolApplication;
 
-                    InstallProcess.StartInfo.FileName = AssmblyDirectory + @"\DiagnosticToolSetup\setup.exe";
+                    InstallProcess.StartInfo.FileName = AssemblyDirectory + @"\DiagnosticToolSetup\setup.exe";
                     InstallProcess.EnableRaisingEvents = true;
                     InstallProcess.Start();
                 }
@@ -1507,9 +1501,7 @@ namespace EMSServiceInstallation
 
             // The format is mac.processor.serial with non-alphanumeric characters removed, e.g.
             // "001A2B3C4D5E.PROCID.OSSERIAL".
-            string deviceID = mac + "." + processor + "." + OS; //MacAddress.ProcessorId.OSSerial
-
-            return deviceID;
+            return mac + "." + processor + "." + OS; //MacAddress.ProcessorId.OSSerial
         }
 
         private static string GetMacAddress()
