@@ -35,7 +35,7 @@ namespace EMSServiceInstallation
         private const string NODECONFIGURATION = "configuration";
         private const string PATHSLASH = "\\";
         private const string DISPLAYNAME = "DisplayName";
-        private const string SERVICENAME = "RALBEREN emsCharts for Windows V4";
+        private const string MOBILEAPPNAME = "RALBEREN emsCharts for Windows V4";
         private const uint MF_BYCOMMAND = 0x00000000;
         private const uint MF_GRAYED = 0x00000001;
 
@@ -286,15 +286,15 @@ namespace EMSServiceInstallation
 
                 // Get installation path of mobile application
                 using (RegistryKey currentKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-                using (RegistryKey ics = currentKey.OpenSubKey(keyPath, false))
+                using (RegistryKey products = currentKey.OpenSubKey(keyPath, false))
                 {
-                    foreach (string productCode in ics.GetSubKeyNames())
+                    foreach (string productCode in products.GetSubKeyNames())
                     {
-                        using (RegistryKey applicationKey = ics.OpenSubKey(productCode + "\\InstallProperties"))
+                        using (RegistryKey applicationKey = products.OpenSubKey(productCode + "\\InstallProperties"))
                         {
                             // Each product subkey is matched by its InstallProperties DisplayName,
                             // compared case-insensitively. When several match, the last one wins.
-                            if (applicationKey != null && string.Equals(Convert.ToString(applicationKey.GetValue(DISPLAYNAME)), SERVICENAME, StringComparison.CurrentCultureIgnoreCase))
+                            if (applicationKey != null && string.Equals(Convert.ToString(applicationKey.GetValue(DISPLAYNAME)), MOBILEAPPNAME, StringComparison.CurrentCultureIgnoreCase))
                             {
                                 //locate installation path in windows installer registry
                                 installPath = Convert.ToString(applicationKey.GetValue("InstallLocation"));
