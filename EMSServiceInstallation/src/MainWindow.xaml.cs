@@ -35,7 +35,7 @@ namespace EMSServiceInstallation
         private const string NODECONFIGURATION = "configuration";
         private const string PATHSLASH = "\\";
         private const string DISPLAYNAME = "DisplayName";
-        private const string SERVICENAME = "RALBEREN emsCharts for Windows V4";
+        private const string MOBILEAPPNAME = "RALBEREN emsCharts for Windows V4";
         private const uint MF_BYCOMMAND = 0x00000000;
         private const uint MF_GRAYED = 0x00000001;
 
@@ -52,7 +52,7 @@ namespace EMSServiceInstallation
         readonly string WSXMLConfigFileName = Convert.ToString(ConfigurationManager.AppSettings["WindowsServiceXMLConfigFileName"]);
 
         ArrayList ArrySignalRMessURLPortNumber;
-        int intSignalRMsgURL = 0;
+        int intSignalRMsgURLPort = 0;
 
         private static readonly ILog _installLogger = evteZaWindows.Common.Logger.LogManager.GetLogger(LogType.InstallationLog);
         IConnectionManager ConnectionManager;
@@ -286,15 +286,15 @@ namespace EMSServiceInstallation
 
                 // Get installation path of mobile application
                 using (RegistryKey currentKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-                using (RegistryKey ics = currentKey.OpenSubKey(keyPath, false))
+                using (RegistryKey products = currentKey.OpenSubKey(keyPath, false))
                 {
-                    foreach (string productCode in ics.GetSubKeyNames())
+                    foreach (string productCode in products.GetSubKeyNames())
                     {
-                        using (RegistryKey applicationKey = ics.OpenSubKey(productCode + "\\InstallProperties"))
+                        using (RegistryKey applicationKey = products.OpenSubKey(productCode + "\\InstallProperties"))
                         {
                             // Each product subkey is matched by its InstallProperties DisplayName,
                             // compared case-insensitively. When several match, the last one wins.
-                            if (applicationKey != null && string.Equals(Convert.ToString(applicationKey.GetValue(DISPLAYNAME)), SERVICENAME, StringComparison.CurrentCultureIgnoreCase))
+                            if (applicationKey != null && string.Equals(Convert.ToString(applicationKey.GetValue(DISPLAYNAME)), MOBILEAPPNAME, StringComparison.CurrentCultureIgnoreCase))
                             {
                                 //locate installation path in windows installer registry
                                 installPath = Convert.ToString(applicationKey.GetValue("InstallLocation"));
@@ -485,7 +485,7 @@ namespace EMSServiceInstallation
 
                 // The controls are read on the UI thread and passed in as this dictionary because
                 // this handler runs on a worker thread and must not touch WPF controls.
-                var dModelTestPlatform = e.Argument as Dictionary<string, string>;
+                var installArgs = e.Argument as Dictionary<string, string>;
 
                 string SystemRoot = Environment.GetEnvironmentVariable("SystemRoot");
                 _installLogger.Info("BcLoad_DoWork : Get system root directory successfully");
@@ -498,7 +498,7 @@ namespace EMSServiceInstallation
                 // Double quotes are removed from both values before they are wrapped in quotes, so
                 // a name or path cannot end the quoted argument early. Example: /PARAM="MyService"
                 // "C:\Svc\MyService\installer.exe", where PARAM is the configured parameter name.
-                InstallProcess.StartInfo.Arguments = "/" + WSParameterName + "=\"" + dModelTestPlatform["ServiceID"].Replace("\"", string.Empty) + "\" " + "\"" + dModelTestPlatform["_serviceInstallerpath"].Replace("\"", string.Empty) + "\"";
+                InstallProcess.StartInfo.Arguments = "/" + WSParameterName + "=\"" + installArgs["ServiceID"].Replace("\"", string.Empty) + "\" " + "\"" + installArgs["_serviceInstallerpath"].Replace("\"", string.Empty) + "\"";
                 InstallProcess.StartInfo.CreateNoWindow = true;
                 // Shell execute must be off for the output redirection below to work.
                 InstallProcess.StartInfo.UseShellExecute = false;
@@ -510,13 +510,13 @@ namespace EMSServiceInstallation
                 StringBuilder output = new StringBuilder();
                 int lineCount = 0;
 
-                InstallProcess.OutputDataReceived += (sender1, e1) =>
+                InstallProcess.OutputDataReceived += (outputSender, outputArgs) =>
                 {
-                    if (!string.IsNullOrWhiteSpace(e1.Data))
+                    if (!string.IsNullOrWhiteSpace(outputArgs.Data))
                     {
                         // Blank lines are skipped so they neither count as lines nor advance the
                         // progress bar.
-                        output.Append("\n[" + (++lineCount) + "]: " + e1.Data);
+                        output.Append("\n[" + (++lineCount) + "]: " + outputArgs.Data);
 
                         // Progress is reported before the step is added, so the first line reports
                         // 0 and each later line adds 3. Long output goes past 100, and WPF coerces
@@ -1234,7 +1234,7 @@ namespace EMSServiceInstallation
             {
                 p = pmax;
             }
-            bool useablePort;
+            bool portInUse;
             do
             {
                 // Ports are tried upward one at a time until no active TCP listener uses the port.
@@ -1242,14 +1242,14 @@ namespace EMSServiceInstallation
                 // it.
                 if (PortInUse(p))
                 {
-                    useablePort = true;
+                    portInUse = true;
                     p += 1;
                 }
                 else
                 {
-                    useablePort = false;
+                    portInUse = false;
                 }
-            } while (useablePort);
+            } while (portInUse);
             return p;
         }
 
@@ -1257,7 +1257,7 @@ namespace EMSServiceInstallation
         {
             string MessageURL = null;
 
-            StringBuilder stbldr1 = new StringBuilder();
+            StringBuilder urlBuilder = new StringBuilder();
 
             _installLogger.Info("GetFreePortSignalRMessURL : start to read free port for signalR message URL");
 
@@ -1272,26 +1272,26 @@ namespace EMSServiceInstallation
 
                 ArrySignalRMessageURL = SignalRMessURL.Split('/');
 
-                foreach (string strPort in ArrySignalRMessageURL)
+                foreach (string strURLPart in ArrySignalRMessageURL)
                 {
-                    strNewMsgURL = strPort;
+                    strNewMsgURL = strURLPart;
 
-                    if (strPort.Contains("localhost"))
+                    if (strURLPart.Contains("localhost"))
                     {
                         // A segment such as "localhost:8080" gives 8080 as the start port. If a
                         // segment holds "localhost" with no numeric port, Convert.ToInt32 throws,
                         // the catch below returns null, and the caller falls back to the raw URL
                         // through ??.
-                        intSignalRMsgURL = GetPortNumber(Convert.ToInt32(strPort.Replace("localhost:", "")), intMaxPortNumber);
+                        intSignalRMsgURLPort = GetPortNumber(Convert.ToInt32(strURLPart.Replace("localhost:", "")), intMaxPortNumber);
 
-                        strNewMsgURL = "localhost:" + intSignalRMsgURL;
+                        strNewMsgURL = "localhost:" + intSignalRMsgURLPort;
                     }
 
-                    stbldr1.Append(strNewMsgURL);
-                    stbldr1.Append("/");
+                    urlBuilder.Append(strNewMsgURL);
+                    urlBuilder.Append("/");
                 }
 
-                MessageURL = stbldr1.ToString();
+                MessageURL = urlBuilder.ToString();
                 MessageURL = MessageURL.TrimEnd(MessageURL[MessageURL.Length - 1]) + "/";
 
                 _installLogger.Info("GetFreePortSignalRMessURL : get free port for signalR message URL successfully.");
@@ -1300,7 +1300,7 @@ namespace EMSServiceInstallation
                 // e.g. "8080,8081," plus 8082 gives "8080,8081,8082,". This list is saved to this
                 // application's settings only after a successful install, so the next run starts
                 // searching from it.
-                strSignalRMessURLPortNumber = strSignalRMessURLPortNumber + intSignalRMsgURL + ",";
+                strSignalRMessURLPortNumber = strSignalRMessURLPortNumber + intSignalRMsgURLPort + ",";
                 // This field is what gets written back to the app settings after installation, so
                 // it must be set here on the UI thread before the worker starts.
                 glSignalRMessURLPortNumber = strSignalRMessURLPortNumber;
@@ -1318,13 +1318,11 @@ namespace EMSServiceInstallation
         /// </summary>
         public int GetMaxValue(ArrayList arrList)
         {
-            ArrayList arr = arrList;
-
             // Sort and Reverse work in place on the caller's list. The entries are compared as
             // numbers, so 10000 sorts above 9000; an empty entry sorts lowest.
-            arr.Sort(Comparer<string>.Create((a, b) => (a == "" ? -1 : Convert.ToInt32(a)).CompareTo(b == "" ? -1 : Convert.ToInt32(b))));
-            arr.Reverse();
-            object objvalue = arr[0];
+            arrList.Sort(Comparer<string>.Create((a, b) => (a == "" ? -1 : Convert.ToInt32(a)).CompareTo(b == "" ? -1 : Convert.ToInt32(b))));
+            arrList.Reverse();
+            object objvalue = arrList[0];
             // An empty string sorts lowest, so it reaches index 0 only when every entry is empty,
             // as with an unset setting. That case is treated as 0, which makes GetPortNumber keep
             // the port from the URL.
@@ -1429,10 +1427,6 @@ namespace EMSServiceInstallation
         {
             try
             {
-                string AssmblyDirectory = string.Empty;
-
-                AssmblyDirectory = AssemblyDirectory;
-
                 ClearErrorMsg();
                 // The button is hidden immediately so a second click cannot start another setup or
                 // launch.
@@ -1467,7 +1461,7 @@ namespace EMSServiceInstallation
 
                             // The bundled setup is expected in a DiagnosticToolSetup folder next
                             // to this executable.
-                            InstallProcess.StartInfo.FileName = AssmblyDirectory + @"\DiagnosticToolSetup\setup.exe";
+                            InstallProcess.StartInfo.FileName = AssemblyDirectory + @"\DiagnosticToolSetup\setup.exe";
                             InstallProcess.EnableRaisingEvents = true;
                             InstallProcess.Start();
                         }
@@ -1485,7 +1479,7 @@ namespace EMSServiceInstallation
                     Process InstallProcess = new Process();
                     InstallProcess.Exited += this.LaunchDiagnosisToolApplication;
 
-                    InstallProcess.StartInfo.FileName = AssmblyDirectory + @"\DiagnosticToolSetup\setup.exe";
+                    InstallProcess.StartInfo.FileName = AssemblyDirectory + @"\DiagnosticToolSetup\setup.exe";
                     InstallProcess.EnableRaisingEvents = true;
                     InstallProcess.Start();
                 }
@@ -1507,9 +1501,7 @@ namespace EMSServiceInstallation
 
             // The format is mac.processor.serial with non-alphanumeric characters removed, e.g.
             // "001A2B3C4D5E.PROCID.OSSERIAL".
-            string deviceID = mac + "." + processor + "." + OS; //MacAddress.ProcessorId.OSSerial
-
-            return deviceID;
+            return mac + "." + processor + "." + OS; //MacAddress.ProcessorId.OSSerial
         }
 
         private static string GetMacAddress()
