@@ -42,9 +42,9 @@ namespace EMSWindowsDataAccess
                     {
                         if (lstdbparam != null)
                         {
-                            for (int count = 0; count < lstdbparam.Count; count++)
+                            for (int i = 0; i < lstdbparam.Count; i++)
                             {
-                                command.Parameters.Add(new SQLiteParameter(lstdbparam[count].ParameterName, lstdbparam[count].ParameterValue));
+                                command.Parameters.Add(new SQLiteParameter(lstdbparam[i].ParameterName, lstdbparam[i].ParameterValue));
                             }
                         }
                         command.CommandText = query;
@@ -85,9 +85,9 @@ namespace EMSWindowsDataAccess
                         command.CommandText = query;
                         if (lstdbparam != null)
                         {
-                            for (int count = 0; count < lstdbparam.Count; count++)
+                            for (int i = 0; i < lstdbparam.Count; i++)
                             {
-                                ConnectionManager.AddParameter(command, lstdbparam[count].ParameterName, lstdbparam[count].ParameterValue);
+                                ConnectionManager.AddParameter(command, lstdbparam[i].ParameterName, lstdbparam[i].ParameterValue);
                             }
                         }
                         rowvalue = command.ExecuteScalar();
