@@ -446,7 +446,7 @@ namespace EMSWindowsDataAccess
         }
 
         //method returns all the patients in the database
-        public ExceptionMessage getAllPatients(string DeviceId, string ServiceId, out HubService objHubService, SendConfigDetails obj)
+        public ExceptionMessage getAllPatients(string DeviceId, string ServiceId, out HubService objHubService, SendConfigDetails objSendConfigDetails)
         {
             try
             {
@@ -458,7 +458,7 @@ namespace EMSWindowsDataAccess
                     if (ds.Tables.Count > 0)
                     {
                         objHubService.Response = JsonConvert.SerializeObject(ds);
-                        objHubService.Response = objHubService.Response.Remove(objHubService.Response.Length - 1, 1) + ", \"Config\":[" + JsonConvert.SerializeObject(obj) + "]}";
+                        objHubService.Response = objHubService.Response.Remove(objHubService.Response.Length - 1, 1) + ", \"Config\":[" + JsonConvert.SerializeObject(objSendConfigDetails) + "]}";
                         /*Added to set Sucess Flags
                         * means request type as success*/
                         _objExceptionMessage.CustomMessage = string.Empty;
@@ -467,7 +467,7 @@ namespace EMSWindowsDataAccess
                 }
                 else
                 {
-                    objHubService.Response = "{\"Config\":[" + JsonConvert.SerializeObject(obj) + "]}";
+                    objHubService.Response = "{\"Config\":[" + JsonConvert.SerializeObject(objSendConfigDetails) + "]}";
                     _objExceptionMessage.Response = Messages.ResourceManager.GetString("NoPatients");
                     /*Added to set Sucess Flags
                       * means request type as success*/

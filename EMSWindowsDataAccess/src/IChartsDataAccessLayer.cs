@@ -36,7 +36,7 @@ namespace EMSWindowsDataAccess
         /// </summary>
         ExceptionMessage CurrentLogin(string DeviceId, string ServiceId, out HubService objHubService);
         ExceptionMessage NoOfChartsOnDevice(string DeviceId, string ServiceId, out HubService objHubService);
-        ExceptionMessage getAllPatients(string DeviceId, string ServiceId, out HubService objHubService,SendConfigDetails obj);
+        ExceptionMessage getAllPatients(string DeviceId, string ServiceId, out HubService objHubService,SendConfigDetails objSendConfigDetails);
 
         string IsWSCommunicatingWithDatabase();
         void UpdateIsPartial(int Prid, String UploadType);
