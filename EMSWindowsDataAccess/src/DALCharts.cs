@@ -151,8 +151,7 @@ namespace EMSWindowsDataAccess
             {
                 if (_communication.OpenConnection())
                 {
-                    DataSet dsSid = new DataSet();
-                    dsSid = _objcommon.GetData(LookUpQuery.ResourceManager.GetString("ServiceId"), null);
+                    DataSet dsSid = _objcommon.GetData(LookUpQuery.ResourceManager.GetString("ServiceId"), null);
                     if (dsSid != null)
                     {
                         _communication.CurrentServiceId = Convert.ToInt32(dsSid.Tables[0].Rows[0]["ServiceId"]);
@@ -301,15 +300,13 @@ namespace EMSWindowsDataAccess
                 {
                     new DatabaseParam("@PRID", prid.ToString())
                 };
-                DataSet dsPtid = new DataSet();
-                dsPtid = _objcommon.GetData(LookUpQuery.ResourceManager.GetString("PatientId"), lstdbparam);
+                DataSet dsPtid = _objcommon.GetData(LookUpQuery.ResourceManager.GetString("PatientId"), lstdbparam);
                 int ptid = 0;
                 if (dsPtid != null && dsPtid.Tables[0].Rows.Count > 0)
                 {
                     int.TryParse(dsPtid.Tables[0].Rows[0]["PTID"].ToString(), out ptid);
                 }
-                DataSet dsAllTables = new DataSet();
-                dsAllTables = _objcommon.GetData(LookUpQuery.ResourceManager.GetString("AllTablesWithPRID"), null);
+                DataSet dsAllTables = _objcommon.GetData(LookUpQuery.ResourceManager.GetString("AllTablesWithPRID"), null);
                 if (dsAllTables != null)
                 {
                     for (int i = 0; i < dsAllTables.Tables[0].Rows.Count; i++)
@@ -323,7 +320,7 @@ namespace EMSWindowsDataAccess
                 {
                     for (int j = 0; j < ptidTables.Length; j++)
                     {
-                        string strptidTname = ptidTables[j].ToString();
+                        string strptidTname = ptidTables[j];
                         DeleteData(strptidTname, "PTID =" + ptid.ToString());
                     }
                 }
@@ -346,8 +343,7 @@ namespace EMSWindowsDataAccess
             {
                 if (_communication.OpenConnection())
                 {
-                    DataSet dsSid = new DataSet();
-                    dsSid = _objcommon.GetData(LookUpQuery.ResourceManager.GetString("ServiceId"), null);
+                    DataSet dsSid = _objcommon.GetData(LookUpQuery.ResourceManager.GetString("ServiceId"), null);
                     if (dsSid != null)
                     {
                         _communication.CurrentServiceId = Convert.ToInt32(dsSid.Tables[0].Rows[0]["ServiceId"]);
@@ -451,8 +447,7 @@ namespace EMSWindowsDataAccess
             try
             {
                 objHubService = new HubService();
-                DataSet ds = new DataSet();
-                ds = _objcommon.GetData(LookUpQuery.ResourceManager.GetString("PatientDetails"), null);
+                DataSet ds = _objcommon.GetData(LookUpQuery.ResourceManager.GetString("PatientDetails"), null);
                 if (ds != null)
                 {
                     if (ds.Tables.Count > 0)
@@ -505,8 +500,7 @@ namespace EMSWindowsDataAccess
             try
             {
                 objHubService = new HubService();
-                DataSet ds = new DataSet();
-                ds = _objcommon.GetData(LookUpQuery.ResourceManager.GetString("NoOfCharts"), null);
+                DataSet ds = _objcommon.GetData(LookUpQuery.ResourceManager.GetString("NoOfCharts"), null);
                 if (ds != null)
                 {
                     if (ds.Tables.Count > 0)
