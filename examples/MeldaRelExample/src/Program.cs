@@ -1,6 +1,6 @@
-// Example: runs meldaRel's library jobs L1-L10 against the stand-in servers (stubs/StandIn) through
+// Example: runs meldaRel's library jobs against the stand-in servers (stubs/StandIn) through
 // meldaRel.Communications and EMSWindowsDataAccess.Communications, printing each job's result. It creates
-// the local database the service (006) runs on, and leaves charts in it for the service.
+// the local database the service (EMSWindowsService) runs on, and leaves charts in it for the service.
 using System;
 using System.Configuration;
 using System.Data;
@@ -17,7 +17,7 @@ namespace MeldaRelExample
 {
     static class Program
     {
-        // The password 006 EMSMobileService.OpenLocalDBConnection opens the database with.
+        // The password EMSMobileService.OpenLocalDBConnection opens the database with.
         const string DatabasePassword = "DATABASE_PASSWORD_PLACEHOLDER";
         static IConnectionManager db;
         static int failed;
@@ -37,20 +37,20 @@ namespace MeldaRelExample
             if (Directory.Exists(work)) Directory.Delete(work, true);
             Directory.SetCurrentDirectory(Directory.CreateDirectory(work).FullName);
 
-            Job("L1 open", () => comm.OpenConnection() ? "mobile server reachable (probe answered)" : throw comm.ConnectionException);
-            Job("L1 verify user", () =>
+            Job("open", () => comm.OpenConnection() ? "mobile server reachable (probe answered)" : throw comm.ConnectionException);
+            Job("verify user", () =>
             {
                 DataTable services = comm.VerifyUserAccount(user, password);
                 comm.CurrentServiceId = Convert.ToInt32(services.Rows[0]["SERVICE_ID"]);
                 return user + " is user " + comm.CurrentUserId + "; services " + Rows(services) + "; working for service " + comm.CurrentServiceId;
             });
-            Job("L8 register device", () =>
+            Job("register device", () =>
             {
                 comm.RegisterDevice(ConfigurationManager.AppSettings["DeviceName"], "");
                 RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\evteZa\evteZaWindows\4.0");
                 return "registry " + key + ": DeviceCommonName " + key.GetValue("DeviceCommonName") + ", DeviceID (encrypted) " + key.GetValue("DeviceID");
             });
-            Job("L2 create database, download configuration", () =>
+            Job("create database, download configuration", () =>
             {
                 comm.CreateDatabase(dbPath);
                 string dir = AppDomain.CurrentDomain.BaseDirectory;
@@ -60,7 +60,7 @@ namespace MeldaRelExample
                     + "; NEMSIS files " + string.Join(",", Directory.GetFiles(".", "*", SearchOption.AllDirectories).Select(f => f.Substring(2)).OrderBy(f => f))
                     + ", GNIS cities " + Scalar("SELECT COUNT(*) FROM TB_NEMSIS3_GNIS_CITY") + ", " + ExportStatus();
             });
-            Job("L2 NEMSIS tables", () =>
+            Job("NEMSIS tables", () =>
             {
                 // What meldaRel does when the server turns NEMSIS validation on: table download restarts, NEMSIS tables only.
                 Exec("UPDATE mobiledb_info SET NextTable = ''");
@@ -68,14 +68,14 @@ namespace MeldaRelExample
                 Lib.ContinueConfigDownloadNEMSIS(db);
                 return "V_NEMSIS3_STATE_ELEMENTS rows " + Scalar("SELECT COUNT(*) FROM V_NEMSIS3_STATE_ELEMENTS") + ", last table " + Scalar("SELECT NextTable FROM mobiledb_info");
             });
-            Job("L8 machine id, device status", () =>
+            Job("machine id, device status", () =>
             {
                 comm.RegisterDevice(ConfigurationManager.AppSettings["DeviceName"], "");   // with the database: ids stored in it
                 Lib.UpdateDeviceStatus();
                 return "machine id " + Lib.GetMachineId(db) + ", server device id " + Scalar("SELECT DeviceID FROM mobiledb_info")
                     + "; status sent: " + Scalar("SELECT COUNT(*) FROM PR_MAIN") + " chart(s) for service " + comm.CurrentServiceId;
             });
-            Job("L3 configuration updates", () =>
+            Job("configuration updates", () =>
             {
                 string before = Scalar("SELECT LastUpdate FROM mobiledb_info");
                 DateTime meta = File.GetLastWriteTime("metaDataSet.xml");
@@ -83,7 +83,7 @@ namespace MeldaRelExample
                 return "updated " + ok + "; LastUpdate " + before + " -> " + Scalar("SELECT LastUpdate FROM mobiledb_info") + ", schema script " + Scalar("SELECT NextScript FROM mobiledb_info")
                     + "; NEMSIS " + (File.GetLastWriteTime("metaDataSet.xml") == meta ? "nothing new (metaDataSet.xml kept)" : "metaDataSet.xml written again") + ", " + ExportStatus();
             });
-            Job("L4 upload chart, close chart", () =>
+            Job("upload chart, close chart", () =>
             {
                 MakeChart(1, 1, "SMITH", "ANNA", true);
                 comm.UploadChart(1, dbPath);
@@ -91,7 +91,7 @@ namespace MeldaRelExample
                 Lib.CloseChart(user, Lib.CurrentPassword, webPrid, comm.CurrentServiceId.Value, Lib.GetMachineId(db));
                 return "local chart 1 uploaded as web PRID " + webPrid + " (event: " + comm.NewPrid + "), closed";
             });
-            Job("L5 print chart, chart XML", () =>
+            Job("print chart, chart XML", () =>
             {
                 string html = comm.PrintChart(1);
                 string file = Path.Combine(Path.GetTempPath(), "chart1.html");
@@ -100,7 +100,7 @@ namespace MeldaRelExample
                 return "printed " + html.Length + " chars to " + file + " (" + Between(html, "<title>", "</title>") + "); XML <" + xml.DocumentElement.Name + "> with "
                     + string.Join(",", xml.DocumentElement.ChildNodes.Cast<XmlNode>().Select(n => n.Name).Distinct());
             });
-            Job("L6 patient lookup, info, import", () =>
+            Job("patient lookup, info, import", () =>
             {
                 DataTable byName = comm.LookupPatientName("DOE"), bySsn = comm.LookupPatientSSN("000-00-0001");
                 DataSet info = comm.GetPatientInfo(9001);
@@ -110,7 +110,7 @@ namespace MeldaRelExample
                     + string.Join(",", info.Tables.Cast<DataTable>().Select(t => t.TableName)) + "; imported into chart 2: " + imported + ", "
                     + Scalar("SELECT COUNT(*) FROM PR_PTMAIN WHERE PRID = 2") + " PR_PTMAIN row(s): " + Scalar("SELECT LAST_NAME || ', ' || FIRST_NAME FROM PR_PTMAIN WHERE PRID = 2");
             });
-            Job("L7 CAD refresh, lookups", () =>
+            Job("CAD refresh, lookups", () =>
             {
                 DataTable changed = null;
                 Lib.updatedCADData += t => changed = t;
@@ -118,7 +118,7 @@ namespace MeldaRelExample
                 return "refresh: " + (changed == null ? "no changes" : Rows(changed, "DISPID", "INCIDENT")) + "; D-1001 modified "
                     + Rows(Lib.GetCADUpdateStatus("D-1001", db), "TS_MODIFIED") + "; row " + Rows(Lib.GetCADRow("D-1001", db), "DISPID", "ADDRESS", "UNIT");
             });
-            Job("L9 support ticket", () =>
+            Job("support ticket", () =>
             {
                 var info = new DataTable("SUPPORTINFO");
                 info.Columns.Add("SUBJECT");
@@ -126,7 +126,7 @@ namespace MeldaRelExample
                 info.Rows.Add("Example ticket", "Sent by the meldaRel example");
                 return "ticket " + comm.SubmitSupportTicket(info, Encoding.UTF8.GetBytes("application log"), Encoding.UTF8.GetBytes("communication log"));
             });
-            Job("L10 state data, census tract, automatic update", () =>
+            Job("state data, census tract, automatic update", () =>
             {
                 DataTable state = Lib.ImportStateData(db, "IN", "3.4");
                 string tract = Lib.GetCensusTract("12 Elm St", "", "Springfield", "IN", "46000"), bad = Lib.GetCensusTract("12 Elm St", "", "Springfield", "IN", "x");
