@@ -104,7 +104,7 @@ namespace EMSWindows.Tests
         public LibraryJobTests(LibraryWorld world) { w = world; }
 
         [Fact]
-        public void L1_OpenAndVerifyUser()
+        public void OpenAndVerifyUser()
         {
             Assert.True(Communications.Open());
             Assert.Equal(new[] { "5", "6" }, w.Services.Rows.Cast<DataRow>().Select(r => r["SERVICE_ID"].ToString()));
@@ -114,7 +114,7 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void L2_DatabaseSchemaCodeTablesDocumentsNemsis()
+        public void DatabaseSchemaCodeTablesDocumentsNemsis()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             Assert.True(Communications.DatabaseComplete(w.Db));
@@ -132,7 +132,7 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void L3_ConfigurationUpdatesBringChangedRows()
+        public void ConfigurationUpdatesBringChangedRows()
         {
             LibraryWorld.Call(w.Store, "Upsert", "TB_PRCATEGORY", new JObject { ["ID"] = 77, ["NAME"] = "Changed on server" });
             Assert.True(Communications.StartConfigurationUpdates(w.Db));
@@ -140,7 +140,7 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void L3_FirstNemsisSetupWithoutFieldMetaOnTheServerSucceeds()
+        public void FirstNemsisSetupWithoutFieldMetaOnTheServerSucceeds()
         {
             var nemsis = (JObject)w.Mobile.GetType().GetField("nemsis", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(w.Mobile);
             JToken meta = nemsis["FIELDMETA"];
@@ -155,7 +155,7 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void L3_AnUpdateThatFailsAfterTheServerAnsweredIsReportedAsFailed()
+        public void AnUpdateThatFailsAfterTheServerAnsweredIsReportedAsFailed()
         {
             // a device folder without Template\: the print templates cannot be written
             string dir = AppDomain.CurrentDomain.BaseDirectory, templates = Path.Combine(dir, "Template");
@@ -169,7 +169,7 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void L4_UploadAndCloseChart()
+        public void UploadAndCloseChart()
         {
             int prid = w.Chart("UPLOAD", true);
             Communications.UploadChart(prid, w.Db);
@@ -180,7 +180,7 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void L5_PrintChartAndChartXml()
+        public void PrintChartAndChartXml()
         {
             int prid = w.Chart("PRINTED", false);
             string html = Communications.PrintChart((ulong)prid, w.Db);
@@ -197,7 +197,7 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void L6_PatientLookupInfoAndImport()
+        public void PatientLookupInfoAndImport()
         {
             Assert.Equal(new[] { "JOHN", "MARY" }, Communications.LookupPatientName("DOE").Rows.Cast<DataRow>().Select(r => r["FIRST_NAME"].ToString()).OrderBy(n => n));
             Assert.Equal("9002", Communications.LookupPatientSSN("000-00-0002").Rows[0]["PTID"].ToString());
@@ -209,7 +209,7 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void L7_CadRefreshAndLookups()
+        public void CadRefreshAndLookups()
         {
             DataTable changed = null;
             Communications.updatedCADDataHandler seen = t => changed = t;
@@ -222,7 +222,7 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void L8_DeviceRegistrationMachineIdAndStatus()
+        public void DeviceRegistrationMachineIdAndStatus()
         {
             Communications.RegisterDevice("TEST-DEVICE", w.Db);
             string machine = Communications.GetMachineId(w.Db);
@@ -233,7 +233,7 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void L9_SupportTicket()
+        public void SupportTicket()
         {
             var info = new DataTable("SUPPORTINFO");
             info.Columns.Add("SUBJECT");
@@ -243,7 +243,7 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void L10_StateDataCensusTractAutomaticUpdate()
+        public void StateDataCensusTractAutomaticUpdate()
         {
             Assert.Equal("18", Communications.ImportStateData(w.Db, "IN", "3.4").Select("ELEMENTNUMBER = 'sState.01'")[0]["VALUE"].ToString());
             Assert.Equal("", Communications.GetCensusTract("12 Elm St", "", "Springfield", "IN", "46000"));

@@ -60,7 +60,7 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void A_S02_CodeTablesAreUpdatedWhenTheAppHasStoppedForIt()
+        public void Step1_CodeTablesAreUpdatedWhenTheAppHasStoppedForIt()
         {
             int from = world.Count;
             Assert.Contains("Code Table sync done successfully", world.Command("ForceCodetableSync 1 5 g-a2 ADMIN c-2", "ForceCodetableSyncFromWS", "g-a2"));
@@ -69,14 +69,14 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void A1_S12_GetLoggedInUserDetailsNamesTheLoggedInUserAndTheTime()
+        public void Step2_GetLoggedInUserDetailsNamesTheLoggedInUserAndTheTime()
         {
             string reply = world.Command("GetLoggedInUserDetails 1 g-a12 ADMIN 5", "GetLoggedInUserDetailsFromWS", "g-a12");
             Assert.Matches(@"GetLoginUsername\\"":\\""ADMIN\\"",\\""GetLoginDate\\"":\\""\d{4}-\d\d-\d\d \d\d:\d\d", reply);
         }
 
         [Fact]
-        public void B_S05_PartialUploadAsksTheAppForItsOpenCharts()
+        public void Step3_PartialUploadAsksTheAppForItsOpenCharts()
         {
             world.Type("answer CANCEL");
             Assert.Contains("Chart is currently being edited", world.Command("ForceChartPartialUpload 3 1 g-a5 ADMIN 5 c-5", "ForceChartPartialUploadFromWS", "g-a5"));
@@ -88,7 +88,7 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void C_S15_S16_RoomAndChatReachTheAppAndItsChatComesBack()
+        public void Step4_RoomAndChatReachTheAppAndItsChatComesBack()
         {
             int from = world.Count;
             world.Command("AssignRoomNumber 1 R7 g-a15 HOSPITAL", "AssignRoomFromWS", "mobile notified");
@@ -100,7 +100,7 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void D_S17_PatientGridRefreshGoesBothWays()
+        public void Step5_PatientGridRefreshGoesBothWays()
         {
             int from = world.Count;
             world.StandIn.StandardInput.WriteLine("RefreshMobileAppPatientGrid 1 5 c-17");
@@ -117,9 +117,9 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void E_S04_FullUploadFollowsTheAppsAnswers()
+        public void Step7_FullUploadFollowsTheAppsAnswers()
         {
-            // chart 3 has the web PRID as its local one since its partial upload (B)
+            // chart 3 has the web PRID as its local one since its partial upload (Step3)
             string x = Regex.Match(string.Join("\n", world.Since(0)), @"local PRID 3 -> web PRID (\d+)").Groups[1].Value;
             Assert.Contains("Chart # 2 has been deleted from local database after successful upload.", Upload("ALLCHARTSCLOSED", "", "2", "", "TRUE|OK", "g-a4"));
             Assert.Contains("No Chart processed for upload as mobile user cancelled close chart request", Upload("CHARTCLOSEDCANCEL", "1", "1", "", "TRUE|OK", "g-a4b"));
@@ -129,7 +129,7 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void D1_S16_ChatReachesTheAppAgainAfterTheHubReconnects()
+        public void Step6_ChatReachesTheAppAgainAfterTheHubReconnects()
         {
             world.StandIn.StandardInput.WriteLine("quit");
             world.StandIn.WaitForExit();
@@ -142,7 +142,7 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void F_S14_ShutDownAppAlertAsksTheLoggedInUserElseEndsTheApp()
+        public void Step8_ShutDownAppAlertAsksTheLoggedInUserElseEndsTheApp()
         {
             Assert.Contains("Application shutdown done by the user.", world.Command("ShutDownAppAlert 1 5 g-a14 ADMIN c-14", "ShutDownAppAlertFromWS", "g-a14"));
             Assert.True(world.App.WaitForExit(30000));

@@ -36,7 +36,7 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void S01_StartHostsMyHubAndPatchesTheFirebaseDeviceRecord()
+        public void Step01_StartHostsMyHubAndPatchesTheFirebaseDeviceRecord()
         {
             using (var client = new WebClient())
             {
@@ -52,7 +52,7 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void S02_CodeTablesSyncAtStartAndOnForceCodetableSync()
+        public void Step02_CodeTablesSyncAtStartAndOnForceCodetableSync()
         {
             world.WaitFor("[MobileServer] ContinueConfigurationUpdates2", 0);
             int from = world.Count;
@@ -65,33 +65,33 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void S03_DeviceDetailsArePostedToTheWebApi()
+        public void Step03_DeviceDetailsArePostedToTheWebApi()
         {
             Assert.Contains("\"LAST_SERVICE\":5", world.WaitFor("[WebAPI] POST /api/DeviceDetails", 0));
         }
 
         [Fact]
-        public void S04_ForceChartUploadUploadsAndDeletesTheChart()
+        public void Step04_ForceChartUploadUploadsAndDeletesTheChart()
         {
             Assert.Contains("Chart # 2 has been deleted from local database after successful upload.",
                 world.Command("ForceChartUpload 2 \"\" 1|c-4 g-s4 ADMIN 5 TRUE|OK", "ForceChartUploadFromWS", "g-s4"));
         }
 
         [Fact]
-        public void S05_ForceChartPartialUploadUploadsTheChart()
+        public void Step05_ForceChartPartialUploadUploadsTheChart()
         {
             Assert.Contains("Chart # 3 has been uploaded successfully.",
                 world.Command("ForceChartPartialUpload 3 1 g-s5 ADMIN 5 c-5", "ForceChartPartialUploadFromWS", "g-s5"));
         }
 
         [Fact]
-        public void S06_GetAllFilesOnDiskListsTheDatabase()
+        public void Step06_GetAllFilesOnDiskListsTheDatabase()
         {
             Assert.Contains("evteZaWindows.db", world.Command("getAllFilesOnDisk 1 g-s6 ADMIN 5 c-6", "getAllFilesOnDiskFromWS", "g-s6"));
         }
 
         [Fact]
-        public void S07_GetLogDbFilenameNamesTheLogAndTheDatabase()
+        public void Step07_GetLogDbFilenameNamesTheLogAndTheDatabase()
         {
             string reply = world.Command("GetLogDbFilename 1 g-s7 ADMIN 5 c-7", "GetLogDbFilenameFromWS", "g-s7");
             Assert.Contains("EMSWindows.log", reply);
@@ -99,7 +99,7 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void S08_SendLogDbFilesSendsTheFileContents()
+        public void Step08_SendLogDbFilesSendsTheFileContents()
         {
             string reply = world.Command("SendLogDbFiles 1 g-s8 ADMIN 5 EMSWindows.log c-8", "SendLogDbFilesFromWS", "g-s8");
             string data = Regex.Match(reply, "{\"Name\":\"EMSWindows.log\",\"Data\":\"([^\"]+)\"").Groups[1].Value;
@@ -108,7 +108,7 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void S11_UnInstallApplicationStartsTheInstallersUninstallCommand()
+        public void Step09_UnInstallApplicationStartsTheInstallersUninstallCommand()
         {
             // The mobile app's Windows Installer product gets a plain stand-in command as its UninstallString.
             string done = Path.Combine(world.AppDir, "uninstalled");
@@ -120,7 +120,7 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void S13_GetAllPatientsListsTheLocalPatients()
+        public void Step10_GetAllPatientsListsTheLocalPatients()
         {
             // the mobile app's config beside its database, with the message URL the installer writes
             File.WriteAllText(Path.Combine(Path.GetDirectoryName(world.DbPath), "evteZaWindows.exe.config"),
@@ -131,19 +131,19 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void S15_AssignRoomNumberIsDoneForALocalPatient()
+        public void Step11_AssignRoomNumberIsDoneForALocalPatient()
         {
             world.Command("AssignRoomNumber 1 R12 g-s15 HOSPITAL", "AssignRoomFromWS", "Assign Room Done");
         }
 
         [Fact]
-        public void S16_SendMsgToMobileAppSaysTheAppIsNotRunning()
+        public void Step12_SendMsgToMobileAppSaysTheAppIsNotRunning()
         {
             world.Command("SendMsgToMobileApp 1 hello", "MobileAppNotAccessible", "not running");
         }
 
         [Fact]
-        public void S18_CheckIfWindowsServiceAliveAnswersForThisDeviceOnly()
+        public void Step13_CheckIfWindowsServiceAliveAnswersForThisDeviceOnly()
         {
             int from = world.Count;
             world.StandIn.StandardInput.WriteLine("CheckIfWindowsServiceAlive 9 5 c-18x");
@@ -152,7 +152,7 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void S19_AReplySavedWhileTheHubIsDownIsSentWhenItIsBack()
+        public void Step14_AReplySavedWhileTheHubIsDownIsSentWhenItIsBack()
         {
             world.Command("ForceChartUpload 1 \"\" 1|c-19 g-s19 ADMIN 5 TRUE|OK", "ForceChartUploadFromWS", "g-s19");
             world.StandIn.StandardInput.WriteLine("quit");
@@ -164,7 +164,7 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void T1_S09_DeleteDatabaseRemovesTheFile()
+        public void Step15_DeleteDatabaseRemovesTheFile()
         {
             Assert.Contains("[\"1\",\"True\",\"\"", world.Command("DeleteDatabase 1 g-s9 ADMIN 5 c-9", "DeleteDatabaseFromWS", "g-s9"));
             Assert.False(File.Exists(world.DbPath));
@@ -172,7 +172,7 @@ namespace EMSWindows.Tests
         }
 
         [Fact]
-        public void T2_S10_ReinstallDatabaseMakesItAgainFromTheServer()
+        public void Step16_ReinstallDatabaseMakesItAgainFromTheServer()
         {
             Assert.Contains("[\"1\",\"True\",\"\"", world.Command("ReinstallDatabase 1 g-s10 MEDIC1 5 c-10", "ReinstallDatabaseFromWS", "g-s10"));
             Assert.True(File.Exists(world.DbPath));
