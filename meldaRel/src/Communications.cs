@@ -2334,7 +2334,7 @@ namespace meldaRel
                 var cb = connectionManager.CreateCommandBuilder(da);
                 DataSet ds = new DataSet();
                 da.Fill(ds);
-                DataRow rowUpdate = ((DataTable)ds.Tables[0]).Select(selectStatement).FirstOrDefault();
+                DataRow rowUpdate = ds.Tables[0].Select(selectStatement).FirstOrDefault();
                 if (rowUpdate != null)
                 {
                     foreach (DataColumn column in columnList)
@@ -2451,14 +2451,9 @@ namespace meldaRel
         {
             DataSet updates = new DataSet();
             DataTable dtDeletes = null;
-            DataSet dsTemp = null;
-            DataTable dtTemp = null;
-            DataRow rowTemp = null;
             bool retval = false;
 
             string query = null;
-            string query2 = null;
-            string query3 = null;
             string table = "";
             // Open the database at this level, do not open the connection inside the function, all nested functions should reuse this connection object. 
             using (DbConnection connection = connectionManager.GetOpenConnection())
@@ -2596,10 +2591,9 @@ namespace meldaRel
                                         query += row["id"].ToString() + ",";
                                     }
                                     query = query.Remove(query.Length - 1, 1);
-                                    query2 = "DELETE FROM TB_MEDS WHERE id NOT in (" + query + ")";
                                     using (DbCommand dbCommand = connectionManager.CreateCommand(connection))
                                     {
-                                        dbCommand.CommandText = query2;
+                                        dbCommand.CommandText = "DELETE FROM TB_MEDS WHERE id NOT in (" + query + ")";
                                         dbCommand.ExecuteNonQuery();
                                     }
                                     foreach (DataRow row in updateTable.Rows)
@@ -2865,9 +2859,8 @@ namespace meldaRel
                 }
                 catch (Exception e)
                 {
-                    var exceptiontext = e.ToString();
                     retval = false;
-                    LogManager.GetLogger(LogType.Local).Error("UpdateCodeTables Error: " + exceptiontext);
+                    LogManager.GetLogger(LogType.Local).Error("UpdateCodeTables Error: " + e.ToString());
                     throw new ComConfigurationException(e.ToString() + " - Current Table: " + table + " SQL: " + query + "Update XML: " + xml);
                 }
             }
@@ -3654,8 +3647,7 @@ namespace meldaRel
             }
             else
             {
-                var result = DataAccessHelper.ExecuteScalar(connectionManager, "SELECT " + key + " FROM mobiledb_info");
-                return result;
+                return DataAccessHelper.ExecuteScalar(connectionManager, "SELECT " + key + " FROM mobiledb_info");
             }
         }
 
