@@ -1942,10 +1942,10 @@ namespace meldaRel
 
             chart.InitializeReporting();
 
-            System.IO.StringWriter strhash = new System.IO.StringWriter();
-            chart.GetDataSet().WriteXml(strhash);
-            results.LoadXml(strhash.ToString());
-            strhash.Close();
+            System.IO.StringWriter chartWriter = new System.IO.StringWriter();
+            chart.GetDataSet().WriteXml(chartWriter);
+            results.LoadXml(chartWriter.ToString());
+            chartWriter.Close();
 
             if (ps.printParent)
             {
@@ -2135,7 +2135,7 @@ namespace meldaRel
         private static void WriteImageFiles(DataTable dt)
         {
             int pagenum = 0;
-            System.Data.DataColumn has_binary = new DataColumn("TEMP");
+            System.Data.DataColumn binaryColumn = new DataColumn("TEMP");
             //E-3743
             if (dt.TableName == "PR_EXAM_DRAWING")
             {
@@ -2167,13 +2167,13 @@ namespace meldaRel
                         filename = dt.TableName + "_SIGNATURE" + (pagenum++).ToString() + ".gif";
                         filename = WriteImageToFilename(ImageTools.ConvertInkToGIF((byte[])dr["SIGNATURE"]), filename);
                         SwapImageFromColumn(dr, "IMAGEPATH", filename);
-                        has_binary = dt.Columns["SIGNATURE"];
+                        binaryColumn = dt.Columns["SIGNATURE"];
                         break;
                     case "PR_FORMS_CUSTOM_PDF":
                         filename = dt.TableName + pagenum++.ToString() + ".png";
                         filename = SplitImagesIntoPages((byte[])dr["IMAGEDATA"], filename);
                         SwapImageFromColumn(dr, "IMAGEPATH", filename);
-                        has_binary = dt.Columns["IMAGEDATA"];
+                        binaryColumn = dt.Columns["IMAGEDATA"];
                         break;
                     case "PR_EXAM_DRAWING":
                         foreach (DataColumn column in dt.Columns)
@@ -2189,14 +2189,14 @@ namespace meldaRel
                     case "PR_BURNS_ANNOTATION":
                         filename = WriteImageToFilename((byte[])dr["IMAGEDATA"], dt.TableName + pagenum++.ToString() + ".png");
                         SwapImageFromColumn(dr, "IMAGEPATH", filename);
-                        has_binary = dt.Columns["IMAGEDATA"];
+                        binaryColumn = dt.Columns["IMAGEDATA"];
                         break;
                     default:
                         break;
                 }
             }
-            if (!has_binary.ColumnName.Equals("TEMP"))
-                dt.Columns.Remove(has_binary);
+            if (!binaryColumn.ColumnName.Equals("TEMP"))
+                dt.Columns.Remove(binaryColumn);
         }
 
         private static string SplitImagesIntoPages(byte[] image, string filename)
@@ -3045,8 +3045,8 @@ namespace meldaRel
         private static void SetUploadSpeed(MobileServiceClient mobileServer, UploadHandler uploadHandler)
         {
             OnChartUploadProgress(0, "Calculating Upload Speed.");
-            double miliseconds = mobileServer.SpeedTest(GetDummyPacket(262144));
-            uploadHandler.SetSpeedEstimate(miliseconds);
+            double speed = mobileServer.SpeedTest(GetDummyPacket(262144));
+            uploadHandler.SetSpeedEstimate(speed);
         }
 
         private static void UploadBasicChartData(UploadWorkerThread uThread, IConnectionManager connectionManager)
@@ -4266,7 +4266,7 @@ namespace meldaRel
                 throw new ComAuthenticationException("Service ID has not been set.");
             }
             // E-4678 - build table from returns so columns with no rows aren't blank.
-            DataTable tempDT = new DataTable();
+            DataTable patients = new DataTable();
             meldaRel.MobileServer.GenericReturnType returnValue = new meldaRel.MobileServer.GenericReturnType();
             try
             {
@@ -4276,7 +4276,7 @@ namespace meldaRel
                     throw new ComCommunicationsException("This device is not properly registered, Both a MachineId and DeviceId could not be located.");
                 }
 
-                tempDT = GetDataTableFromXML(MobileServiceClientInterfaceXML.GetPatientDetails2(m_currentServiceID, lname, fname, dob, string.Empty, machineId).ReturnData);
+                patients = GetDataTableFromXML(MobileServiceClientInterfaceXML.GetPatientDetails2(m_currentServiceID, lname, fname, dob, string.Empty, machineId).ReturnData);
             }
             catch (FaultException fe)
             {
@@ -4286,7 +4286,7 @@ namespace meldaRel
             {
                 throw new ComConfigurationException(e.Message);
             }
-            return tempDT;
+            return patients;
         }
 
         public static DataTable LookupPatientSSN(string ssn, string lname, string fname)
@@ -4310,7 +4310,7 @@ namespace meldaRel
             {
                 throw new ComAuthenticationException("Service ID has not been set.");
             }
-            DataTable tempDT = new DataTable();
+            DataTable patients = new DataTable();
             meldaRel.MobileServer.GenericReturnType returnValue = new meldaRel.MobileServer.GenericReturnType();
             mobileServer = new MobileServiceClient("XMLBasedMobileComm");
             try
@@ -4327,7 +4327,7 @@ namespace meldaRel
                     throw new ComConfigurationException(returnValue.StatusMessage);
                 }
 
-                tempDT = GetDataTableFromXML(returnValue.ReturnData);
+                patients = GetDataTableFromXML(returnValue.ReturnData);
                 mobileServer.Close();
             }
             catch (FaultException fe)
@@ -4339,12 +4339,12 @@ namespace meldaRel
             {
                 throw new ComConfigurationException(e.Message);
             }
-            return tempDT;
+            return patients;
         }
 
         public static DataSet GetPatientInfo(int ptid, IConnectionManager connectionManager)
         {
-            DataSet tempDS = new DataSet("PATIENT");
+            DataSet patientDS = new DataSet("PATIENT");
             meldaRel.MobileServer.GenericReturnType returnValue = new meldaRel.MobileServer.GenericReturnType();
             try
             {
@@ -4354,13 +4354,13 @@ namespace meldaRel
                     throw new ComCommunicationsException("This device is not properly registered, Both a MachineId and DeviceId could not be located.");
                 }
 
-                tempDS = GetDataSetFromXML(MobileServiceClientInterfaceXML.GetPatientInfo2(m_currentServiceID, ptid, machineId).ReturnData);
+                patientDS = GetDataSetFromXML(MobileServiceClientInterfaceXML.GetPatientInfo2(m_currentServiceID, ptid, machineId).ReturnData);
             }
             catch (Exception e)
             {
                 throw new ComConfigurationException(e.Message);
             }
-            return tempDS;
+            return patientDS;
         }
 
         public static bool ImportPatient(int ptid, int prid, IConnectionManager connectionManager)
@@ -4385,8 +4385,8 @@ namespace meldaRel
                 {
                     throw new ComConfigurationException(returnValue.StatusMessage);
                 }
-                DataSet tempDS = GetDataSetFromXML(returnValue.ReturnData);
-                if (!tempDS.Tables.Contains("PT_MAIN") || tempDS.Tables["PT_MAIN"].Rows.Count < 1)
+                DataSet patientDS = GetDataSetFromXML(returnValue.ReturnData);
+                if (!patientDS.Tables.Contains("PT_MAIN") || patientDS.Tables["PT_MAIN"].Rows.Count < 1)
                 {
                     return false;
                 }
@@ -4400,7 +4400,7 @@ namespace meldaRel
                 }
                 int isSubscriber = mobileServer.IsSubscriber(ptid, dt_disp);
 
-                PatientImportHandler piHandler = new PatientImportHandler(connectionManager, tempDS, myMobileVersion);
+                PatientImportHandler piHandler = new PatientImportHandler(connectionManager, patientDS, myMobileVersion);
                 piHandler.SetPRID(prid);
                 retVal = piHandler.ProcessPatientImport(ptid, isSubscriber);
 
