@@ -37,7 +37,7 @@ namespace meldaRel
         /// The generic loop in ProcessPatientImport imports only the tables named here. Lookup is
         /// case-sensitive.
         /// </summary>
-        HashSet<string> skipPTImportTables = new HashSet<string>()
+        HashSet<string> otherPTImportTables = new HashSet<string>()
         {
             "PT_IMMUNE"
         };
@@ -205,7 +205,7 @@ namespace meldaRel
                     var tableName = tablePieces.TableName;
                     // The second check skips a table that is already staged, because
                     // DataSet.Tables.Add throws on a duplicate name.
-                    if (this.skipPTImportTables.Contains(tableName) && !this.newPatientInfo.Tables.Contains(tableName.ToUpper()))
+                    if (this.otherPTImportTables.Contains(tableName) && !this.newPatientInfo.Tables.Contains(tableName.ToUpper()))
                     {
                         curStatement = "import other " + tableName;
                         bool hasPRID = (tablePieces.Columns.Contains("PRID"));
@@ -280,11 +280,11 @@ namespace meldaRel
 
                                     cStatement = cmd.CommandText;
 
-                                    var paramOne = "@" + identityColumnName;
-                                    _connectionManager.AddParameter(cmd, paramOne, null);
+                                    var identityParamName = "@" + identityColumnName;
+                                    _connectionManager.AddParameter(cmd, identityParamName, null);
                                     foreach (SQLiteParameter param in insertCommand.Parameters)
                                     {
-                                        if (!param.ParameterName.Equals(paramOne))
+                                        if (!param.ParameterName.Equals(identityParamName))
                                         {
                                             cmd.Parameters.Add(param);
                                         }
@@ -406,8 +406,8 @@ namespace meldaRel
         /// </summary>
         void ImportBasic(string tableName, int ptid, int prid, string type)
         {
-            string tableNameWhereName = tableName.ToUpper();
-            DataTable tableData = webDS.Tables[tableNameWhereName];
+            string upperTableName = tableName.ToUpper();
+            DataTable tableData = webDS.Tables[upperTableName];
             ulong NextIdentity = 0;
 
             string sSql = "SELECT * FROM " + tableName;
@@ -427,7 +427,7 @@ namespace meldaRel
 
             sSql = sSql + sWhere;
 
-            DataTable sqlTable = new DataTable(tableNameWhereName);
+            DataTable sqlTable = new DataTable(upperTableName);
             sqlTable.ExtendedProperties["SQL"] = sSql;
 
             using (var conn = _connectionManager.GetOpenConnection())
@@ -463,7 +463,7 @@ namespace meldaRel
                     foreach (DataColumn sqlCol in sqlTable.Columns)
                     {
 
-                        if (webDS.Tables[tableNameWhereName].Columns.Contains(sqlCol.ColumnName))
+                        if (webDS.Tables[upperTableName].Columns.Contains(sqlCol.ColumnName))
                         {
                             newRow[sqlCol.ColumnName.ToUpper()] = rowData[sqlCol.ColumnName.ToUpper()];
                         }
