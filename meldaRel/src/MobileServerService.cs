@@ -103,9 +103,8 @@ namespace meldaRel
             catch (Exception ex)
             {
                 mobileService.Abort();
-                Exception faultException = ex;
                 // Rethrowing by variable resets the stack trace to this line.
-                throw faultException;
+                throw ex;
             }
 
             // Reached only after a zero status, since every other status throws above.
