@@ -4267,7 +4267,6 @@ namespace meldaRel
             }
             // E-4678 - build table from returns so columns with no rows aren't blank.
             DataTable patients = new DataTable();
-            meldaRel.MobileServer.GenericReturnType returnValue = new meldaRel.MobileServer.GenericReturnType();
             try
             {
                 string machineId = string.Empty;
@@ -4345,7 +4344,6 @@ namespace meldaRel
         public static DataSet GetPatientInfo(int ptid, IConnectionManager connectionManager)
         {
             DataSet patientDS = new DataSet("PATIENT");
-            meldaRel.MobileServer.GenericReturnType returnValue = new meldaRel.MobileServer.GenericReturnType();
             try
             {
                 string machineId = string.Empty;

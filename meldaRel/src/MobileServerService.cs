@@ -247,7 +247,6 @@ namespace meldaRel
         internal void UpdateDeviceStatus(string deviceID, int serviceID, string version, int userID, int numCharts, string OS, string lastLogoutTime, string lastLoginTime)
         {
             var mobileService = CreateMobileServiceClientWithHeaders();
-            GenericReturnType retValue = new GenericReturnType();
 
             try
             { 
