@@ -1942,10 +1942,10 @@ namespace meldaRel
 
             chart.InitializeReporting();
 
-            System.IO.StringWriter strhash = new System.IO.StringWriter();
-            chart.GetDataSet().WriteXml(strhash);
-            results.LoadXml(strhash.ToString());
-            strhash.Close();
+            System.IO.StringWriter chartWriter = new System.IO.StringWriter();
+            chart.GetDataSet().WriteXml(chartWriter);
+            results.LoadXml(chartWriter.ToString());
+            chartWriter.Close();
 
             if (ps.printParent)
             {
@@ -2135,7 +2135,7 @@ namespace meldaRel
         private static void WriteImageFiles(DataTable dt)
         {
             int pagenum = 0;
-            System.Data.DataColumn has_binary = new DataColumn("TEMP");
+            System.Data.DataColumn binaryColumn = new DataColumn("TEMP");
             //E-3743
             if (dt.TableName == "PR_EXAM_DRAWING")
             {
@@ -2167,13 +2167,13 @@ namespace meldaRel
                         filename = dt.TableName + "_SIGNATURE" + (pagenum++).ToString() + ".gif";
                         filename = WriteImageToFilename(ImageTools.ConvertInkToGIF((byte[])dr["SIGNATURE"]), filename);
                         SwapImageFromColumn(dr, "IMAGEPATH", filename);
-                        has_binary = dt.Columns["SIGNATURE"];
+                        binaryColumn = dt.Columns["SIGNATURE"];
                         break;
                     case "PR_FORMS_CUSTOM_PDF":
                         filename = dt.TableName + pagenum++.ToString() + ".png";
                         filename = SplitImagesIntoPages((byte[])dr["IMAGEDATA"], filename);
                         SwapImageFromColumn(dr, "IMAGEPATH", filename);
-                        has_binary = dt.Columns["IMAGEDATA"];
+                        binaryColumn = dt.Columns["IMAGEDATA"];
                         break;
                     case "PR_EXAM_DRAWING":
                         foreach (DataColumn column in dt.Columns)
@@ -2189,14 +2189,14 @@ namespace meldaRel
                     case "PR_BURNS_ANNOTATION":
                         filename = WriteImageToFilename((byte[])dr["IMAGEDATA"], dt.TableName + pagenum++.ToString() + ".png");
                         SwapImageFromColumn(dr, "IMAGEPATH", filename);
-                        has_binary = dt.Columns["IMAGEDATA"];
+                        binaryColumn = dt.Columns["IMAGEDATA"];
                         break;
                     default:
                         break;
                 }
             }
-            if (!has_binary.ColumnName.Equals("TEMP"))
-                dt.Columns.Remove(has_binary);
+            if (!binaryColumn.ColumnName.Equals("TEMP"))
+                dt.Columns.Remove(binaryColumn);
         }
 
         private static string SplitImagesIntoPages(byte[] image, string filename)
@@ -2334,7 +2334,7 @@ namespace meldaRel
                 var cb = connectionManager.CreateCommandBuilder(da);
                 DataSet ds = new DataSet();
                 da.Fill(ds);
-                DataRow rowUpdate = ((DataTable)ds.Tables[0]).Select(selectStatement).FirstOrDefault();
+                DataRow rowUpdate = ds.Tables[0].Select(selectStatement).FirstOrDefault();
                 if (rowUpdate != null)
                 {
                     foreach (DataColumn column in columnList)
@@ -2451,14 +2451,9 @@ namespace meldaRel
         {
             DataSet updates = new DataSet();
             DataTable dtDeletes = null;
-            DataSet dsTemp = null;
-            DataTable dtTemp = null;
-            DataRow rowTemp = null;
             bool retval = false;
 
             string query = null;
-            string query2 = null;
-            string query3 = null;
             string table = "";
             // Open the database at this level, do not open the connection inside the function, all nested functions should reuse this connection object. 
             using (DbConnection connection = connectionManager.GetOpenConnection())
@@ -2596,10 +2591,9 @@ namespace meldaRel
                                         query += row["id"].ToString() + ",";
                                     }
                                     query = query.Remove(query.Length - 1, 1);
-                                    query2 = "DELETE FROM TB_MEDS WHERE id NOT in (" + query + ")";
                                     using (DbCommand dbCommand = connectionManager.CreateCommand(connection))
                                     {
-                                        dbCommand.CommandText = query2;
+                                        dbCommand.CommandText = "DELETE FROM TB_MEDS WHERE id NOT in (" + query + ")";
                                         dbCommand.ExecuteNonQuery();
                                     }
                                     foreach (DataRow row in updateTable.Rows)
@@ -2865,9 +2859,8 @@ namespace meldaRel
                 }
                 catch (Exception e)
                 {
-                    var exceptiontext = e.ToString();
                     retval = false;
-                    LogManager.GetLogger(LogType.Local).Error("UpdateCodeTables Error: " + exceptiontext);
+                    LogManager.GetLogger(LogType.Local).Error("UpdateCodeTables Error: " + e.ToString());
                     throw new ComConfigurationException(e.ToString() + " - Current Table: " + table + " SQL: " + query + "Update XML: " + xml);
                 }
             }
@@ -3052,8 +3045,8 @@ namespace meldaRel
         private static void SetUploadSpeed(MobileServiceClient mobileServer, UploadHandler uploadHandler)
         {
             OnChartUploadProgress(0, "Calculating Upload Speed.");
-            double miliseconds = mobileServer.SpeedTest(GetDummyPacket(262144));
-            uploadHandler.SetSpeedEstimate(miliseconds);
+            double speed = mobileServer.SpeedTest(GetDummyPacket(262144));
+            uploadHandler.SetSpeedEstimate(speed);
         }
 
         private static void UploadBasicChartData(UploadWorkerThread uThread, IConnectionManager connectionManager)
@@ -3654,8 +3647,7 @@ namespace meldaRel
             }
             else
             {
-                var result = DataAccessHelper.ExecuteScalar(connectionManager, "SELECT " + key + " FROM mobiledb_info");
-                return result;
+                return DataAccessHelper.ExecuteScalar(connectionManager, "SELECT " + key + " FROM mobiledb_info");
             }
         }
 
@@ -4274,8 +4266,7 @@ namespace meldaRel
                 throw new ComAuthenticationException("Service ID has not been set.");
             }
             // E-4678 - build table from returns so columns with no rows aren't blank.
-            DataTable tempDT = new DataTable();
-            meldaRel.MobileServer.GenericReturnType returnValue = new meldaRel.MobileServer.GenericReturnType();
+            DataTable patients = new DataTable();
             try
             {
                 string machineId = string.Empty;
@@ -4284,7 +4275,7 @@ namespace meldaRel
                     throw new ComCommunicationsException("This device is not properly registered, Both a MachineId and DeviceId could not be located.");
                 }
 
-                tempDT = GetDataTableFromXML(MobileServiceClientInterfaceXML.GetPatientDetails2(m_currentServiceID, lname, fname, dob, string.Empty, machineId).ReturnData);
+                patients = GetDataTableFromXML(MobileServiceClientInterfaceXML.GetPatientDetails2(m_currentServiceID, lname, fname, dob, string.Empty, machineId).ReturnData);
             }
             catch (FaultException fe)
             {
@@ -4294,7 +4285,7 @@ namespace meldaRel
             {
                 throw new ComConfigurationException(e.Message);
             }
-            return tempDT;
+            return patients;
         }
 
         public static DataTable LookupPatientSSN(string ssn, string lname, string fname)
@@ -4318,7 +4309,7 @@ namespace meldaRel
             {
                 throw new ComAuthenticationException("Service ID has not been set.");
             }
-            DataTable tempDT = new DataTable();
+            DataTable patients = new DataTable();
             meldaRel.MobileServer.GenericReturnType returnValue = new meldaRel.MobileServer.GenericReturnType();
             mobileServer = new MobileServiceClient("XMLBasedMobileComm");
             try
@@ -4335,7 +4326,7 @@ namespace meldaRel
                     throw new ComConfigurationException(returnValue.StatusMessage);
                 }
 
-                tempDT = GetDataTableFromXML(returnValue.ReturnData);
+                patients = GetDataTableFromXML(returnValue.ReturnData);
                 mobileServer.Close();
             }
             catch (FaultException fe)
@@ -4347,13 +4338,12 @@ namespace meldaRel
             {
                 throw new ComConfigurationException(e.Message);
             }
-            return tempDT;
+            return patients;
         }
 
         public static DataSet GetPatientInfo(int ptid, IConnectionManager connectionManager)
         {
-            DataSet tempDS = new DataSet("PATIENT");
-            meldaRel.MobileServer.GenericReturnType returnValue = new meldaRel.MobileServer.GenericReturnType();
+            DataSet patientDS = new DataSet("PATIENT");
             try
             {
                 string machineId = string.Empty;
@@ -4362,13 +4352,13 @@ namespace meldaRel
                     throw new ComCommunicationsException("This device is not properly registered, Both a MachineId and DeviceId could not be located.");
                 }
 
-                tempDS = GetDataSetFromXML(MobileServiceClientInterfaceXML.GetPatientInfo2(m_currentServiceID, ptid, machineId).ReturnData);
+                patientDS = GetDataSetFromXML(MobileServiceClientInterfaceXML.GetPatientInfo2(m_currentServiceID, ptid, machineId).ReturnData);
             }
             catch (Exception e)
             {
                 throw new ComConfigurationException(e.Message);
             }
-            return tempDS;
+            return patientDS;
         }
 
         public static bool ImportPatient(int ptid, int prid, IConnectionManager connectionManager)
@@ -4393,8 +4383,8 @@ namespace meldaRel
                 {
                     throw new ComConfigurationException(returnValue.StatusMessage);
                 }
-                DataSet tempDS = GetDataSetFromXML(returnValue.ReturnData);
-                if (!tempDS.Tables.Contains("PT_MAIN") || tempDS.Tables["PT_MAIN"].Rows.Count < 1)
+                DataSet patientDS = GetDataSetFromXML(returnValue.ReturnData);
+                if (!patientDS.Tables.Contains("PT_MAIN") || patientDS.Tables["PT_MAIN"].Rows.Count < 1)
                 {
                     return false;
                 }
@@ -4408,7 +4398,7 @@ namespace meldaRel
                 }
                 int isSubscriber = mobileServer.IsSubscriber(ptid, dt_disp);
 
-                PatientImportHandler piHandler = new PatientImportHandler(connectionManager, tempDS, myMobileVersion);
+                PatientImportHandler piHandler = new PatientImportHandler(connectionManager, patientDS, myMobileVersion);
                 piHandler.SetPRID(prid);
                 retVal = piHandler.ProcessPatientImport(ptid, isSubscriber);
 

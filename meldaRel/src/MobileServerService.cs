@@ -103,9 +103,8 @@ namespace meldaRel
             catch (Exception ex)
             {
                 mobileService.Abort();
-                Exception faultException = ex;
                 // Rethrowing by variable resets the stack trace to this line.
-                throw faultException;
+                throw ex;
             }
 
             // Reached only after a zero status, since every other status throws above.
@@ -248,7 +247,6 @@ namespace meldaRel
         internal void UpdateDeviceStatus(string deviceID, int serviceID, string version, int userID, int numCharts, string OS, string lastLogoutTime, string lastLoginTime)
         {
             var mobileService = CreateMobileServiceClientWithHeaders();
-            GenericReturnType retValue = new GenericReturnType();
 
             try
             { 
