@@ -198,17 +198,17 @@ namespace EMSWindowsService
             string currentLoginName = CurrentLogin();
 
             string version = FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).FileVersion;
-            Version version1;
+            Version wsVersion;
 
             try
             {
-                version1 = new Version(version);
+                wsVersion = new Version(version);
             }
             catch (Exception exp)
             {
                 logservice.Fatal("EMSWindowsDataLayer", "UpdateDeviceinFireBase", exp.ToSafeString());
 
-                version1 = new Version("0.0.0");
+                wsVersion = new Version("0.0.0");
             }
 
             if (!string.IsNullOrEmpty(deviceId))
@@ -220,7 +220,7 @@ namespace EMSWindowsService
                         Active = 1,
                         NoOfCharts = chartcount,
                         CurrentLogin = currentLoginName,
-                        WSversion = version1
+                        WSversion = wsVersion
                     };
 
                     var client = new RestClient()
@@ -547,8 +547,8 @@ namespace EMSWindowsService
 
                     logservice.Info("EMSWindowsService", "UpdateCodeTables:", "ForceCodetable will not work as expected if Mobile Application version is lower than v3.7.11.");
 
-                    Version appVersion1 = new Version(mobileverion);
-                    Version appVersion2 = new Version(windowsversion);
+                    Version mobileAppVersion = new Version(mobileverion);
+                    Version serviceVersion = new Version(windowsversion);
 
                     if (lastDBtime <= currentTime  || fromMobAdm)
                     {
