@@ -888,9 +888,9 @@ namespace EMSWindowsService
                             chartstatus = chartstatus + "*" + str;
                         }
 
-                        int start = (objHubService.Response.IndexOf("has") < 0 ? objHubService.Response.Length + 1 : objHubService.Response.IndexOf("has")) - 1 - (objHubService.Response.IndexOf("#") + 2);
+                        int chartListLength = (objHubService.Response.IndexOf("has") < 0 ? objHubService.Response.Length + 1 : objHubService.Response.IndexOf("has")) - 1 - (objHubService.Response.IndexOf("#") + 2);
 
-                        objHubService.Response = objHubService.Response.Remove(objHubService.Response.IndexOf("#") + 2, start);
+                        objHubService.Response = objHubService.Response.Remove(objHubService.Response.IndexOf("#") + 2, chartListLength);
                         objHubService.Response = objHubService.Response.Insert(objHubService.Response.IndexOf("#") + 2, string.Join(", ", chartstatus.Split(new string[] { "*" }, StringSplitOptions.RemoveEmptyEntries)));
 
                         _hub.Invoke("ForceChartUploadFromWS", new string[] {chartstatus,string.Empty,DeviceId.ToSafeUpperString(),objHubService.Response??"",
@@ -1423,9 +1423,9 @@ namespace EMSWindowsService
                                     chartstatus = chartstatus + "*" + str;
                                 }
 
-                                int start = (objHubService.Response.IndexOf("has") < 0 ? objHubService.Response.Length + 1 : objHubService.Response.IndexOf("has")) - 1 - (objHubService.Response.IndexOf("#") + 2);
+                                int chartListLength = (objHubService.Response.IndexOf("has") < 0 ? objHubService.Response.Length + 1 : objHubService.Response.IndexOf("has")) - 1 - (objHubService.Response.IndexOf("#") + 2);
 
-                                objHubService.Response = objHubService.Response.Remove(objHubService.Response.IndexOf("#") + 2, start);
+                                objHubService.Response = objHubService.Response.Remove(objHubService.Response.IndexOf("#") + 2, chartListLength);
                                 objHubService.Response = objHubService.Response.Insert(objHubService.Response.IndexOf("#") + 2, string.Join(", ", chartstatus.Split(new string[] { "*" }, StringSplitOptions.RemoveEmptyEntries)));
 
                                 _hub.Invoke("ForceChartPartialUploadFromWS", new string[] {session,DeviceId.ToSafeUpperString(),objHubService.Response??"",
@@ -2247,9 +2247,9 @@ namespace EMSWindowsService
                         {
                             chartstatus = string.Join("*", totalarr);
 
-                            int start = (objserv.Response.IndexOf("has") < 0 ? objserv.Response.Length + 1 : objserv.Response.IndexOf("has")) - 1 - (objserv.Response.IndexOf("#") + 2);
+                            int chartListLength = (objserv.Response.IndexOf("has") < 0 ? objserv.Response.Length + 1 : objserv.Response.IndexOf("has")) - 1 - (objserv.Response.IndexOf("#") + 2);
 
-                            objserv.Response = objserv.Response.Remove(objserv.Response.IndexOf("#") + 2, start);
+                            objserv.Response = objserv.Response.Remove(objserv.Response.IndexOf("#") + 2, chartListLength);
                             objserv.Response = objserv.Response.Insert(objserv.Response.IndexOf("#") + 2, string.Join(", ", chartstatus.Split(new string[] { "*" }, StringSplitOptions.RemoveEmptyEntries)));
 
                             _hub.Invoke("ForceChartPartialUploadFromWS", new string[] {objserv.ChartId,objserv.DeviceId.ToSafeUpperString(),objserv.Response??"",
@@ -2268,9 +2268,9 @@ namespace EMSWindowsService
                                 chartstatus = chartstatus + "*" + str;
                             }
 
-                            int start = (objserv.Response.IndexOf("has") < 0 ? objserv.Response.Length + 1 : objserv.Response.IndexOf("has")) - 1 - (objserv.Response.IndexOf("#") + 2);
+                            int chartListLength = (objserv.Response.IndexOf("has") < 0 ? objserv.Response.Length + 1 : objserv.Response.IndexOf("has")) - 1 - (objserv.Response.IndexOf("#") + 2);
 
-                            objserv.Response = objserv.Response.Remove(objserv.Response.IndexOf("#") + 2, start);
+                            objserv.Response = objserv.Response.Remove(objserv.Response.IndexOf("#") + 2, chartListLength);
                             objserv.Response = objserv.Response.Insert(objserv.Response.IndexOf("#") + 2, string.Join(", ", chartstatus.Split(new string[] { "*" }, StringSplitOptions.RemoveEmptyEntries)));
 
                             _hub.Invoke("ForceChartPartialUploadFromWS", new string[] {objserv.ChartId,objserv.DeviceId.ToSafeUpperString(),objserv.Response??"",
@@ -2367,9 +2367,9 @@ namespace EMSWindowsService
                             chartstatus = chartstatus + "*" + str;
                         }
 
-                        int start = (objserv.Response.IndexOf("has") < 0 ? objserv.Response.Length + 1 : objserv.Response.IndexOf("has")) - 1 - (objserv.Response.IndexOf("#") + 2);
+                        int chartListLength = (objserv.Response.IndexOf("has") < 0 ? objserv.Response.Length + 1 : objserv.Response.IndexOf("has")) - 1 - (objserv.Response.IndexOf("#") + 2);
 
-                        objserv.Response = objserv.Response.Remove(objserv.Response.IndexOf("#") + 2, start);
+                        objserv.Response = objserv.Response.Remove(objserv.Response.IndexOf("#") + 2, chartListLength);
                         objserv.Response = objserv.Response.Insert(objserv.Response.IndexOf("#") + 2, string.Join(", ", chartstatus.Split(new string[] { "*" }, StringSplitOptions.RemoveEmptyEntries)));
 
                         _hub.Invoke("ForceChartPartialUploadFromWS", new string[] {string.Empty,objserv.DeviceId.ToSafeUpperString(), objserv.Response??"",
@@ -2391,9 +2391,9 @@ namespace EMSWindowsService
                         chartstatus = chartstatus + "*" + str;
                     }
                     {
-                        int start = (objHubService.Response.IndexOf("has") < 0 ? objHubService.Response.Length + 1 : objHubService.Response.IndexOf("has")) - 1 - (objHubService.Response.IndexOf("#") + 2);
+                        int chartListLength = (objHubService.Response.IndexOf("has") < 0 ? objHubService.Response.Length + 1 : objHubService.Response.IndexOf("has")) - 1 - (objHubService.Response.IndexOf("#") + 2);
 
-                        objHubService.Response = objHubService.Response.Remove(objHubService.Response.IndexOf("#") + 2, start);
+                        objHubService.Response = objHubService.Response.Remove(objHubService.Response.IndexOf("#") + 2, chartListLength);
                         objHubService.Response = objHubService.Response.Insert(objHubService.Response.IndexOf("#") + 2, string.Join(", ", chartstatus.Split(new string[] { "*" }, StringSplitOptions.RemoveEmptyEntries)));
 
                         _hub.Invoke("ForceChartPartialUploadFromWS", new string[] {string.Empty,objserv.DeviceId.ToSafeUpperString(), objHubService.Response??"",
@@ -2462,9 +2462,9 @@ namespace EMSWindowsService
                     session = session + "*" + str;
                 }
 
-                int start = (objHubService.Response.IndexOf("has") < 0 ? objHubService.Response.Length + 1 : objHubService.Response.IndexOf("has")) - 1 - (objHubService.Response.IndexOf("#") + 2);
+                int chartListLength = (objHubService.Response.IndexOf("has") < 0 ? objHubService.Response.Length + 1 : objHubService.Response.IndexOf("has")) - 1 - (objHubService.Response.IndexOf("#") + 2);
 
-                objHubService.Response = objHubService.Response.Remove(objHubService.Response.IndexOf("#") + 2, start);
+                objHubService.Response = objHubService.Response.Remove(objHubService.Response.IndexOf("#") + 2, chartListLength);
                 objHubService.Response = objHubService.Response.Insert(objHubService.Response.IndexOf("#") + 2, string.Join(", ", session.Split(new string[] { "*" }, StringSplitOptions.RemoveEmptyEntries)));
 
                 _hub.Invoke("ForceChartPartialUploadFromWS", new string[] {chartstatus,objserv.DeviceId.ToSafeUpperString(), objHubService.Response??"",
