@@ -717,7 +717,7 @@ namespace EMSWindowsService
         {
             List<string> openChartStatus = new List<string>();
             List<string> lstchartstatus = new List<string>();
-            string[] merge = IsAdminResponded.Split('|');
+            string[] adminResponseParts = IsAdminResponded.Split('|');
 
             HubService objBackupHubservice;
             string DeviceId = string.Empty;
@@ -785,7 +785,7 @@ namespace EMSWindowsService
                                     // Don't make any db changes where popup is ok and cancel
                                     // Make db changes if Popup is TRUE|CANCEL and marked charts are fully closed , if partially closed dont make db chanegs also 
 
-                                    if (merge[0].ToSafeUpperString() == "TRUE".ToSafeUpperString() && merge[1].ToSafeUpperString() == "OK".ToSafeUpperString() || merge[0].ToSafeUpperString() == "FALSE".ToSafeUpperString() && merge[1].ToSafeUpperString() == "FALSE".ToSafeUpperString())
+                                    if (adminResponseParts[0].ToSafeUpperString() == "TRUE".ToSafeUpperString() && adminResponseParts[1].ToSafeUpperString() == "OK".ToSafeUpperString() || adminResponseParts[0].ToSafeUpperString() == "FALSE".ToSafeUpperString() && adminResponseParts[1].ToSafeUpperString() == "FALSE".ToSafeUpperString())
                                     {
                                         logservice.Info("EMSWindowsService", "ForceChartUpload", "Mobile app running and service id matched");
 
@@ -793,7 +793,7 @@ namespace EMSWindowsService
                                         return;
                                     }
                                 }
-                                if (merge[0].ToSafeUpperString() == "TRUE".ToSafeUpperString() && merge[1].ToSafeUpperString() == "CANCEL".ToSafeUpperString() && OpenChartId != string.Empty && CheckProcessRunning() && objBALSettings.GetServiceId().ToSafeUpperString() == serviceIdOfCurrentMobileInstance.ToSafeUpperString())
+                                if (adminResponseParts[0].ToSafeUpperString() == "TRUE".ToSafeUpperString() && adminResponseParts[1].ToSafeUpperString() == "CANCEL".ToSafeUpperString() && OpenChartId != string.Empty && CheckProcessRunning() && objBALSettings.GetServiceId().ToSafeUpperString() == serviceIdOfCurrentMobileInstance.ToSafeUpperString())
                                 {
                                     lstchartstatus = ChartId.Split('*').ToList();
 
@@ -2486,7 +2486,7 @@ namespace EMSWindowsService
                 logservice.Info("EMSWindowsService", "SendMsgProcessFullChartUpload", "admin response empty");
             }
 
-            string[] merge = objserv.AdminResponse.Split('|');
+            string[] adminResponseParts = objserv.AdminResponse.Split('|');
             logservice.Info("EMSWindowsService", "SendMsgProcessFullChartUpload", "read admin response upload");
 
             try
@@ -2501,7 +2501,7 @@ namespace EMSWindowsService
                 {
                     if (CheckProcessRunning() && objBALSettings.GetServiceId().ToSafeUpperString() == serviceIdOfCurrentMobileInstance.ToSafeUpperString())
                     {
-                        if (merge[0].ToSafeUpperString() == "TRUE".ToSafeUpperString() && merge[1].ToSafeUpperString() == "OK".ToSafeUpperString() || merge[0].ToSafeUpperString() == "FALSE".ToSafeUpperString() && merge[1].ToSafeUpperString() == "FALSE".ToSafeUpperString())
+                        if (adminResponseParts[0].ToSafeUpperString() == "TRUE".ToSafeUpperString() && adminResponseParts[1].ToSafeUpperString() == "OK".ToSafeUpperString() || adminResponseParts[0].ToSafeUpperString() == "FALSE".ToSafeUpperString() && adminResponseParts[1].ToSafeUpperString() == "FALSE".ToSafeUpperString())
                         {
                             logservice.Info("EMSWindowsservice", "SendMsgProcessFullChartUpload", "entered first if");
                             objserv.Message = "CHARTOPEN";
@@ -2512,7 +2512,7 @@ namespace EMSWindowsService
                     }
                     //Mobile App and Message alert Service IDs are same
                     //OpenChartId = not empty when popup 2 is clicked on cancel
-                    if (merge[0].ToSafeUpperString() == "TRUE".ToSafeUpperString() && merge[1].ToSafeUpperString() == "CANCEL".ToSafeUpperString() && objserv.OpenChartId != string.Empty && CheckProcessRunning() && objBALSettings.GetServiceId().ToSafeUpperString() == serviceIdOfCurrentMobileInstance.ToSafeUpperString())
+                    if (adminResponseParts[0].ToSafeUpperString() == "TRUE".ToSafeUpperString() && adminResponseParts[1].ToSafeUpperString() == "CANCEL".ToSafeUpperString() && objserv.OpenChartId != string.Empty && CheckProcessRunning() && objBALSettings.GetServiceId().ToSafeUpperString() == serviceIdOfCurrentMobileInstance.ToSafeUpperString())
                     {
                         logservice.Info("EMSWindowsservice", "SendMsgProcessFullChartUpload", "entered third if");
                         if (string.IsNullOrEmpty(objserv.ChartId))
