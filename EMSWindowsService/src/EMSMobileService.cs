@@ -306,7 +306,7 @@ namespace EMSWindowsService
 
             }
         }
-        private void Connection_Closed(object oo, System.Timers.ElapsedEventArgs args)
+        private void Connection_Closed(object sender, System.Timers.ElapsedEventArgs args)
         {
             try
             {
@@ -394,7 +394,7 @@ namespace EMSWindowsService
                 throw ex;
             }
         }
-        private void Connection_ClosedMSG(object oo, System.Timers.ElapsedEventArgs args)
+        private void Connection_ClosedMSG(object sender, System.Timers.ElapsedEventArgs args)
         {
             try
             {
@@ -1591,7 +1591,7 @@ namespace EMSWindowsService
                 _hub.Invoke("AssignRoomFromWS", new string[] { "Assign Room Done and mobile notified"});
             }
 
-            bool bno = false;
+            bool isMobileUserCancel = false;
 
             objBALSettings.ReadNotificationResponse(out NotificationResponse objResp, reqaction);
 
@@ -1630,10 +1630,10 @@ namespace EMSWindowsService
                     foreach (string ser in openChartStatus)
                     {
                         lstchartstatus.Remove(ser);
-                        bno = true;
+                        isMobileUserCancel = true;
                     }
 
-                    UploadChart(objResp.RequestDesc, string.Join("*", lstchartstatus), objBALSettings.GetDeviceId().ToSafeUpperString(), objBALSettings.GetServiceId().ToSafeUpperString(), objserv.GUID, objserv.UserName.ToSafeUpperString(), bno, objserv.ConnectionID);
+                    UploadChart(objResp.RequestDesc, string.Join("*", lstchartstatus), objBALSettings.GetDeviceId().ToSafeUpperString(), objBALSettings.GetServiceId().ToSafeUpperString(), objserv.GUID, objserv.UserName.ToSafeUpperString(), isMobileUserCancel, objserv.ConnectionID);
 
                 }
                 else if (objResp.Response == "CHARTUSERNOTLOGGEDIN" && objResp.Request == "CHARTOPEN")
@@ -2292,9 +2292,9 @@ namespace EMSWindowsService
             ProcessFullChartUpload(objserv);
         }
 
-        private void ReceiveSendMsgFromMobileFromWPF(string objserv)
+        private void ReceiveSendMsgFromMobileFromWPF(string message)
         {
-            _hub.Invoke("ReceiveMSgFromMobileFromWPF",new string[] { objserv});
+            _hub.Invoke("ReceiveMSgFromMobileFromWPF",new string[] { message});
         }
         private void ProcessFullChartUpload(HubService objserv)
         {
@@ -2428,17 +2428,17 @@ namespace EMSWindowsService
 
                 //read patient details if opened earlier
 
-                NotificationResponse objSetting = new NotificationResponse();
+                NotificationResponse objResp = new NotificationResponse();
 
-                objBALSettings.ReadNotificationResponse(out objSetting, "PARTIALOPENCHART");
+                objBALSettings.ReadNotificationResponse(out objResp, "PARTIALOPENCHART");
 
-                if (objSetting.Response != string.Empty)
+                if (objResp.Response != string.Empty)
                 {
-                    objBALSettings.UpdateNotificationResponse(objSetting.Response);
+                    objBALSettings.UpdateNotificationResponse(objResp.Response);
 
-                    if (objSetting.Response == "PARTIALOPENCHART" && objSetting.ResponseDesc != Convert.ToString(DBNull.Value))
+                    if (objResp.Response == "PARTIALOPENCHART" && objResp.ResponseDesc != Convert.ToString(DBNull.Value))
                     {
-                        if (objSetting.ResponseDesc == "CANCEL")
+                        if (objResp.ResponseDesc == "CANCEL")
                         {
                             objHubService.Response = "Chart is currently being edited by an user. Please try partial upload later.";
 
@@ -2448,9 +2448,9 @@ namespace EMSWindowsService
                             return;
                         }
 
-                        opencharts = objSetting.ResponseDesc.Split('*');
+                        opencharts = objResp.ResponseDesc.Split('*');
                         objserv.OpenChartList = opencharts;
-                        objserv.CurrOpenProcessedChartId = objSetting.ResponseDesc;
+                        objserv.CurrOpenProcessedChartId = objResp.ResponseDesc;
                     }
                 }
 
