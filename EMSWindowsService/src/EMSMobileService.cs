@@ -59,7 +59,7 @@ namespace EMSWindowsService
 
         readonly string _strSignalRURL = ConfigurationManager.AppSettings.Get("SignalRHubPath");
 
-        readonly string _evteZaDBcheck = ConfigurationManager.AppSettings.Get("DatabasePath");
+        readonly string _evteZaDBPath = ConfigurationManager.AppSettings.Get("DatabasePath");
 
         string _mobileDeviceId = string.Empty;
 
@@ -567,7 +567,7 @@ namespace EMSWindowsService
                             logservice.Info("EMSWindowsService", "UpdateCodeTables", "StartConfigurationUpdates");
 
                             bool noErrorInConfigUpd;
-                            noErrorInConfigUpd = communication.StartConfigurationUpdates(_evteZaDBcheck);
+                            noErrorInConfigUpd = communication.StartConfigurationUpdates(_evteZaDBPath);
 
                             logservice.Info("EMSWindowsService", "UpdateCodeTables", "NoErrorInConfigUpd:"+noErrorInConfigUpd.ToString());
 
@@ -619,7 +619,7 @@ namespace EMSWindowsService
                 List<SynUsersDetails> synUsersDetails = new List<SynUsersDetails>();
                 ReadUsersloginDetails(out synUsersDetails);
                 logservice.Info("EMSWindowsService", "ReceiveConfigDBUpdateToMobileFromWPF", "In ReceiveConfigDBUpdateToMobileFromWPF function");
-                var noErrorInConfigUpd = communication.StartConfigurationUpdates(_evteZaDBcheck);
+                var noErrorInConfigUpd = communication.StartConfigurationUpdates(_evteZaDBPath);
                 if (noErrorInConfigUpd)
                 {
                     objBALSettings.UpdateMobileDbInfo();
@@ -1915,7 +1915,7 @@ namespace EMSWindowsService
         private bool CheckForEvteZaDatabase()
         {
             bool databaseExists = false;
-            if (File.Exists(_evteZaDBcheck))
+            if (File.Exists(_evteZaDBPath))
             {
                 databaseExists = true;
             }
