@@ -146,9 +146,7 @@ namespace EMSWindowsService
             {
                 logservice.Info("EMSWindowsService", "OnStart", "On start method entered");
 
-                string hubAddr = SignalRMessageURL;
-
-                SignalR = WebApp.Start(hubAddr);
+                SignalR = WebApp.Start(SignalRMessageURL);
 
                 //To read device id from db file or mobile ccnfg file
                 _mobileServiceId = objBALSettings.GetServiceIddbOrCnfg().ToSafeUpperString();
@@ -909,7 +907,7 @@ namespace EMSWindowsService
             {
                 logservice.Fatal("EMSWindowsService", "UploadChart", exp.ToString());
 
-                _hub.Invoke("ForceChartUploadFromWS", new string[] {chartstatus,string.Empty,DeviceId.ToSafeUpperString(),exp.Message.ToString()??"",
+                _hub.Invoke("ForceChartUploadFromWS", new string[] {chartstatus,string.Empty,DeviceId.ToSafeUpperString(),exp.Message??"",
                                 GUID,UserName.ToSafeUpperString(),ServiceId, ConnectionID});
             }
         }
@@ -1510,7 +1508,7 @@ namespace EMSWindowsService
             {
                 if (CheckForEvteZaDatabase())
                 {
-                    if (objBALSettings.GetPatientIdForAssignRoom(Convert.ToInt64(chartID)) > 0)
+                    if (objBALSettings.GetPatientIdForAssignRoom(chartID) > 0)
                     {
                         bool Ack = false;
                         ERChatMessage objData = new ERChatMessage();
@@ -2363,7 +2361,6 @@ namespace EMSWindowsService
                         {
                             objExceptionMessage = objBALCharts.PartialUploadCharts(Convert.ToInt32(str), objserv.DeviceId, objserv.ServiceId, objserv.UserName, out responsepartial);
                             objserv.Response = responsepartial;
-                            string.Concat(string.Empty, str, ",");
                             chartstatus = chartstatus + "*" + str;
                         }
 
@@ -2387,7 +2384,6 @@ namespace EMSWindowsService
                     {
                         objExceptionMessage = objBALCharts.PartialUploadCharts(Convert.ToInt32(str), objserv.DeviceId, objserv.ServiceId, objserv.UserName, out responsepartial);
                         objHubService.Response = responsepartial;
-                        string.Concat(string.Empty, str, ",");
                         chartstatus = chartstatus + "*" + str;
                     }
                     {
