@@ -1304,9 +1304,6 @@ namespace EMSWindowsService
         {
             try
             {
-                Dictionary<string, byte[]> FileNameByteList = new Dictionary<string, byte[]>();
-                List<FileInformation> LocalFiles = new List<FileInformation>();
-
                 if (DeviceId.ToSafeUpperString() == objBALSettings.GetDeviceIddbOrCnfg().ToSafeUpperString() && ServiceId.ToSafeUpperString() == objBALSettings.GetServiceIddbOrCnfg().ToSafeUpperString())
                 {
                     this.objHubService.DeviceId = DeviceId.ToSafeUpperString();
@@ -1340,9 +1337,6 @@ namespace EMSWindowsService
         {
             try
             {
-
-                Dictionary<string, byte[]> FileNameByteList = new Dictionary<string, byte[]>();
-                List<FileInformation> LocalFiles = new List<FileInformation>();
 
                 if (DeviceId.ToSafeUpperString() == objBALSettings.GetDeviceIddbOrCnfg().ToSafeUpperString() && ServiceId.ToSafeUpperString() == objBALSettings.GetServiceIddbOrCnfg().ToSafeUpperString())
                 {
@@ -2066,8 +2060,6 @@ namespace EMSWindowsService
         {
             try
             {
-                HubService objMSGHubService = new HubService();
-
                 CreateConnectionForMessage();
                 RegisterCommandsForMessage();
 
