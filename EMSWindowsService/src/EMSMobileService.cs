@@ -59,7 +59,7 @@ namespace EMSWindowsService
 
         readonly string _strSignalRURL = ConfigurationManager.AppSettings.Get("SignalRHubPath");
 
-        readonly string _evteZaDBcheck = ConfigurationManager.AppSettings.Get("DatabasePath");
+        readonly string _evteZaDBPath = ConfigurationManager.AppSettings.Get("DatabasePath");
 
         string _mobileDeviceId = string.Empty;
 
@@ -146,9 +146,7 @@ namespace EMSWindowsService
             {
                 logservice.Info("EMSWindowsService", "OnStart", "On start method entered");
 
-                string hubAddr = SignalRMessageURL;
-
-                SignalR = WebApp.Start(hubAddr);
+                SignalR = WebApp.Start(SignalRMessageURL);
 
                 //To read device id from db file or mobile ccnfg file
                 _mobileServiceId = objBALSettings.GetServiceIddbOrCnfg().ToSafeUpperString();
@@ -198,17 +196,17 @@ namespace EMSWindowsService
             string currentLoginName = CurrentLogin();
 
             string version = FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).FileVersion;
-            Version version1;
+            Version wsVersion;
 
             try
             {
-                version1 = new Version(version);
+                wsVersion = new Version(version);
             }
             catch (Exception exp)
             {
                 logservice.Fatal("EMSWindowsDataLayer", "UpdateDeviceinFireBase", exp.ToSafeString());
 
-                version1 = new Version("0.0.0");
+                wsVersion = new Version("0.0.0");
             }
 
             if (!string.IsNullOrEmpty(deviceId))
@@ -220,7 +218,7 @@ namespace EMSWindowsService
                         Active = 1,
                         NoOfCharts = chartcount,
                         CurrentLogin = currentLoginName,
-                        WSversion = version1
+                        WSversion = wsVersion
                     };
 
                     var client = new RestClient()
@@ -306,7 +304,7 @@ namespace EMSWindowsService
 
             }
         }
-        private void Connection_Closed(object oo, System.Timers.ElapsedEventArgs args)
+        private void Connection_Closed(object sender, System.Timers.ElapsedEventArgs args)
         {
             try
             {
@@ -394,7 +392,7 @@ namespace EMSWindowsService
                 throw ex;
             }
         }
-        private void Connection_ClosedMSG(object oo, System.Timers.ElapsedEventArgs args)
+        private void Connection_ClosedMSG(object sender, System.Timers.ElapsedEventArgs args)
         {
             try
             {
@@ -547,8 +545,8 @@ namespace EMSWindowsService
 
                     logservice.Info("EMSWindowsService", "UpdateCodeTables:", "ForceCodetable will not work as expected if Mobile Application version is lower than v3.7.11.");
 
-                    Version appVersion1 = new Version(mobileverion);
-                    Version appVersion2 = new Version(windowsversion);
+                    Version mobileAppVersion = new Version(mobileverion);
+                    Version serviceVersion = new Version(windowsversion);
 
                     if (lastDBtime <= currentTime  || fromMobAdm)
                     {
@@ -567,7 +565,7 @@ namespace EMSWindowsService
                             logservice.Info("EMSWindowsService", "UpdateCodeTables", "StartConfigurationUpdates");
 
                             bool noErrorInConfigUpd;
-                            noErrorInConfigUpd = communication.StartConfigurationUpdates(_evteZaDBcheck);
+                            noErrorInConfigUpd = communication.StartConfigurationUpdates(_evteZaDBPath);
 
                             logservice.Info("EMSWindowsService", "UpdateCodeTables", "NoErrorInConfigUpd:"+noErrorInConfigUpd.ToString());
 
@@ -619,7 +617,7 @@ namespace EMSWindowsService
                 List<SynUsersDetails> synUsersDetails = new List<SynUsersDetails>();
                 ReadUsersloginDetails(out synUsersDetails);
                 logservice.Info("EMSWindowsService", "ReceiveConfigDBUpdateToMobileFromWPF", "In ReceiveConfigDBUpdateToMobileFromWPF function");
-                var noErrorInConfigUpd = communication.StartConfigurationUpdates(_evteZaDBcheck);
+                var noErrorInConfigUpd = communication.StartConfigurationUpdates(_evteZaDBPath);
                 if (noErrorInConfigUpd)
                 {
                     objBALSettings.UpdateMobileDbInfo();
@@ -717,7 +715,7 @@ namespace EMSWindowsService
         {
             List<string> openChartStatus = new List<string>();
             List<string> lstchartstatus = new List<string>();
-            string[] merge = IsAdminResponded.Split('|');
+            string[] adminResponseParts = IsAdminResponded.Split('|');
 
             HubService objBackupHubservice;
             string DeviceId = string.Empty;
@@ -785,7 +783,7 @@ namespace EMSWindowsService
                                     // Don't make any db changes where popup is ok and cancel
                                     // Make db changes if Popup is TRUE|CANCEL and marked charts are fully closed , if partially closed dont make db chanegs also 
 
-                                    if (merge[0].ToSafeUpperString() == "TRUE".ToSafeUpperString() && merge[1].ToSafeUpperString() == "OK".ToSafeUpperString() || merge[0].ToSafeUpperString() == "FALSE".ToSafeUpperString() && merge[1].ToSafeUpperString() == "FALSE".ToSafeUpperString())
+                                    if (adminResponseParts[0].ToSafeUpperString() == "TRUE".ToSafeUpperString() && adminResponseParts[1].ToSafeUpperString() == "OK".ToSafeUpperString() || adminResponseParts[0].ToSafeUpperString() == "FALSE".ToSafeUpperString() && adminResponseParts[1].ToSafeUpperString() == "FALSE".ToSafeUpperString())
                                     {
                                         logservice.Info("EMSWindowsService", "ForceChartUpload", "Mobile app running and service id matched");
 
@@ -793,7 +791,7 @@ namespace EMSWindowsService
                                         return;
                                     }
                                 }
-                                if (merge[0].ToSafeUpperString() == "TRUE".ToSafeUpperString() && merge[1].ToSafeUpperString() == "CANCEL".ToSafeUpperString() && OpenChartId != string.Empty && CheckProcessRunning() && objBALSettings.GetServiceId().ToSafeUpperString() == serviceIdOfCurrentMobileInstance.ToSafeUpperString())
+                                if (adminResponseParts[0].ToSafeUpperString() == "TRUE".ToSafeUpperString() && adminResponseParts[1].ToSafeUpperString() == "CANCEL".ToSafeUpperString() && OpenChartId != string.Empty && CheckProcessRunning() && objBALSettings.GetServiceId().ToSafeUpperString() == serviceIdOfCurrentMobileInstance.ToSafeUpperString())
                                 {
                                     lstchartstatus = ChartId.Split('*').ToList();
 
@@ -888,9 +886,9 @@ namespace EMSWindowsService
                             chartstatus = chartstatus + "*" + str;
                         }
 
-                        int start = (objHubService.Response.IndexOf("has") < 0 ? objHubService.Response.Length + 1 : objHubService.Response.IndexOf("has")) - 1 - (objHubService.Response.IndexOf("#") + 2);
+                        int chartListLength = (objHubService.Response.IndexOf("has") < 0 ? objHubService.Response.Length + 1 : objHubService.Response.IndexOf("has")) - 1 - (objHubService.Response.IndexOf("#") + 2);
 
-                        objHubService.Response = objHubService.Response.Remove(objHubService.Response.IndexOf("#") + 2, start);
+                        objHubService.Response = objHubService.Response.Remove(objHubService.Response.IndexOf("#") + 2, chartListLength);
                         objHubService.Response = objHubService.Response.Insert(objHubService.Response.IndexOf("#") + 2, string.Join(", ", chartstatus.Split(new string[] { "*" }, StringSplitOptions.RemoveEmptyEntries)));
 
                         _hub.Invoke("ForceChartUploadFromWS", new string[] {chartstatus,string.Empty,DeviceId.ToSafeUpperString(),objHubService.Response??"",
@@ -909,7 +907,7 @@ namespace EMSWindowsService
             {
                 logservice.Fatal("EMSWindowsService", "UploadChart", exp.ToString());
 
-                _hub.Invoke("ForceChartUploadFromWS", new string[] {chartstatus,string.Empty,DeviceId.ToSafeUpperString(),exp.Message.ToString()??"",
+                _hub.Invoke("ForceChartUploadFromWS", new string[] {chartstatus,string.Empty,DeviceId.ToSafeUpperString(),exp.Message??"",
                                 GUID,UserName.ToSafeUpperString(),ServiceId, ConnectionID});
             }
         }
@@ -1306,9 +1304,6 @@ namespace EMSWindowsService
         {
             try
             {
-                Dictionary<string, byte[]> FileNameByteList = new Dictionary<string, byte[]>();
-                List<FileInformation> LocalFiles = new List<FileInformation>();
-
                 if (DeviceId.ToSafeUpperString() == objBALSettings.GetDeviceIddbOrCnfg().ToSafeUpperString() && ServiceId.ToSafeUpperString() == objBALSettings.GetServiceIddbOrCnfg().ToSafeUpperString())
                 {
                     this.objHubService.DeviceId = DeviceId.ToSafeUpperString();
@@ -1342,9 +1337,6 @@ namespace EMSWindowsService
         {
             try
             {
-
-                Dictionary<string, byte[]> FileNameByteList = new Dictionary<string, byte[]>();
-                List<FileInformation> LocalFiles = new List<FileInformation>();
 
                 if (DeviceId.ToSafeUpperString() == objBALSettings.GetDeviceIddbOrCnfg().ToSafeUpperString() && ServiceId.ToSafeUpperString() == objBALSettings.GetServiceIddbOrCnfg().ToSafeUpperString())
                 {
@@ -1423,9 +1415,9 @@ namespace EMSWindowsService
                                     chartstatus = chartstatus + "*" + str;
                                 }
 
-                                int start = (objHubService.Response.IndexOf("has") < 0 ? objHubService.Response.Length + 1 : objHubService.Response.IndexOf("has")) - 1 - (objHubService.Response.IndexOf("#") + 2);
+                                int chartListLength = (objHubService.Response.IndexOf("has") < 0 ? objHubService.Response.Length + 1 : objHubService.Response.IndexOf("has")) - 1 - (objHubService.Response.IndexOf("#") + 2);
 
-                                objHubService.Response = objHubService.Response.Remove(objHubService.Response.IndexOf("#") + 2, start);
+                                objHubService.Response = objHubService.Response.Remove(objHubService.Response.IndexOf("#") + 2, chartListLength);
                                 objHubService.Response = objHubService.Response.Insert(objHubService.Response.IndexOf("#") + 2, string.Join(", ", chartstatus.Split(new string[] { "*" }, StringSplitOptions.RemoveEmptyEntries)));
 
                                 _hub.Invoke("ForceChartPartialUploadFromWS", new string[] {session,DeviceId.ToSafeUpperString(),objHubService.Response??"",
@@ -1510,7 +1502,7 @@ namespace EMSWindowsService
             {
                 if (CheckForEvteZaDatabase())
                 {
-                    if (objBALSettings.GetPatientIdForAssignRoom(Convert.ToInt64(chartID)) > 0)
+                    if (objBALSettings.GetPatientIdForAssignRoom(chartID) > 0)
                     {
                         bool Ack = false;
                         ERChatMessage objData = new ERChatMessage();
@@ -1591,7 +1583,7 @@ namespace EMSWindowsService
                 _hub.Invoke("AssignRoomFromWS", new string[] { "Assign Room Done and mobile notified"});
             }
 
-            bool bno = false;
+            bool isMobileUserCancel = false;
 
             objBALSettings.ReadNotificationResponse(out NotificationResponse objResp, reqaction);
 
@@ -1630,10 +1622,10 @@ namespace EMSWindowsService
                     foreach (string ser in openChartStatus)
                     {
                         lstchartstatus.Remove(ser);
-                        bno = true;
+                        isMobileUserCancel = true;
                     }
 
-                    UploadChart(objResp.RequestDesc, string.Join("*", lstchartstatus), objBALSettings.GetDeviceId().ToSafeUpperString(), objBALSettings.GetServiceId().ToSafeUpperString(), objserv.GUID, objserv.UserName.ToSafeUpperString(), bno, objserv.ConnectionID);
+                    UploadChart(objResp.RequestDesc, string.Join("*", lstchartstatus), objBALSettings.GetDeviceId().ToSafeUpperString(), objBALSettings.GetServiceId().ToSafeUpperString(), objserv.GUID, objserv.UserName.ToSafeUpperString(), isMobileUserCancel, objserv.ConnectionID);
 
                 }
                 else if (objResp.Response == "CHARTUSERNOTLOGGEDIN" && objResp.Request == "CHARTOPEN")
@@ -1915,7 +1907,7 @@ namespace EMSWindowsService
         private bool CheckForEvteZaDatabase()
         {
             bool databaseExists = false;
-            if (File.Exists(_evteZaDBcheck))
+            if (File.Exists(_evteZaDBPath))
             {
                 databaseExists = true;
             }
@@ -2068,8 +2060,6 @@ namespace EMSWindowsService
         {
             try
             {
-                HubService objMSGHubService = new HubService();
-
                 CreateConnectionForMessage();
                 RegisterCommandsForMessage();
 
@@ -2247,9 +2237,9 @@ namespace EMSWindowsService
                         {
                             chartstatus = string.Join("*", totalarr);
 
-                            int start = (objserv.Response.IndexOf("has") < 0 ? objserv.Response.Length + 1 : objserv.Response.IndexOf("has")) - 1 - (objserv.Response.IndexOf("#") + 2);
+                            int chartListLength = (objserv.Response.IndexOf("has") < 0 ? objserv.Response.Length + 1 : objserv.Response.IndexOf("has")) - 1 - (objserv.Response.IndexOf("#") + 2);
 
-                            objserv.Response = objserv.Response.Remove(objserv.Response.IndexOf("#") + 2, start);
+                            objserv.Response = objserv.Response.Remove(objserv.Response.IndexOf("#") + 2, chartListLength);
                             objserv.Response = objserv.Response.Insert(objserv.Response.IndexOf("#") + 2, string.Join(", ", chartstatus.Split(new string[] { "*" }, StringSplitOptions.RemoveEmptyEntries)));
 
                             _hub.Invoke("ForceChartPartialUploadFromWS", new string[] {objserv.ChartId,objserv.DeviceId.ToSafeUpperString(),objserv.Response??"",
@@ -2268,9 +2258,9 @@ namespace EMSWindowsService
                                 chartstatus = chartstatus + "*" + str;
                             }
 
-                            int start = (objserv.Response.IndexOf("has") < 0 ? objserv.Response.Length + 1 : objserv.Response.IndexOf("has")) - 1 - (objserv.Response.IndexOf("#") + 2);
+                            int chartListLength = (objserv.Response.IndexOf("has") < 0 ? objserv.Response.Length + 1 : objserv.Response.IndexOf("has")) - 1 - (objserv.Response.IndexOf("#") + 2);
 
-                            objserv.Response = objserv.Response.Remove(objserv.Response.IndexOf("#") + 2, start);
+                            objserv.Response = objserv.Response.Remove(objserv.Response.IndexOf("#") + 2, chartListLength);
                             objserv.Response = objserv.Response.Insert(objserv.Response.IndexOf("#") + 2, string.Join(", ", chartstatus.Split(new string[] { "*" }, StringSplitOptions.RemoveEmptyEntries)));
 
                             _hub.Invoke("ForceChartPartialUploadFromWS", new string[] {objserv.ChartId,objserv.DeviceId.ToSafeUpperString(),objserv.Response??"",
@@ -2292,9 +2282,9 @@ namespace EMSWindowsService
             ProcessFullChartUpload(objserv);
         }
 
-        private void ReceiveSendMsgFromMobileFromWPF(string objserv)
+        private void ReceiveSendMsgFromMobileFromWPF(string message)
         {
-            _hub.Invoke("ReceiveMSgFromMobileFromWPF",new string[] { objserv});
+            _hub.Invoke("ReceiveMSgFromMobileFromWPF",new string[] { message});
         }
         private void ProcessFullChartUpload(HubService objserv)
         {
@@ -2363,13 +2353,12 @@ namespace EMSWindowsService
                         {
                             objExceptionMessage = objBALCharts.PartialUploadCharts(Convert.ToInt32(str), objserv.DeviceId, objserv.ServiceId, objserv.UserName, out responsepartial);
                             objserv.Response = responsepartial;
-                            string.Concat(string.Empty, str, ",");
                             chartstatus = chartstatus + "*" + str;
                         }
 
-                        int start = (objserv.Response.IndexOf("has") < 0 ? objserv.Response.Length + 1 : objserv.Response.IndexOf("has")) - 1 - (objserv.Response.IndexOf("#") + 2);
+                        int chartListLength = (objserv.Response.IndexOf("has") < 0 ? objserv.Response.Length + 1 : objserv.Response.IndexOf("has")) - 1 - (objserv.Response.IndexOf("#") + 2);
 
-                        objserv.Response = objserv.Response.Remove(objserv.Response.IndexOf("#") + 2, start);
+                        objserv.Response = objserv.Response.Remove(objserv.Response.IndexOf("#") + 2, chartListLength);
                         objserv.Response = objserv.Response.Insert(objserv.Response.IndexOf("#") + 2, string.Join(", ", chartstatus.Split(new string[] { "*" }, StringSplitOptions.RemoveEmptyEntries)));
 
                         _hub.Invoke("ForceChartPartialUploadFromWS", new string[] {string.Empty,objserv.DeviceId.ToSafeUpperString(), objserv.Response??"",
@@ -2387,13 +2376,12 @@ namespace EMSWindowsService
                     {
                         objExceptionMessage = objBALCharts.PartialUploadCharts(Convert.ToInt32(str), objserv.DeviceId, objserv.ServiceId, objserv.UserName, out responsepartial);
                         objHubService.Response = responsepartial;
-                        string.Concat(string.Empty, str, ",");
                         chartstatus = chartstatus + "*" + str;
                     }
                     {
-                        int start = (objHubService.Response.IndexOf("has") < 0 ? objHubService.Response.Length + 1 : objHubService.Response.IndexOf("has")) - 1 - (objHubService.Response.IndexOf("#") + 2);
+                        int chartListLength = (objHubService.Response.IndexOf("has") < 0 ? objHubService.Response.Length + 1 : objHubService.Response.IndexOf("has")) - 1 - (objHubService.Response.IndexOf("#") + 2);
 
-                        objHubService.Response = objHubService.Response.Remove(objHubService.Response.IndexOf("#") + 2, start);
+                        objHubService.Response = objHubService.Response.Remove(objHubService.Response.IndexOf("#") + 2, chartListLength);
                         objHubService.Response = objHubService.Response.Insert(objHubService.Response.IndexOf("#") + 2, string.Join(", ", chartstatus.Split(new string[] { "*" }, StringSplitOptions.RemoveEmptyEntries)));
 
                         _hub.Invoke("ForceChartPartialUploadFromWS", new string[] {string.Empty,objserv.DeviceId.ToSafeUpperString(), objHubService.Response??"",
@@ -2428,17 +2416,17 @@ namespace EMSWindowsService
 
                 //read patient details if opened earlier
 
-                NotificationResponse objSetting = new NotificationResponse();
+                NotificationResponse objResp = new NotificationResponse();
 
-                objBALSettings.ReadNotificationResponse(out objSetting, "PARTIALOPENCHART");
+                objBALSettings.ReadNotificationResponse(out objResp, "PARTIALOPENCHART");
 
-                if (objSetting.Response != string.Empty)
+                if (objResp.Response != string.Empty)
                 {
-                    objBALSettings.UpdateNotificationResponse(objSetting.Response);
+                    objBALSettings.UpdateNotificationResponse(objResp.Response);
 
-                    if (objSetting.Response == "PARTIALOPENCHART" && objSetting.ResponseDesc != Convert.ToString(DBNull.Value))
+                    if (objResp.Response == "PARTIALOPENCHART" && objResp.ResponseDesc != Convert.ToString(DBNull.Value))
                     {
-                        if (objSetting.ResponseDesc == "CANCEL")
+                        if (objResp.ResponseDesc == "CANCEL")
                         {
                             objHubService.Response = "Chart is currently being edited by an user. Please try partial upload later.";
 
@@ -2448,9 +2436,9 @@ namespace EMSWindowsService
                             return;
                         }
 
-                        opencharts = objSetting.ResponseDesc.Split('*');
+                        opencharts = objResp.ResponseDesc.Split('*');
                         objserv.OpenChartList = opencharts;
-                        objserv.CurrOpenProcessedChartId = objSetting.ResponseDesc;
+                        objserv.CurrOpenProcessedChartId = objResp.ResponseDesc;
                     }
                 }
 
@@ -2462,9 +2450,9 @@ namespace EMSWindowsService
                     session = session + "*" + str;
                 }
 
-                int start = (objHubService.Response.IndexOf("has") < 0 ? objHubService.Response.Length + 1 : objHubService.Response.IndexOf("has")) - 1 - (objHubService.Response.IndexOf("#") + 2);
+                int chartListLength = (objHubService.Response.IndexOf("has") < 0 ? objHubService.Response.Length + 1 : objHubService.Response.IndexOf("has")) - 1 - (objHubService.Response.IndexOf("#") + 2);
 
-                objHubService.Response = objHubService.Response.Remove(objHubService.Response.IndexOf("#") + 2, start);
+                objHubService.Response = objHubService.Response.Remove(objHubService.Response.IndexOf("#") + 2, chartListLength);
                 objHubService.Response = objHubService.Response.Insert(objHubService.Response.IndexOf("#") + 2, string.Join(", ", session.Split(new string[] { "*" }, StringSplitOptions.RemoveEmptyEntries)));
 
                 _hub.Invoke("ForceChartPartialUploadFromWS", new string[] {chartstatus,objserv.DeviceId.ToSafeUpperString(), objHubService.Response??"",
@@ -2486,7 +2474,7 @@ namespace EMSWindowsService
                 logservice.Info("EMSWindowsService", "SendMsgProcessFullChartUpload", "admin response empty");
             }
 
-            string[] merge = objserv.AdminResponse.Split('|');
+            string[] adminResponseParts = objserv.AdminResponse.Split('|');
             logservice.Info("EMSWindowsService", "SendMsgProcessFullChartUpload", "read admin response upload");
 
             try
@@ -2501,7 +2489,7 @@ namespace EMSWindowsService
                 {
                     if (CheckProcessRunning() && objBALSettings.GetServiceId().ToSafeUpperString() == serviceIdOfCurrentMobileInstance.ToSafeUpperString())
                     {
-                        if (merge[0].ToSafeUpperString() == "TRUE".ToSafeUpperString() && merge[1].ToSafeUpperString() == "OK".ToSafeUpperString() || merge[0].ToSafeUpperString() == "FALSE".ToSafeUpperString() && merge[1].ToSafeUpperString() == "FALSE".ToSafeUpperString())
+                        if (adminResponseParts[0].ToSafeUpperString() == "TRUE".ToSafeUpperString() && adminResponseParts[1].ToSafeUpperString() == "OK".ToSafeUpperString() || adminResponseParts[0].ToSafeUpperString() == "FALSE".ToSafeUpperString() && adminResponseParts[1].ToSafeUpperString() == "FALSE".ToSafeUpperString())
                         {
                             logservice.Info("EMSWindowsservice", "SendMsgProcessFullChartUpload", "entered first if");
                             objserv.Message = "CHARTOPEN";
@@ -2512,7 +2500,7 @@ namespace EMSWindowsService
                     }
                     //Mobile App and Message alert Service IDs are same
                     //OpenChartId = not empty when popup 2 is clicked on cancel
-                    if (merge[0].ToSafeUpperString() == "TRUE".ToSafeUpperString() && merge[1].ToSafeUpperString() == "CANCEL".ToSafeUpperString() && objserv.OpenChartId != string.Empty && CheckProcessRunning() && objBALSettings.GetServiceId().ToSafeUpperString() == serviceIdOfCurrentMobileInstance.ToSafeUpperString())
+                    if (adminResponseParts[0].ToSafeUpperString() == "TRUE".ToSafeUpperString() && adminResponseParts[1].ToSafeUpperString() == "CANCEL".ToSafeUpperString() && objserv.OpenChartId != string.Empty && CheckProcessRunning() && objBALSettings.GetServiceId().ToSafeUpperString() == serviceIdOfCurrentMobileInstance.ToSafeUpperString())
                     {
                         logservice.Info("EMSWindowsservice", "SendMsgProcessFullChartUpload", "entered third if");
                         if (string.IsNullOrEmpty(objserv.ChartId))
