@@ -65,6 +65,7 @@ namespace EMSWindows.Tests
             Communications.CurrentServiceID = 5;
             Communications.RegisterDevice("TEST-DEVICE", Db);
             Communications.CreateDatabase(Db);
+            Communications.RegisterDevice("TEST-DEVICE", Db);   // again with the database, as the program does: the ids are stored in it
         }
 
         public static object Call(object target, string method, params object[] args)
